@@ -1,0 +1,163 @@
+/*
+ * The stand-in's drawing file: a plain ASCII DXF subset. Read: the LAYER table (name, colour,
+ * off when the colour is negative, locked by flag 4, linetype) and the entities LINE, ARC,
+ * CIRCLE, LWPOLYLINE, TEXT and MTEXT with their layer, colour (62) and true colour (420). Write:
+ * the same, so a saved drawing reads back as it was.
+ */
+using System;
+using System.Collections.Generic;
+using System.Globalization;
+using System.IO;
+using System.Text;
+using Autodesk.AutoCAD.Colors;
+using Autodesk.AutoCAD.Geometry;
+
+namespace Autodesk.AutoCAD.DatabaseServices
+{
+    public partial class Database
+    {
+        static readonly CultureInfo Inv = CultureInfo.InvariantCulture;
+
+        /// <summary>Reads a DXF file's layers and model-space entities into this drawing.</summary>
+        public void DxfIn(string fileName, string logFilename)
+        {
+            string[] raw = File.ReadAllLines(fileName, Encoding.UTF8);
+            var pairs = new List<KeyValuePair<int, string>>();
+            for (int i = 0; i + 1 < raw.Length; i += 2)
+                pairs.Add(new KeyValuePair<int, string>(int.Parse(raw[i].Trim(), Inv), raw[i + 1].Trim()));
+            string section = null;
+            for (int i = 0; i < pairs.Count; i++)
+            {
+                if (pairs[i].Key != 0) continue;
+                string type = pairs[i].Value;
+                var g = new List<KeyValuePair<int, string>>();
+                for (int j = i + 1; j < pairs.Count && pairs[j].Key != 0; j++) g.Add(pairs[j]);
+                if (type == "SECTION") { section = Val(g, 2); continue; }
+                if (type == "ENDSEC") { section = null; continue; }
+                if (section == "TABLES" && type == "LAYER") ReadLayer(g);
+                else if (section == "ENTITIES" || section == null) ReadEntity(type, g);
+            }
+        }
+
+        static string Val(List<KeyValuePair<int, string>> g, int code, string def = null)
+        {
+            foreach (var kv in g) if (kv.Key == code) return kv.Value;
+            return def;
+        }
+        static double Num(List<KeyValuePair<int, string>> g, int code, double def = 0)
+        {
+            string s = Val(g, code); return s == null ? def : double.Parse(s, Inv);
+        }
+
+        void ReadLayer(List<KeyValuePair<int, string>> g)
+        {
+            string name = Val(g, 2);
+            if (name == null) return;
+            var lt = (LayerTable)Find(LayerTableId.H);
+            LayerTableRecord r = Layer(name);
+            if (r == null) { r = new LayerTableRecord { Name = name }; lt.Add(r); }
+            int c = (int)Num(g, 62, 7);
+            r.IsOff = c < 0;
+            r.Color = Color.FromColorIndex(ColorMethod.ByAci, (short)Math.Max(1, Math.Min(255, Math.Abs(c))));
+            string tc = Val(g, 420);
+            if (tc != null) { int v = int.Parse(tc, Inv); r.Color = Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v); }
+            int flags = (int)Num(g, 70);
+            r.IsFrozen = (flags & 1) != 0;
+            r.IsLocked = (flags & 4) != 0;
+        }
+
+        void ReadEntity(string type, List<KeyValuePair<int, string>> g)
+        {
+            Entity e = null;
+            Point3d p10 = new Point3d(Num(g, 10), Num(g, 20), Num(g, 30));
+            switch (type)
+            {
+                case "LINE": e = new Line(p10, new Point3d(Num(g, 11), Num(g, 21), Num(g, 31))); break;
+                case "CIRCLE": e = new Circle(p10, Vector3d.ZAxis, Num(g, 40)); break;
+                case "ARC": e = new Arc(p10, Num(g, 40), Num(g, 50) * Math.PI / 180, Num(g, 51) * Math.PI / 180); break;
+                case "TEXT":
+                    var t = new DBText { Position = p10, Height = Num(g, 40, 2.5), TextString = Val(g, 1, ""), Rotation = Num(g, 50) * Math.PI / 180, WidthFactor = Num(g, 41, 1) };
+                    t.HorizontalMode = (TextHorizontalMode)(int)Num(g, 72); t.VerticalMode = (TextVerticalMode)(int)Num(g, 73);
+                    t.AlignmentPoint = Val(g, 11) != null ? new Point3d(Num(g, 11), Num(g, 21), Num(g, 31)) : p10;
+                    e = t; break;
+                case "MTEXT":
+                    var sb = new StringBuilder();
+                    foreach (var kv in g) if (kv.Key == 3) sb.Append(kv.Value);
+                    sb.Append(Val(g, 1, ""));
+                    e = new MText { Location = p10, TextHeight = Num(g, 40, 2.5), Width = Num(g, 41), Attachment = (AttachmentPoint)(int)Num(g, 71, 1), Rotation = Num(g, 50) * Math.PI / 180, Contents = sb.ToString() };
+                    break;
+                case "LWPOLYLINE":
+                    var pl = new Polyline { Closed = ((int)Num(g, 70) & 1) != 0, Elevation = Num(g, 38), ConstantWidth = Num(g, 43) };
+                    double x = 0; bool haveX = false;
+                    foreach (var kv in g)
+                    {
+                        if (kv.Key == 10) { x = double.Parse(kv.Value, Inv); haveX = true; }
+                        else if (kv.Key == 20 && haveX) { pl.AddVertexAt(pl.NumberOfVertices, new Point2d(x, double.Parse(kv.Value, Inv)), 0, 0, 0); haveX = false; }
+                        else if (kv.Key == 42 && pl.NumberOfVertices > 0) pl.SetBulgeAt(pl.NumberOfVertices - 1, double.Parse(kv.Value, Inv));
+                    }
+                    e = pl; break;
+            }
+            if (e == null) return;
+            e.Layer = Val(g, 8, "0");
+            if (Layer(e.Layer) == null) ((LayerTable)Find(LayerTableId.H)).Add(new LayerTableRecord { Name = e.Layer });
+            string c = Val(g, 62), tc = Val(g, 420);
+            if (c != null) e.ColorIndex = int.Parse(c, Inv);
+            if (tc != null) { int v = int.Parse(tc, Inv); e.Color = Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v); }
+            ModelSpace.AppendEntity(e);
+        }
+
+        /// <summary>Writes the layers and model-space entities as DXF.</summary>
+        public void DxfOut(string fileName, int precision, DwgVersion version)
+        {
+            var w = new StringBuilder();
+            Action<int, object> P = (code, v) => w.Append(code).Append('\n').Append(Convert.ToString(v, Inv)).Append('\n');
+            P(0, "SECTION"); P(2, "TABLES"); P(0, "TABLE"); P(2, "LAYER");
+            foreach (ObjectId id in (LayerTable)Find(LayerTableId.H))
+            {
+                var r = (LayerTableRecord)id.Object;
+                P(0, "LAYER"); P(2, r.Name); P(70, (r.IsFrozen ? 1 : 0) | (r.IsLocked ? 4 : 0));
+                int ci = r.Color.IsByAci ? r.Color.ColorIndex : 7;
+                P(62, r.IsOff ? -ci : ci);
+                if (!r.Color.IsByAci) P(420, (r.Color.Red << 16) | (r.Color.Green << 8) | r.Color.Blue);
+            }
+            P(0, "ENDTAB"); P(0, "ENDSEC"); P(0, "SECTION"); P(2, "ENTITIES");
+            foreach (ObjectId id in ModelSpace)
+            {
+                var e = (Entity)id.Object;
+                string type = e.GetRXClass().DxfName;
+                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText)) continue;
+                P(0, type); P(5, e.Handle); P(8, e.Layer);
+                if (e.Color.IsByAci || e.Color.IsByBlock) P(62, e.Color.ColorIndex);
+                else if (!e.Color.IsByLayer) P(420, (e.Color.Red << 16) | (e.Color.Green << 8) | e.Color.Blue);
+                var l = e as Line; var a = e as Arc; var ci = e as Circle; var pl = e as Polyline; var t = e as DBText; var m = e as MText;
+                if (l != null) { Pt(P, 10, l.StartPoint); Pt(P, 11, l.EndPoint); }
+                if (ci != null) { Pt(P, 10, ci.Center); P(40, ci.Radius); }
+                if (a != null) { Pt(P, 10, a.Center); P(40, a.Radius); P(50, a.StartAngle * 180 / Math.PI); P(51, a.EndAngle * 180 / Math.PI); }
+                if (pl != null)
+                {
+                    P(90, pl.NumberOfVertices); P(70, pl.Closed ? 1 : 0);
+                    if (pl.Elevation != 0) P(38, pl.Elevation);
+                    if (pl.ConstantWidth != 0) P(43, pl.ConstantWidth);
+                    for (int i = 0; i < pl.NumberOfVertices; i++) { P(10, pl.GetPoint2dAt(i).X); P(20, pl.GetPoint2dAt(i).Y); if (pl.GetBulgeAt(i) != 0) P(42, pl.GetBulgeAt(i)); }
+                }
+                if (t != null)
+                {
+                    Pt(P, 10, t.Position); P(40, t.Height); P(1, t.TextString);
+                    if (t.Rotation != 0) P(50, t.Rotation * 180 / Math.PI);
+                    if (t.WidthFactor != 1) P(41, t.WidthFactor);
+                    if (!t.IsDefaultAlignment) { P(72, (int)t.HorizontalMode); P(73, (int)t.VerticalMode); Pt(P, 11, t.AlignmentPoint); }
+                }
+                if (m != null)
+                {
+                    Pt(P, 10, m.Location); P(40, m.TextHeight); P(41, m.Width); P(71, (int)m.Attachment);
+                    if (m.Rotation != 0) P(50, m.Rotation * 180 / Math.PI);
+                    P(1, m.Contents);
+                }
+            }
+            P(0, "ENDSEC"); P(0, "EOF");
+            File.WriteAllText(fileName, w.ToString(), new UTF8Encoding(false));
+        }
+
+        static void Pt(Action<int, object> P, int code, Point3d p) { P(code, p.X); P(code + 10, p.Y); P(code + 20, p.Z); }
+    }
+}
