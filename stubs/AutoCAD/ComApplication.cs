@@ -1,7 +1,7 @@
 /*
  * Stand-in of the host's COM application object, reached by the plug-in only through late
  * binding: menu groups loaded from menu files, their pop-up menus and the menu bar. A menu file
- * is read as XML: the MenuGroup element's Name attribute and each PopMenu's Name.
+ * is read as XML: the MenuGroup element's Name attribute and the Name of each PopMenu under PopMenuRoot.
  */
 using System;
 using System.Collections.Generic;
@@ -29,11 +29,11 @@ namespace Autodesk.AutoCAD.ApplicationServices.Com
         {
             if (!File.Exists(menuFileName)) throw new IOException("menu file not found: " + menuFileName);
             var x = new XmlDocument();
-            x.Load(menuFileName);
+            using (var r = new StreamReader(menuFileName)) x.Load(r);
             var ge = x.SelectSingleNode("//MenuGroup") as XmlElement;
             if (ge == null || ge.GetAttribute("Name").Length == 0) throw new InvalidDataException("no menu group in " + menuFileName);
             var g = new MenuGroup(this, _app.MenuBar, ge.GetAttribute("Name"), menuFileName);
-            foreach (XmlNode n in ge.SelectNodes(".//PopMenu/Name")) g.Menus.Add(new PopupMenu(_app.MenuBar, n.InnerText));
+            foreach (XmlNode n in ge.SelectNodes("PopMenuRoot/PopMenu/Name")) g.Menus.Add(new PopupMenu(_app.MenuBar, n.InnerText));
             _l.Add(g);
             return g;
         }
