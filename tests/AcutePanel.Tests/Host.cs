@@ -1,6 +1,8 @@
 // Test helper: a drawing in the host stand-in, typed answers for prompts, and what the command line printed.
 using System;
 using System.IO;
+using System.Reflection;
+using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.ApplicationServices;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.Geometry;
@@ -21,13 +23,38 @@ namespace Acute.Panel.Tests
         public Host(string lang = "zh")
         {
             Ini("C:\\Acute\\CAD\\ini\\acute.ini", "[UI]\nLang=" + lang + "\n");
-            System.Threading.Thread.Sleep(lang == "zh" && _lang == "zh" ? 0 : 2100);   // L.Index rereads the ini every 2 s
-            _lang = lang;
+            Set(typeof(L), "_first", true);   // L.Index rereads the ini now rather than after 2 s
+            // The menu files where the plug-in's fixed install path names them.
+            string root = AppDomain.CurrentDomain.BaseDirectory;
+            while (!Directory.Exists(Path.Combine(root, "002_AcutePanel"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            Directory.CreateDirectory("C:\\Acute\\CAD\\ui\\legacy");
+            foreach (string f in Directory.GetFiles(Path.Combine(root, "002_AcutePanel/ui/legacy")))
+                File.Copy(f, Path.Combine("C:\\Acute\\CAD\\ui\\legacy", Path.GetFileName(f)), true);
             Session.ClearInput();
             Session.Out = _out;
+            Session.Register(typeof(PanelCommands).Assembly);
             Doc = Session.Open(null);
         }
-        static string _lang = "zh";
+
+        /// <summary>As at a new start of the host: no palette, not booted, no menu group loaded.</summary>
+        public static void Fresh()
+        {
+            var ps = Get(typeof(PanelCommands), "_ps") as Autodesk.AutoCAD.Windows.PaletteSet;
+            if (ps != null) ps.Window.Dispose();
+            foreach (string f in new[] { "_ps", "_pane", "_qt" }) Set(typeof(PanelCommands), f, null);
+            Set(typeof(AcuteStartup2008), "_booted", false);
+            dynamic groups = ((dynamic)Autodesk.AutoCAD.ApplicationServices.Application.AcadApplication).MenuGroups;
+            while (groups.Count > 0) groups.Item(0).Unload();
+            if (File.Exists("C:\\Acute\\CAD\\ini\\acute_ui.ini")) File.Delete("C:\\Acute\\CAD\\ini\\acute_ui.ini");
+        }
+
+        const BindingFlags Any = BindingFlags.Static | BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic;
+        public static object Get(Type t, string field, object self = null) { return t.GetField(field, Any).GetValue(self); }
+        public static void Set(Type t, string field, object v) { t.GetField(field, Any).SetValue(null, v); }
+        public static object Call(object self, string method, params object[] args) { return self.GetType().GetMethod(method, Any).Invoke(self, args); }
+
+        /// <summary>The next text queued for the command line (by SendStringToExecute), read as a prompt reads it.</summary>
+        public string Queued() { return Doc.Editor.GetString(new PromptStringOptions("")).StringResult; }
 
         public static void Ini(string path, string text) { File.WriteAllText(path, text); }
 
