@@ -998,7 +998,7 @@ namespace Acute.Panel
                                 else
                                 {
                                     // 不可采样（文字、图案填充之类）：交包围盒，别因为一个对象挂掉整次采集
-                                    AcOtherIn oi; oi.handle = hs; oi.layer = ls;
+                                    AcOtherIn oi = new AcOtherIn(); oi.handle = hs; oi.layer = ls;
                                     try
                                     {
                                         // GeometricExtents can throw for some entities; the object

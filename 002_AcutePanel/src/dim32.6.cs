@@ -348,7 +348,7 @@ namespace Acute.Panel
                                 if (!rt.Contains(rid))
                                 {
                                     // Persistent reactors that are not groups are ignored.
-                                    try { if (tr.GetObject(rid, OpenMode.ForRead) is Group) rt.Add(rid); }
+                                    try { if (tr.GetObject(rid, OpenMode.ForRead) is Autodesk.AutoCAD.DatabaseServices.Group) rt.Add(rid); }
                                     catch {}
                                 }
                         }
@@ -363,7 +363,7 @@ namespace Acute.Panel
                         try
                         {
                             if (gd != null) { try { gd.Remove(gi); } catch {} } // dictionary entry first
-                            Group g = tr.GetObject(gi, OpenMode.ForWrite) as Group;
+                            Autodesk.AutoCAD.DatabaseServices.Group g = tr.GetObject(gi, OpenMode.ForWrite) as Autodesk.AutoCAD.DatabaseServices.Group;
                             if (g == null) continue;
                             g.Erase();
                             cg++;

@@ -20,6 +20,7 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
         {
             { "ACADVER", "19.1s (LMS Tech)" }, { "COLORTHEME", (short)0 }, { "MENUBAR", (short)0 },
             { "DIMSCALE", 1.0 }, { "BACKGROUNDPLOT", (short)2 }, { "OSMODE", (short)4133 }, { "FILEDIA", (short)1 },
+            { "CMDECHO", (short)1 }, { "ORTHOMODE", (short)0 }, { "PDMODE", (short)0 }, { "LWDISPLAY", (short)0 }, { "MIRRTEXT", (short)0 },
         };
         static Windows.Window _main;
 
@@ -30,7 +31,15 @@ namespace Autodesk.AutoCAD.ApplicationServices.Core
             if (!_vars.TryGetValue(name, out v)) throw new ArgumentException("eInvalidInput: " + name);
             return v;
         }
-        public static void SetSystemVariable(string name, object value) { _vars[name] = value is int ? (object)Convert.ToInt16(value) : value; }
+        /// <summary>Sets a variable the host knows; an unknown name or a value of the wrong kind is refused.</summary>
+        public static void SetSystemVariable(string name, object value)
+        {
+            object old;
+            if (name == null || !_vars.TryGetValue(name, out old)) throw new ArgumentException("eInvalidInput: " + name);
+            object v = value is int && old is short ? (object)Convert.ToInt16(value) : value;
+            if (v == null || v.GetType() != old.GetType()) throw new ArgumentException("eInvalidInput: " + name);
+            _vars[name] = v;
+        }
         public static void ShowAlertDialog(string message) { Session.Write("\n[alert] " + message + "\n"); }
         public static Windows.Window MainWindow { get { return _main ?? (_main = new Windows.Window()); } }
     }
@@ -103,6 +112,8 @@ namespace Autodesk.AutoCAD.ApplicationServices
         /// <summary>The drawing's full path.</summary>
         public string Name { get { return Database.Filename; } }
         public IntPtr UnmanagedObject { get { return _ptr; } }
+        /// <summary>The current view (Editor.GetCurrentView / SetCurrentView).</summary>
+        internal ViewTableRecord View = new ViewTableRecord { CenterPoint = new Geometry.Point2d(210, 148.5), Width = 420, Height = 297 };
         /// <summary>The pick-first selection: what was selected before a command started.</summary>
         public ObjectId[] PickFirst { get; set; } = new ObjectId[0];
 

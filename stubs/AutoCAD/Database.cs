@@ -81,7 +81,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool IsNewObject { get { return Db == null; } }
 
         public void Erase() { Erase(true); }
-        public void Erase(bool erasing) { Erased = erasing; }
+        public void Erase(bool erasing)
+        {
+            if (erasing && Erased) throw new Runtime.Exception("eWasErased");
+            Erased = erasing; OnErase(erasing);
+        }
+        /// <summary>What erasing takes along (a block reference's attributes).</summary>
+        internal virtual void OnErase(bool erasing) { }
         public void UpgradeOpen() { }
         public void DowngradeOpen() { }
         public virtual void Dispose() { }
@@ -95,7 +101,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
 
         internal virtual string DxfName { get { return GetType().Name.ToUpperInvariant(); } }
-        public Runtime.RXClass GetRXClass() { return new Runtime.RXClass(DxfName, "AcDb" + GetType().Name); }
+        internal virtual string RxName { get { return "AcDb" + GetType().Name; } }
+        public Runtime.RXClass GetRXClass() { return new Runtime.RXClass(DxfName, RxName); }
 
         // ---- undo support for transactions: a shallow copy whose lists are copied too ----
         internal DBObject Snapshot()
@@ -138,16 +145,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             LinetypeTableId = AddObject(new LinetypeTable(), 0);
             TextStyleTableId = AddObject(new TextStyleTable(), 0);
             GroupDictionaryId = AddObject(new DBDictionary(), 0);
-            if (!buildDefaultDrawing) return;
-            var ms = new BlockTableRecord { Name = BlockTableRecord.ModelSpace, IsLayout = true };
-            ((BlockTable)Find(BlockTableId.H)).Add(ms);
-            CurrentSpaceId = ms.ObjectId;
-            var l0 = new LayerTableRecord { Name = "0" };
-            ((LayerTable)Find(LayerTableId.H)).Add(l0);
-            Clayer = l0.ObjectId;
-            foreach (string lt in new[] { "ByBlock", "ByLayer", "Continuous" })
-                ((LinetypeTable)Find(LinetypeTableId.H)).Add(new LinetypeTableRecord { Name = lt });
-            ((TextStyleTable)Find(TextStyleTableId.H)).Add(new TextStyleTableRecord { Name = "Standard", FileName = "txt", BigFontFileName = "" });
+            InitExtras(buildDefaultDrawing);
         }
 
         public TransactionManager TransactionManager { get { return _tm; } }

@@ -22,6 +22,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void DxfIn(string fileName, string logFilename)
         {
             string[] raw = File.ReadAllLines(fileName, Encoding.UTF8);
+            MakeDefaults();
             var pairs = new List<KeyValuePair<int, string>>();
             for (int i = 0; i + 1 < raw.Length; i += 2)
                 pairs.Add(new KeyValuePair<int, string>(int.Parse(raw[i].Trim(), Inv), raw[i + 1].Trim()));

@@ -94,7 +94,7 @@ namespace Autodesk.AutoCAD.EditorInput
         public SelectionSet Value { get; private set; }
     }
 
-    public class Editor
+    public partial class Editor
     {
         readonly Document _doc;
         internal Editor(Document doc) { _doc = doc; }

@@ -32,7 +32,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
     }
 
-    public abstract class Entity : DBObject
+    public abstract partial class Entity : DBObject
     {
         Color _color = Color.FromColorIndex(ColorMethod.ByLayer, 256);
 
@@ -64,6 +64,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Layer = e.Layer; Color = e.Color; Linetype = e.Linetype; LinetypeScale = e.LinetypeScale; LineWeight = e.LineWeight;
         }
 
+        /// <summary>What an entity does once it is in a drawing (a block reference adds its attributes).</summary>
+        internal virtual void OnAppended() { }
+
         /// <summary>Points that bound the entity, for its extents.</summary>
         internal abstract IEnumerable<Point3d> Points();
         /// <summary>Key geometry and text, for the host's LIST command.</summary>
@@ -73,14 +76,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal static string P(Point3d p) { return "(" + F(p.X) + "," + F(p.Y) + (p.Z != 0 ? "," + F(p.Z) : "") + ")"; }
     }
 
-    public abstract class Curve : Entity
+    public abstract partial class Curve : Entity
     {
         public virtual Point3d StartPoint { get { throw new Runtime.Exception("eNotApplicable"); } set { throw new Runtime.Exception("eNotApplicable"); } }
         public virtual Point3d EndPoint { get { throw new Runtime.Exception("eNotApplicable"); } set { throw new Runtime.Exception("eNotApplicable"); } }
         public virtual bool Closed { get { return false; } set { } }
     }
 
-    public class Line : Curve
+    public partial class Line : Curve
     {
         Point3d _a, _b;
         public Line() { }
@@ -94,7 +97,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Angles in radians, counter-clockwise about the normal.</summary>
-    public class Circle : Curve
+    public partial class Circle : Curve
     {
         public Circle() { Normal = Vector3d.ZAxis; }
         public Circle(Point3d c, Vector3d normal, double r) { Center = c; Normal = normal; Radius = r; }
@@ -114,7 +117,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() { return "center " + P(Center) + " radius " + F(Radius); }
     }
 
-    public class Arc : Curve
+    public partial class Arc : Curve
     {
         public Arc() { Normal = Vector3d.ZAxis; }
         public Arc(Point3d c, double r, double a0, double a1) { Center = c; Radius = r; StartAngle = a0; EndAngle = a1; Normal = Vector3d.ZAxis; }
@@ -158,7 +161,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Lightweight polyline: 2D vertices with bulges (tan of a quarter of the sweep).</summary>
-    public class Polyline : Curve
+    public partial class Polyline : Curve
     {
         internal struct Vx { public Point2d P; public double Bulge, W0, W1; }
         internal List<Vx> Vs = new List<Vx>();
@@ -166,6 +169,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public Polyline() { }
         public Polyline(int vertices) { }
+        internal override string DxfName { get { return "LWPOLYLINE"; } }
         public override bool Closed { get { return _closed; } set { _closed = value; } }
         public double Elevation { get; set; }
         public double ConstantWidth { get; set; }
@@ -234,6 +238,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public ObjectId TextStyleId { get; set; }
         public TextHorizontalMode HorizontalMode { get; set; }
         public TextVerticalMode VerticalMode { get; set; }
+        internal override string DxfName { get { return "TEXT"; } }
+        internal override string RxName { get { return "AcDbText"; } }
         public bool IsDefaultAlignment { get { return HorizontalMode == TextHorizontalMode.TextLeft && VerticalMode == TextVerticalMode.TextBase; } }
         public void AdjustAlignment(Database db) { if (!IsDefaultAlignment) Position = AlignmentPoint; }
 

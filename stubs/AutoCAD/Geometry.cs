@@ -1,6 +1,6 @@
 /*
  * Stand-in of the host's geometry namespace: points, vectors and 4x4 matrices in world
- * coordinates, with the operations the plug-in calls.
+ * coordinates, scale factors and the value collections, with the operations the plug-in calls.
  */
 using System;
 using System.Collections;
@@ -137,5 +137,33 @@ namespace Autodesk.AutoCAD.Geometry
         public int Count { get { return _l.Count; } }
         public void Add(Point3d p) { _l.Add(p); }
         public IEnumerator GetEnumerator() { return _l.GetEnumerator(); }
+    }
+
+    public struct Scale3d
+    {
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; private set; }
+        public double Y { get; private set; }
+        public double Z { get; private set; }
+    }
+
+    public class DoubleCollection : IEnumerable
+    {
+        internal readonly List<double> L = new List<double>();
+        public DoubleCollection() { }
+        public double this[int i] { get { return L[i]; } }
+        public int Count { get { return L.Count; } }
+        public void Add(double v) { L.Add(v); }
+        public IEnumerator GetEnumerator() { return L.GetEnumerator(); }
+    }
+
+    public class IntegerCollection : IEnumerable
+    {
+        internal readonly List<int> L = new List<int>();
+        public IntegerCollection() { }
+        public int this[int i] { get { return L[i]; } }
+        public int Count { get { return L.Count; } }
+        public void Add(int v) { L.Add(v); }
+        public IEnumerator GetEnumerator() { return L.GetEnumerator(); }
     }
 }

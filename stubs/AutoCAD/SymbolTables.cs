@@ -81,13 +81,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string DxfName { get { return "LAYER"; } }
     }
 
-    public class LinetypeTableRecord : SymbolTableRecord
+    public partial class LinetypeTableRecord : SymbolTableRecord
     {
         public string AsciiDescription { get; set; }
         internal override string DxfName { get { return "LTYPE"; } }
     }
 
-    public class TextStyleTableRecord : SymbolTableRecord
+    public partial class TextStyleTableRecord : SymbolTableRecord
     {
         public string FileName { get; set; }
         public string BigFontFileName { get; set; }
@@ -95,7 +95,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>A block definition: an ordered list of entities; model space is one of them.</summary>
-    public class BlockTableRecord : SymbolTableRecord, IEnumerable
+    public partial class BlockTableRecord : SymbolTableRecord, IEnumerable
     {
         public const string ModelSpace = "*Model_Space";
         public const string PaperSpace = "*Paper_Space";
@@ -110,6 +110,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (String.IsNullOrEmpty(e.Layer)) e.Layer = Db.CurrentLayerName;
             ObjectId id = Db.AddObject(e, H);
             Ids.Add(e.H);
+            e.OnAppended();
             return id;
         }
 
