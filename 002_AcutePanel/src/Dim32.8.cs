@@ -353,6 +353,7 @@ namespace Acute.Panel
             v.SetDimStyleScale = keep.Invoke(new FnSetDimStyleScale(SetDimStyleScale));
             v.SetDimLayer = keep.Invoke(new FnSetDimLayer(SetDimLayer));
             v.GetTextGeoms = keep.Invoke(new FnGetTextGeoms(GetTextGeoms));
+            v.GetGroups = keep.Invoke(new FnGetGroups(GetGroups));
             v.GetLayerNames = keep.Invoke(new FnGetLayerNames(GetLayerNames));
             v.GetCurveSegs = keep.Invoke(new FnGetCurveSegs(GetCurveSegs));
             v.SetEntityLayer = keep.Invoke(new FnSetEntityLayer(SetEntityLayer));
@@ -391,7 +392,7 @@ namespace Acute.Panel
             v.CloseDrawing = keep.Invoke(new FnCloseDrawing(CloseDrawing));
         }
 
-        private sealed class ae
+        private sealed partial class EditJob
         {
             public string handle; public uint m; public AcEntEdit q;
             public string layer, text; public AcChainSeg[] segs;
