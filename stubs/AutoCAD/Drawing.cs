@@ -36,6 +36,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public partial class TextStyleTableRecord
     {
         public GraphicsInterface.FontDescriptor Font { get; set; }
+        /// <summary>True for a style that only loads shapes (complex linetypes), not text.</summary>
+        public bool IsShapeFile { get; set; }
         public double TextSize { get; set; }
     }
 
