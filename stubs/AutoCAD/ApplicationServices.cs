@@ -109,8 +109,10 @@ namespace Autodesk.AutoCAD.ApplicationServices
 
         public Database Database { get; private set; }
         public Editor Editor { get; private set; }
-        /// <summary>The drawing's full path.</summary>
-        public string Name { get { return Database.Filename; } }
+        /// <summary>The drawing's full path; a drawing never saved has only a name, DrawingN.dwg.</summary>
+        public string Name { get { return String.IsNullOrEmpty(Database.Filename) ? _untitled : Database.Filename; } }
+        readonly string _untitled = "Drawing" + (++_count) + ".dwg";
+        static int _count;
         public IntPtr UnmanagedObject { get { return _ptr; } }
         /// <summary>The current view (Editor.GetCurrentView / SetCurrentView).</summary>
         internal ViewTableRecord View = new ViewTableRecord { CenterPoint = new Geometry.Point2d(210, 148.5), Width = 420, Height = 297 };

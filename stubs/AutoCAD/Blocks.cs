@@ -110,19 +110,24 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return l;
         }
 
+        /// <summary>The definition's bounding points placed by the transform, and the visible attributes.</summary>
         internal override IEnumerable<Point3d> Points()
         {
-            var parts = new DBObjectCollection();
-            try { Explode(parts); } catch { }
-            bool any = false;
-            foreach (DBObject o in parts)
+            var def = Db == null ? null : Db.Find(_btr) as BlockTableRecord;
+            var pts = new List<Point3d>();
+            if (def != null)
             {
-                var e = o as Entity; if (e == null || e is AttributeDefinition) continue;
-                List<Point3d> ps;
-                try { ps = new List<Point3d>(e.Points()); } catch { continue; }
-                foreach (Point3d p in ps) { any = true; yield return p; }
+                Matrix3d t = BlockTransform;
+                foreach (ObjectId id in def)
+                {
+                    var e = id.Object as Entity;
+                    if (e == null || e is AttributeDefinition) continue;
+                    try { foreach (Point3d p in e.Points()) pts.Add(p.TransformBy(t)); } catch { }
+                }
             }
-            if (!any) yield return Position;
+            foreach (AttributeReference a in Attributes(false)) if (!a.Invisible) pts.AddRange(a.Points());
+            if (pts.Count == 0) pts.Add(Position);
+            return pts;
         }
 
         internal override string DxfName { get { return "INSERT"; } }

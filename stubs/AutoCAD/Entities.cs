@@ -108,7 +108,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d StartPoint { get { return new Point3d(Center.X + Radius, Center.Y, Center.Z); } }
         public override Point3d EndPoint { get { return StartPoint; } }
         public override bool Closed { get { return true; } }
-        public override void TransformBy(Matrix3d m) { Radius *= m.ScaleXY; Center = Center.TransformBy(m); }
+        public override void TransformBy(Matrix3d m)
+        {
+            if (!m.UniformXY) throw new Runtime.Exception("eCannotScaleNonUniformly");
+            Radius *= m.ScaleXY; Center = Center.TransformBy(m);
+        }
         internal override IEnumerable<Point3d> Points()
         {
             yield return new Point3d(Center.X - Radius, Center.Y - Radius, Center.Z);
@@ -138,6 +142,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public override void TransformBy(Matrix3d m)
         {
+            if (!m.UniformXY) throw new Runtime.Exception("eCannotScaleNonUniformly");
             Point3d s = StartPoint.TransformBy(m), e = EndPoint.TransformBy(m);
             Center = Center.TransformBy(m); Radius *= m.ScaleXY;
             double a0 = Math.Atan2(s.Y - Center.Y, s.X - Center.X), a1 = Math.Atan2(e.Y - Center.Y, e.X - Center.X);
@@ -209,7 +214,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             }
         }
 
-        internal override IEnumerable<Point3d> Points() { for (int i = 0; i < Vs.Count; i++) yield return GetPoint3dAt(i); }
+        internal override IEnumerable<Point3d> Points()
+        {
+            if (Vs.Count > 1) { foreach (Point3d p in base.Points()) yield return p; }
+            else for (int i = 0; i < Vs.Count; i++) yield return GetPoint3dAt(i);
+        }
         internal override string Describe()
         {
             var sb = new System.Text.StringBuilder((_closed ? "closed" : "open") + " vertices");

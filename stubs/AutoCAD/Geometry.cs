@@ -117,6 +117,15 @@ namespace Autodesk.AutoCAD.Geometry
 
         /// <summary>Uniform scale of the XY plane (length of the transformed X axis).</summary>
         internal double ScaleXY { get { double[] m = M; return Math.Sqrt(m[0] * m[0] + m[4] * m[4]); } }
+        /// <summary>True when X and Y scale alike and stay square (circles stay circles).</summary>
+        internal bool UniformXY
+        {
+            get
+            {
+                double[] m = M; double a = Math.Sqrt(m[0] * m[0] + m[4] * m[4]), b = Math.Sqrt(m[1] * m[1] + m[5] * m[5]);
+                return Math.Abs(a - b) <= 1e-9 * Math.Max(a, b) && Math.Abs(m[0] * m[1] + m[4] * m[5]) <= 1e-9 * a * b;
+            }
+        }
         /// <summary>True when the transform mirrors (negative determinant of the 2D part).</summary>
         internal bool Mirrors { get { double[] m = M; return m[0] * m[5] - m[1] * m[4] < 0; } }
     }

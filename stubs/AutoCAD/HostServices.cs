@@ -20,7 +20,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public string FindFile(string fileName, Database db, FindFileHint hint)
         {
             if (File.Exists(fileName)) return Path.GetFullPath(fileName);
-            string dir = db != null && db.Filename != null ? Path.GetDirectoryName(db.Filename) : null;
+            string dir = db != null && !String.IsNullOrEmpty(db.Filename) ? Path.GetDirectoryName(db.Filename) : null;
             if (dir != null && File.Exists(Path.Combine(dir, fileName))) return Path.Combine(dir, fileName);
             throw new Runtime.Exception("eFileNotFound");
         }
