@@ -22,12 +22,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         public BlockReference(Point3d position, ObjectId blockTableRecord)
         {
-            Position = position; _btr = blockTableRecord.H; ScaleFactors = new Scale3d(1, 1, 1); Normal = Vector3d.ZAxis;
+            Position = position; _btr = blockTableRecord.H; ScaleFactors = new Scale3d(1, 1, 1);
         }
 
         public Point3d Position { get; set; }
         public double Rotation { get; set; }
-        public Vector3d Normal { get; set; }
         public ObjectId BlockTableRecord { get { return Db == null ? ObjectId.Null : new ObjectId(Db, _btr); } set { _btr = value.H; } }
         public string Name { get { var b = Db == null ? null : Db.Find(_btr) as BlockTableRecord; return b != null ? b.Name : ""; } }
         public AttributeCollection AttributeCollection { get { return new AttributeCollection(this); } }
@@ -167,16 +166,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeDefinition : DBText
     {
         public AttributeDefinition() { Tag = ""; Prompt = ""; }
-        public AttributeDefinition(Point3d position, string value, string tag, string prompt, ObjectId style)
-        {
-            Position = position; TextString = value ?? ""; Tag = tag ?? ""; Prompt = prompt ?? ""; TextStyleId = style;
-        }
         public string Tag { get; set; }
         public string Prompt { get; set; }
         public bool Invisible { get; set; }
         public bool Constant { get; set; }
-        public bool Preset { get; set; }
-        public bool Verifiable { get; set; }
         internal override string DxfName { get { return "ATTDEF"; } }
         internal override string RxName { get { return "AcDbAttributeDefinition"; } }
         internal override string Describe() { return "tag " + Tag + " " + base.Describe(); }
@@ -185,20 +178,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
     public class AttributeReference : DBText
     {
         public AttributeReference() { Tag = ""; }
-        public AttributeReference(Point3d position, string text, string tag, ObjectId style)
-        {
-            Position = position; TextString = text ?? ""; Tag = tag ?? ""; TextStyleId = style;
-        }
         public string Tag { get; set; }
         public bool Invisible { get; set; }
-        public bool IsConstant { get; private set; }
 
         /// <summary>Takes the definition's text, tag and look, placed by the reference's transform.</summary>
         public void SetAttributeFromBlock(AttributeDefinition attDef, Matrix3d blockTransform)
         {
             Position = attDef.Position; AlignmentPoint = attDef.AlignmentPoint; Height = attDef.Height; Rotation = attDef.Rotation;
             WidthFactor = attDef.WidthFactor; Oblique = attDef.Oblique; HorizontalMode = attDef.HorizontalMode; VerticalMode = attDef.VerticalMode;
-            TextStyleId = attDef.TextStyleId; TextString = attDef.TextString; Tag = attDef.Tag; Invisible = attDef.Invisible; IsConstant = attDef.Constant;
+            TextStyleId = attDef.TextStyleId; TextString = attDef.TextString; Tag = attDef.Tag; Invisible = attDef.Invisible;
             SetPropertiesFrom(attDef);
             TransformBy(blockTransform);
         }
@@ -209,11 +197,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
     }
 
     /// <summary>Pairs of original and copied ids from a deep clone.</summary>
-    public class IdMapping : IEnumerable
+    public class IdMapping
     {
         internal readonly Dictionary<ObjectId, ObjectId> Map = new Dictionary<ObjectId, ObjectId>();
         public IdMapping() { }
-        public IEnumerator GetEnumerator() { return Map.GetEnumerator(); }
     }
 
     public partial class Database

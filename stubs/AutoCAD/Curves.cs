@@ -462,8 +462,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
     /// <summary>A half-infinite line from a base point; only its kind is asked for.</summary>
     public class Ray : Curve
     {
-        public Point3d BasePoint { get; set; }
-        public Vector3d UnitDir { get; set; }
+        internal Point3d BasePoint;
         internal override IEnumerable<Point3d> Points() { yield return BasePoint; }
         internal override string Describe() { return "base " + P(BasePoint); }
     }
@@ -478,9 +477,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public bool HasArrowHead { get; set; }
         public double Dimtxt { get; set; }
         public ObjectId Annotation { get; set; }
-        public int NumVertices { get { return Vx.Count; } }
         public void AppendVertex(Point3d p) { Vx.Add(p); }
-        public Point3d VertexAt(int i) { return Vx[i]; }
         /// <summary>Checks the leader can be drawn: at least two vertices.</summary>
         public void EvaluateLeader() { if (Vx.Count < 2) throw new Runtime.Exception("eDegenerateGeometry"); }
         public override Point3d StartPoint { get { return Vx[0]; } }

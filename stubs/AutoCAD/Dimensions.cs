@@ -20,13 +20,13 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         protected Dimension(string text, ObjectId style)
         {
-            DimensionText = text ?? ""; DimensionStyle = style; Normal = Vector3d.ZAxis;
+            DimensionText = text ?? ""; DimensionStyle = style;
             Dimscale = 1; Dimlfac = 1; Dimtxt = 2.5; UsingDefaultTextPosition = true;
             Dimclrd = Dimclre = Dimclrt = Color.FromColorIndex(ColorMethod.ByBlock, 0);
         }
 
         public string DimensionText { get; set; }
-        public ObjectId DimensionStyle { get; set; }
+        internal ObjectId DimensionStyle;
         public double Dimscale { get; set; }
         public double Dimlfac { get; set; }
         public double Dimtxt { get; set; }
@@ -34,7 +34,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public Color Dimclre { get; set; }
         public Color Dimclrt { get; set; }
         public double Elevation { get; set; }
-        public Vector3d Normal { get; set; }
         public Point3d TextPosition { get; set; }
         public bool UsingDefaultTextPosition { get; set; }
 
@@ -116,8 +115,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Rotation = rotation; Pts.Add(line1Point); Pts.Add(line2Point); Pts.Add(dimensionLinePoint); RecomputeDimensionBlock(true);
         }
         public double Rotation { get; set; }
-        public Point3d XLine1Point { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d XLine2Point { get { return Pts[1]; } set { Pts[1] = value; } }
+        public Point3d XLine1Point { get { return Pts[0]; } }
+        public Point3d XLine2Point { get { return Pts[1]; } }
         public Point3d DimLinePoint { get { return Pts[2]; } set { Pts[2] = value; } }
         internal override double Measure() { return Math.Abs((Pts[1].X - Pts[0].X) * Math.Cos(Rotation) + (Pts[1].Y - Pts[0].Y) * Math.Sin(Rotation)); }
         internal override Point3d DefaultTextPosition() { Point3d[] l = DimLine(); return Mid(l[0], l[1]); }
@@ -139,8 +138,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(line1Point); Pts.Add(line2Point); Pts.Add(dimensionLinePoint); RecomputeDimensionBlock(true);
         }
-        public Point3d XLine1Point { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d XLine2Point { get { return Pts[1]; } set { Pts[1] = value; } }
+        public Point3d XLine1Point { get { return Pts[0]; } }
+        public Point3d XLine2Point { get { return Pts[1]; } }
         public Point3d DimLinePoint { get { return Pts[2]; } set { Pts[2] = value; } }
         internal override double Measure() { return Pts[0].DistanceTo(Pts[1]); }
         Point3d[] DimLine()
@@ -160,9 +159,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(chordPoint); Pts.Add(farChordPoint); LeaderLength = leaderLength; RecomputeDimensionBlock(true);
         }
-        public double LeaderLength { get; set; }
-        public Point3d ChordPoint { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d FarChordPoint { get { return Pts[1]; } set { Pts[1] = value; } }
+        internal double LeaderLength;
+        public Point3d ChordPoint { get { return Pts[0]; } }
+        public Point3d FarChordPoint { get { return Pts[1]; } }
         internal override double Measure() { return Pts[0].DistanceTo(Pts[1]); }
         internal override Point3d DefaultTextPosition() { return Beyond(Pts[1], Pts[0], LeaderLength); }
         internal static Point3d Beyond(Point3d from, Point3d to, double len)
@@ -180,9 +179,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(center); Pts.Add(chordPoint); LeaderLength = leaderLength; RecomputeDimensionBlock(true);
         }
-        public double LeaderLength { get; set; }
-        public Point3d Center { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d ChordPoint { get { return Pts[1]; } set { Pts[1] = value; } }
+        internal double LeaderLength;
+        public Point3d Center { get { return Pts[0]; } }
+        public Point3d ChordPoint { get { return Pts[1]; } }
         internal override double Measure() { return Pts[0].DistanceTo(Pts[1]); }
         internal override Point3d DefaultTextPosition() { return DiametricDimension.Beyond(Pts[0], Pts[1], LeaderLength); }
     }
@@ -195,10 +194,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(centerPoint); Pts.Add(xLine1Point); Pts.Add(xLine2Point); Pts.Add(arcPoint); RecomputeDimensionBlock(true);
         }
-        public Point3d CenterPoint { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d XLine1Point { get { return Pts[1]; } set { Pts[1] = value; } }
-        public Point3d XLine2Point { get { return Pts[2]; } set { Pts[2] = value; } }
-        public Point3d ArcPoint { get { return Pts[3]; } set { Pts[3] = value; } }
+        public Point3d XLine1Point { get { return Pts[1]; } }
+        public Point3d XLine2Point { get { return Pts[2]; } }
         internal override bool IsAngle { get { return true; } }
         internal override double Measure() { return Angle(Pts[0], Pts[1], Pts[2], Pts[3]); }
         internal override Point3d DefaultTextPosition() { return Pts[3]; }
@@ -213,11 +210,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(xLine1Start); Pts.Add(xLine1End); Pts.Add(xLine2Start); Pts.Add(xLine2End); Pts.Add(arcPoint); RecomputeDimensionBlock(true);
         }
-        public Point3d XLine1Start { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d XLine1End { get { return Pts[1]; } set { Pts[1] = value; } }
-        public Point3d XLine2Start { get { return Pts[2]; } set { Pts[2] = value; } }
-        public Point3d XLine2End { get { return Pts[3]; } set { Pts[3] = value; } }
-        public Point3d ArcPoint { get { return Pts[4]; } set { Pts[4] = value; } }
+        public Point3d XLine1End { get { return Pts[1]; } }
+        public Point3d XLine2End { get { return Pts[3]; } }
         internal override bool IsAngle { get { return true; } }
         internal override double Measure()
         {
@@ -241,9 +235,9 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             UsingXAxis = useXAxis; Pts.Add(definingPoint); Pts.Add(leaderEndPoint); Pts.Add(Point3d.Origin); RecomputeDimensionBlock(true);
         }
-        public bool UsingXAxis { get; set; }
-        public Point3d DefiningPoint { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d LeaderEndPoint { get { return Pts[1]; } set { Pts[1] = value; } }
+        internal bool UsingXAxis;
+        public Point3d DefiningPoint { get { return Pts[0]; } }
+        public Point3d LeaderEndPoint { get { return Pts[1]; } }
         public Point3d Origin { get { return Pts[2]; } set { Pts[2] = value; } }
         internal override double Measure() { return Math.Abs(UsingXAxis ? Pts[0].X - Pts[2].X : Pts[0].Y - Pts[2].Y); }
         internal override Point3d DefaultTextPosition() { return Pts[1]; }
@@ -258,10 +252,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             Pts.Add(centerPoint); Pts.Add(xLine1Point); Pts.Add(xLine2Point); Pts.Add(arcPoint); RecomputeDimensionBlock(true);
         }
-        public Point3d CenterPoint { get { return Pts[0]; } set { Pts[0] = value; } }
-        public Point3d XLine1Point { get { return Pts[1]; } set { Pts[1] = value; } }
-        public Point3d XLine2Point { get { return Pts[2]; } set { Pts[2] = value; } }
-        public Point3d ArcPoint { get { return Pts[3]; } set { Pts[3] = value; } }
+        public Point3d XLine1Point { get { return Pts[1]; } }
+        public Point3d XLine2Point { get { return Pts[2]; } }
         internal override double Measure() { return Pts[0].DistanceTo(Pts[1]) * Angle(Pts[0], Pts[1], Pts[2], Pts[3]); }
         internal override Point3d DefaultTextPosition() { return Pts[3]; }
         internal override IEnumerable<Point3d[]> Lines() { yield return new[] { Pts[0], Pts[1] }; yield return new[] { Pts[0], Pts[2] }; }

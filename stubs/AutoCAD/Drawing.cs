@@ -38,13 +38,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public GraphicsInterface.FontDescriptor Font { get; set; }
         /// <summary>True for a style that only loads shapes (complex linetypes), not text.</summary>
         public bool IsShapeFile { get; set; }
-        public double TextSize { get; set; }
-    }
-
-    public partial class LinetypeTableRecord
-    {
-        /// <summary>The dash pattern as the .lin file gives it (the line after the name).</summary>
-        public string Pattern { get; set; }
     }
 
     public partial class BlockTableRecord
@@ -52,22 +45,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal long LayoutH;
         public ObjectId LayoutId { get { return Db == null || LayoutH == 0 ? ObjectId.Null : new ObjectId(Db, LayoutH); } }
         public bool HasAttributeDefinitions { get { foreach (ObjectId id in this) if (id.Object is AttributeDefinition) return true; return false; } }
-        public bool IsAnonymous { get { return Name != null && Name.StartsWith("*") && !IsLayout; } }
-        public bool IsFromExternalReference { get { return false; } }
         public bool Explodable { get; set; } = true;
-        public string Comments { get; set; }
-
-        /// <summary>The references to this block in the drawing (in any block, model space included).</summary>
-        public ObjectIdCollection GetBlockReferenceIds(bool directOnly, bool forceValidity)
-        {
-            var ids = new ObjectIdCollection();
-            foreach (DBObject o in Db.Objects)
-            {
-                var br = o as BlockReference;
-                if (br != null && !br.Erased && br.BlockTableRecord.H == H && Db.Find(br.Owner) is BlockTableRecord) ids.Add(br.ObjectId);
-            }
-            return ids;
-        }
     }
 
     /// <summary>A view: the centre of the screen in drawing units and the width and height it shows.</summary>
@@ -166,7 +144,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 any = true;
                 if (lt.Has(name)) { if (ltName == "*") continue; throw new Runtime.Exception("eDuplicateRecordName"); }
                 KeepForUndo(lt);
-                lt.Add(new LinetypeTableRecord { Name = name, AsciiDescription = comma < 0 ? "" : l.Substring(comma + 1), Pattern = i + 1 < lines.Length ? lines[i + 1].Trim() : "" });
+                lt.Add(new LinetypeTableRecord { Name = name, AsciiDescription = comma < 0 ? "" : l.Substring(comma + 1) });
             }
             if (!any) throw new Runtime.Exception("eUndefinedLineType");
         }

@@ -21,8 +21,6 @@ namespace Autodesk.AutoCAD.EditorInput
         public PromptDoubleOptions(string message) : base(message) { AllowNegative = true; AllowZero = true; }
         public bool AllowNegative { get; set; }
         public bool AllowZero { get; set; }
-        public double DefaultValue { get; set; }
-        public bool UseDefaultValue { get; set; }
     }
 
     public class PromptDoubleResult
@@ -46,12 +44,10 @@ namespace Autodesk.AutoCAD.EditorInput
         public Point3d Value { get; private set; }
     }
 
-    public class KeywordCollection : IEnumerable
+    public class KeywordCollection
     {
         internal readonly List<string> L = new List<string>();
-        public int Count { get { return L.Count; } }
         public void Add(string globalName) { L.Add(globalName); }
-        public IEnumerator GetEnumerator() { return L.GetEnumerator(); }
     }
 
     public class PromptKeywordOptions : PromptOptions
@@ -109,7 +105,7 @@ namespace Autodesk.AutoCAD.EditorInput
             double v = 0;
             string s = AskUntil(o.Message, t => double.TryParse(t, NumberStyles.Float, Inv, out v) && (o.AllowNegative || v >= 0) && (o.AllowZero || v != 0));
             if (s == null) return new PromptDoubleResult(PromptStatus.Cancel, 0);
-            if (s.Length == 0) return o.UseDefaultValue ? new PromptDoubleResult(PromptStatus.OK, o.DefaultValue) : new PromptDoubleResult(o.AllowNone ? PromptStatus.None : PromptStatus.Error, 0);
+            if (s.Length == 0) return new PromptDoubleResult(o.AllowNone ? PromptStatus.None : PromptStatus.Error, 0);
             return new PromptDoubleResult(PromptStatus.OK, v);
         }
 
@@ -135,13 +131,11 @@ namespace Autodesk.AutoCAD.EditorInput
             return new PromptPointResult(PromptStatus.OK, p);
         }
 
-        public PromptPointResult GetPoint(string message) { return GetPoint(new PromptPointOptions(message)); }
-
         /// <summary>A keyword answers with its full name; the start of one is enough when it is unique.</summary>
         public PromptResult GetKeywords(PromptKeywordOptions o)
         {
             string msg = o.Message;
-            if (o.AppendKeywordsToMessage && o.Keywords.Count > 0) msg += " [" + String.Join("/", o.Keywords.L.ToArray()) + "]";
+            if (o.AppendKeywordsToMessage && o.Keywords.L.Count > 0) msg += " [" + String.Join("/", o.Keywords.L.ToArray()) + "]";
             string hit = null;
             string s = AskUntil(msg, t =>
             {
@@ -196,8 +190,6 @@ namespace Autodesk.AutoCAD.EditorInput
             if (s.Length == 0) return new PromptEntityResult(o.AllowNone ? PromptStatus.None : PromptStatus.Error, ObjectId.Null, p);
             return new PromptEntityResult(PromptStatus.OK, e.ObjectId, p);
         }
-
-        public PromptEntityResult GetEntity(string message) { return GetEntity(new PromptEntityOptions(message)); }
 
         /// <summary>"handle" picks a top-level entity; "reference > handle" one inside that reference's block.</summary>
         public PromptNestedEntityResult GetNestedEntity(PromptNestedEntityOptions o)

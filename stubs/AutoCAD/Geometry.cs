@@ -156,23 +156,19 @@ namespace Autodesk.AutoCAD.Geometry
         public double Z { get; private set; }
     }
 
-    public class DoubleCollection : IEnumerable
+    public class DoubleCollection
     {
         internal readonly List<double> L = new List<double>();
         public DoubleCollection() { }
-        public double this[int i] { get { return L[i]; } }
         public int Count { get { return L.Count; } }
         public void Add(double v) { L.Add(v); }
-        public IEnumerator GetEnumerator() { return L.GetEnumerator(); }
     }
 
-    public class IntegerCollection : IEnumerable
+    public class IntegerCollection
     {
         internal readonly List<int> L = new List<int>();
         public IntegerCollection() { }
-        public int this[int i] { get { return L[i]; } }
         public int Count { get { return L.Count; } }
         public void Add(int v) { L.Add(v); }
-        public IEnumerator GetEnumerator() { return L.GetEnumerator(); }
     }
 }

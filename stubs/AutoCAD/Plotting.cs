@@ -39,7 +39,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
     {
         public PlotSettings(bool modelType) { ModelType = modelType; PlotConfigurationName = "None"; CanonicalMediaName = ""; CurrentStyleSheet = ""; }
         public bool ModelType { get; private set; }
-        public string PlotSettingsName { get; set; }
         public string PlotConfigurationName { get; internal set; }
         public string CanonicalMediaName { get; internal set; }
         public string CurrentStyleSheet { get; internal set; }
