@@ -19,6 +19,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
         /// <summary>Copies of attributes that a cloned reference takes along when it is appended.</summary>
         internal List<AttributeReference> Pending = new List<AttributeReference>();
         long _btr;
+        /// <summary>The definition's handle, kept while the reference is in no drawing yet (a copy on its way).</summary>
+        internal long BtrH { get { return _btr; } }
 
         public BlockReference(Point3d position, ObjectId blockTableRecord)
         {
@@ -262,7 +264,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (br != null && src != this)
             {
                 // A reference copied between drawings takes its block definition along (by name).
-                var sdef = src.Find(br.BlockTableRecord.H) as BlockTableRecord;
+                var sdef = src.Find(br.BtrH) as BlockTableRecord;
                 var bt = (BlockTable)Find(BlockTableId.H);
                 if (sdef != null && !bt.Has(sdef.Name))
                 {

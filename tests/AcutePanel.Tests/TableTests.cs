@@ -74,6 +74,7 @@ namespace Acute.Panel.Tests
                 Assert.Equal(1, run(ln, 1 | 512, new AcEntEdit { color = 3 }));
                 Assert.Equal(1, run(ln, 2, new AcEntEdit { layer = m.S("L2") }));
                 Assert.Equal(0, run(ln, 2, new AcEntEdit { layer = m.S("NOPE") }));
+                Assert.Equal(new object[] { (short)3, "L2" }, new object[] { h.Open<Line>(ln).Color.ColorIndex, h.Open<Line>(ln).Layer });
                 Assert.Equal(0, run(ln, 4, new AcEntEdit { height = 5 }));          // no height on a line: nothing edited
                 Assert.Equal(0, run(lk, 1, new AcEntEdit { color = 3 }));           // locked layer
                 Assert.Equal(1, run(tx, 4 | 8 | 16, new AcEntEdit { height = 5, widthFactor = 0.7, text = m.S("新") }));
@@ -156,8 +157,11 @@ namespace Acute.Panel.Tests
                 Assert.Equal(0, sv(IntPtr.Zero, m.S("NOSUCHVAR"), 1));
                 App.SetSystemVariable("OSMODE", os);
                 IntPtr buf = m.Raw(1024);
-                Assert.Equal(1, Fn<FnGetDocPath>(V.GetDocPath)(IntPtr.Zero, buf, 512));
-                Assert.Equal(h.Doc.Name, Marshal.PtrToStringUni(buf));
+                var gp = Fn<FnGetDocPath>(V.GetDocPath);
+                Assert.Equal(0, gp(IntPtr.Zero, buf, 512));                               // never saved: no folder
+                h.Db.SaveAs("dp.dxf", DwgVersion.Current);
+                Assert.Equal(1, gp(IntPtr.Zero, buf, 512));
+                Assert.Equal(Path.GetFullPath("dp.dxf"), Marshal.PtrToStringUni(buf));
             }
         }
 
