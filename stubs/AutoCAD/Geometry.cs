@@ -1,6 +1,6 @@
 /*
  * Stand-in of the host's geometry namespace: points, vectors and 4x4 matrices in world
- * coordinates, with the operations the plug-in calls.
+ * coordinates, scale factors and the value collections, with the operations the plug-in calls.
  */
 using System;
 using System.Collections;
@@ -117,6 +117,15 @@ namespace Autodesk.AutoCAD.Geometry
 
         /// <summary>Uniform scale of the XY plane (length of the transformed X axis).</summary>
         internal double ScaleXY { get { double[] m = M; return Math.Sqrt(m[0] * m[0] + m[4] * m[4]); } }
+        /// <summary>True when X and Y scale alike and stay square (circles stay circles).</summary>
+        internal bool UniformXY
+        {
+            get
+            {
+                double[] m = M; double a = Math.Sqrt(m[0] * m[0] + m[4] * m[4]), b = Math.Sqrt(m[1] * m[1] + m[5] * m[5]);
+                return Math.Abs(a - b) <= 1e-9 * Math.Max(a, b) && Math.Abs(m[0] * m[1] + m[4] * m[5]) <= 1e-9 * a * b;
+            }
+        }
         /// <summary>True when the transform mirrors (negative determinant of the 2D part).</summary>
         internal bool Mirrors { get { double[] m = M; return m[0] * m[5] - m[1] * m[4] < 0; } }
     }
@@ -137,5 +146,29 @@ namespace Autodesk.AutoCAD.Geometry
         public int Count { get { return _l.Count; } }
         public void Add(Point3d p) { _l.Add(p); }
         public IEnumerator GetEnumerator() { return _l.GetEnumerator(); }
+    }
+
+    public struct Scale3d
+    {
+        public Scale3d(double x, double y, double z) { X = x; Y = y; Z = z; }
+        public double X { get; private set; }
+        public double Y { get; private set; }
+        public double Z { get; private set; }
+    }
+
+    public class DoubleCollection
+    {
+        internal readonly List<double> L = new List<double>();
+        public DoubleCollection() { }
+        public int Count { get { return L.Count; } }
+        public void Add(double v) { L.Add(v); }
+    }
+
+    public class IntegerCollection
+    {
+        internal readonly List<int> L = new List<int>();
+        public IntegerCollection() { }
+        public int Count { get { return L.Count; } }
+        public void Add(int v) { L.Add(v); }
     }
 }
