@@ -2,7 +2,6 @@
 // ACUTEINFO, ACUTEAUTH, the tool commands whose exports this core lacks, and a broken core file.
 using System;
 using System.IO;
-using System.Reflection;
 using Xunit;
 
 namespace Acute.Panel.Tests
@@ -71,9 +70,7 @@ namespace Acute.Panel.Tests
             string dir = Path.Combine(Path.GetTempPath(), "acute-core-" + Guid.NewGuid().ToString("N"));
             Directory.CreateDirectory(dir);
             File.WriteAllText(Path.Combine(dir, "AcuteCadCore.dll"), "no library");
-            // Core32 keeps the loaded module for the process: forget it so the search runs again.
-            FieldInfo mod = typeof(Core32).GetField("_mod", BindingFlags.NonPublic | BindingFlags.Static);
-            mod.SetValue(null, IntPtr.Zero);
+            Host.Set(typeof(Core32), "_mod", IntPtr.Zero);   // Core32 keeps the loaded core: search again
             Environment.SetEnvironmentVariable("ACUTECAD_DIR", dir);
             try
             {
@@ -87,7 +84,7 @@ namespace Acute.Panel.Tests
             finally
             {
                 Environment.SetEnvironmentVariable("ACUTECAD_DIR", null);
-                mod.SetValue(null, IntPtr.Zero);
+                Host.Set(typeof(Core32), "_mod", IntPtr.Zero);
                 Directory.Delete(dir, true);
             }
         }
