@@ -392,12 +392,12 @@ typedef struct AcHostVtbl {                  /* sizeof 592 (x64) / 300 (x86) */
     int (ACB *DissolveGroups)(void* ctx, const char16_t* const* handles, int n);  /* +456 / +232 */
     int (ACB *TransformEnts)(void* ctx, const char16_t* const* handles, int n, const double m[6] /* a, b, c, d, tx, ty */);  /* +464 / +236 */
     int (ACB *StretchEnts)(void* ctx, const char16_t* const* handles, int n, const AcPt* c1, const AcPt* c2, const AcPt* d);  /* +472 / +240 */
-    void* EditLayers;                         /* +480 / +244: typed by the method Dim32.Fill puts here */
-    void* ZoomTo;                             /* +488 / +248: typed by the method Dim32.Fill puts here */
-    void* SetVarInt;                          /* +496 / +252: typed by the method Dim32.Fill puts here */
-    void* GetDocPath;                         /* +504 / +256: typed by the method Dim32.Fill puts here */
-    void* MakeBlock;                          /* +512 / +260: typed by the method Dim32.Fill puts here */
-    void* SetAttribs;                         /* +520 / +264: typed by the method Dim32.Fill puts here */
+    int (ACB *EditLayers)(void* ctx, const char16_t* const* names, int n, const AcLayerEdit* edit);  /* +480 / +244 */
+    int (ACB *ZoomTo)(void* ctx, const AcBox* box);  /* +488 / +248 */
+    int (ACB *SetVarInt)(void* ctx, const char16_t* name, int value);  /* +496 / +252 */
+    int (ACB *GetDocPath)(void* ctx, char16_t* out, int cap);  /* +504 / +256 */
+    int (ACB *MakeBlock)(void* ctx, const AcBlockMake* req, char16_t* refOut, int refCap);  /* +512 / +260 */
+    int (ACB *SetAttribs)(void* ctx, const AcAttribSet* req);  /* +520 / +264 */
     int (ACB *ExportFile)(void* ctx, const AcFileExport* req, char16_t* why, int whyCap);  /* +528 / +268 */
     int (ACB *InsertFile)(void* ctx, const AcFileInsert* req, char16_t* nameOut, int nameCap, char16_t* refOut, int refCap);  /* +536 / +272 */
     int (ACB *ScaleXY)(void* ctx, const char16_t* const* handles, int n, const AcPt* base, double sx, double sy);  /* +544 / +276 */
