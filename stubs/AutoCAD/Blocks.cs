@@ -62,6 +62,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             double k = m.ScaleXY;
             _scale = new Scale3d(_scale.X * k * (m.Mirrors ? -1 : 1), _scale.Y * k, _scale.Z * k);
             foreach (AttributeReference a in Attributes(true)) a.TransformBy(m);
+            foreach (AttributeReference a in Pending) a.TransformBy(m);   // a copy not yet appended
         }
 
         /// <summary>Copies of the definition's entities placed as this reference shows them.</summary>
