@@ -146,29 +146,31 @@ namespace Autodesk.AutoCAD.EditorInput
         {
             string s = Ask((String.IsNullOrEmpty(o.MessageForAdding) ? "\nSelect objects" : o.MessageForAdding) + ": ");
             if (s == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
-            var ids = new List<ObjectId>();
-            if (String.Equals(s.Trim(), "ALL", StringComparison.OrdinalIgnoreCase))
-            { foreach (Entity e in SpaceEntities()) if (f == null || f.Accepts(e)) ids.Add(e.ObjectId); }
+            List<ObjectId> ids;
+            if (String.Equals(s.Trim(), "ALL", StringComparison.OrdinalIgnoreCase)) ids = AllIn(f);
             else
+            {
+                ids = new List<ObjectId>();
                 foreach (string part in s.Split(new[] { ',', ' ' }, StringSplitOptions.RemoveEmptyEntries))
                 {
-                    long h;
-                    if (!long.TryParse(part.Trim(), NumberStyles.HexNumber, CultureInfo.InvariantCulture, out h)) continue;
-                    ObjectId id = _doc.Database.GetObjectId(false, new Handle(h), 0);
-                    var e = id.Object as Entity;
-                    if (e != null && !e.IsErased && (f == null || f.Accepts(e)) && !ids.Contains(id)) ids.Add(id);
+                    Entity e = ByHandle(part);
+                    if (e != null && (f == null || f.Accepts(e)) && !ids.Contains(e.ObjectId)) ids.Add(e.ObjectId);
                 }
+            }
             Session.Write(ids.Count + " found\n");
             if (o.SingleOnly && ids.Count > 1) ids.RemoveRange(1, ids.Count - 1);
             return Result(ids);
         }
 
         public PromptSelectionResult SelectAll() { return SelectAll(null); }
-        public PromptSelectionResult SelectAll(SelectionFilter f)
+        public PromptSelectionResult SelectAll(SelectionFilter f) { return Result(AllIn(f)); }
+
+        /// <summary>The entities of the current space that the filter (when given) accepts.</summary>
+        List<ObjectId> AllIn(SelectionFilter f)
         {
             var ids = new List<ObjectId>();
             foreach (Entity e in SpaceEntities()) if (f == null || f.Accepts(e)) ids.Add(e.ObjectId);
-            return Result(ids);
+            return ids;
         }
 
         public PromptSelectionResult SelectImplied()

@@ -92,7 +92,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public override Point3d EndPoint { get { return _b; } set { _b = value; } }
         public double Length { get { return _a.DistanceTo(_b); } }
         public override void TransformBy(Matrix3d m) { _a = _a.TransformBy(m); _b = _b.TransformBy(m); }
-        internal override IEnumerable<Point3d> Points() { yield return _a; yield return _b; }
         internal override string Describe() { return "from " + P(_a) + " to " + P(_b) + " length " + F(Length); }
     }
 
@@ -113,11 +112,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (!m.UniformXY) throw new Runtime.Exception("eCannotScaleNonUniformly");
             Radius *= m.ScaleXY; Center = Center.TransformBy(m);
         }
-        internal override IEnumerable<Point3d> Points()
-        {
-            yield return new Point3d(Center.X - Radius, Center.Y - Radius, Center.Z);
-            yield return new Point3d(Center.X + Radius, Center.Y + Radius, Center.Z);
-        }
         internal override string Describe() { return "center " + P(Center) + " radius " + F(Radius); }
     }
 
@@ -134,7 +128,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public double EndAngle { get { return _a1; } set { _a1 = Norm(value); } }
         /// <summary>Sweep from start to end angle, counter-clockwise, in (0, 2π].</summary>
         public double TotalAngle { get { double s = _a1 - _a0; while (s <= 0) s += 2 * Math.PI; return s; } }
-        public double Length { get { return Radius * TotalAngle; } }
         internal Point3d At(double a) { return new Point3d(Center.X + Radius * Math.Cos(a), Center.Y + Radius * Math.Sin(a), Center.Z); }
         public override Point3d StartPoint { get { return At(_a0); } }
         public override Point3d EndPoint { get { return At(_a1); } }
@@ -150,15 +143,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
             if (m.Mirrors) { StartAngle = a1; EndAngle = a0; } else { StartAngle = a0; EndAngle = a1; }
         }
 
-        internal override IEnumerable<Point3d> Points()
-        {
-            yield return StartPoint; yield return EndPoint;
-            for (int q = 0; q < 4; q++)
-            {
-                double a = q * Math.PI / 2, d = a - _a0; while (d < 0) d += 2 * Math.PI;
-                if (d <= TotalAngle) yield return At(a);
-            }
-        }
         internal override string Describe()
         {
             return "center " + P(Center) + " radius " + F(Radius) + " start angle " + F(_a0 * 180 / Math.PI) + " end angle " + F(_a1 * 180 / Math.PI);
@@ -188,21 +172,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
         public void SetPointAt(int i, Point2d p) { var v = Vs[i]; v.P = p; Vs[i] = v; }
         public override Point3d StartPoint { get { return GetPoint3dAt(0); } }
         public override Point3d EndPoint { get { return _closed ? GetPoint3dAt(0) : GetPoint3dAt(Vs.Count - 1); } }
-
-        public double Length
-        {
-            get
-            {
-                double len = 0; int n = Vs.Count, segs = _closed ? n : n - 1;
-                for (int i = 0; i < segs; i++)
-                {
-                    Point2d a = Vs[i].P, b = Vs[(i + 1) % n].P; double c = a.GetDistanceTo(b), bu = Vs[i].Bulge;
-                    if (Math.Abs(bu) < 1e-12) len += c;
-                    else { double sweep = 4 * Math.Atan(Math.Abs(bu)); len += sweep * c / (2 * Math.Sin(sweep / 2)); }
-                }
-                return len;
-            }
-        }
 
         public override void TransformBy(Matrix3d m)
         {

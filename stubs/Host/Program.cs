@@ -115,7 +115,7 @@ namespace AcuteHost
             Document doc = CadApp.DocumentManager.MdiActiveDocument;
             string path = doc.Editor.GetString(new Autodesk.AutoCAD.EditorInput.PromptStringOptions("\nSave drawing as")).StringResult;
             if (String.IsNullOrEmpty(path)) return;
-            doc.Database.DxfOut(path, 16, DwgVersion.Current);
+            doc.Database.SaveAs(path, DwgVersion.Current);
             Session.Write("Saved " + Path.GetFullPath(path) + "\n");
         }
 
