@@ -7,8 +7,9 @@
  *   AcuteCad_ShowLicensePanel  refuses: there is no licence program here
  *   AcuteCad_Diagnostics       what this core is, from its own facts
  *   AcuteCad_SelfTestHost      checks the host table it is handed, a line per check
- * The tool exports (RunDimTool, RunUnfold90, RunSuperNest, RunSuperNestGrouped) are not here yet,
- * so the plug-in prints its own missing-export messages for them.
+ *   AcuteCad_RunDimTool        hands each tool number to its family's file (acute_dim.c,
+ *                              acute_text.c, acute_layer.c, acute_parts.c)
+ * The helpers the core's files share are declared in acute_core.h.
  */
 #define _GNU_SOURCE
 #include <dlfcn.h>
@@ -16,32 +17,23 @@
 #include <stdarg.h>
 #include <stddef.h>
 #include <stdio.h>
-#include "acute_host.h"
+#include <stdlib.h>
+#include "acute_core.h"
 
-#define ACEXPORT __attribute__((visibility("default")))
 #define ABI_VERSION 1
 
-/* Writes text into a caller's UTF-16 buffer of cap char16_t (NUL included), cut at cap-1. */
-typedef struct Out { char16_t* buf; int cap, len; } Out;
-
-static void out_u16(Out* o, const char16_t* s)
+void out_u16(Out* o, const char16_t* s)
 {
     if (!o->buf || o->cap <= 0) return;
     while (s && *s && o->len < o->cap - 1) o->buf[o->len++] = *s++;
     o->buf[o->len] = 0;
 }
 
-/* printf-style UTF-8 text, decoded into the UTF-16 buffer. */
-static void out_f(Out* o, const char* fmt, ...)
+/* UTF-8 into UTF-16, at most cap-1 units and a NUL. */
+static void decode(const char* s, char16_t* u, int cap)
 {
-    char t[1024];
-    char16_t u[1024];
-    va_list ap;
-    va_start(ap, fmt);
-    vsnprintf(t, sizeof t, fmt, ap);
-    va_end(ap);
     int n = 0;
-    for (const unsigned char* p = (const unsigned char*)t; *p && n < 1020; ) {
+    for (const unsigned char* p = (const unsigned char*)s; *p && n < cap - 2; ) {
         unsigned c = *p++;
         int more = c >= 0xF0 ? 3 : c >= 0xE0 ? 2 : c >= 0xC0 ? 1 : 0;
         c &= more == 3 ? 0x07 : more == 2 ? 0x0F : more == 1 ? 0x1F : 0x7F;
@@ -50,8 +42,66 @@ static void out_f(Out* o, const char* fmt, ...)
         else u[n++] = (char16_t)c;
     }
     u[n] = 0;
+}
+
+void out_f(Out* o, const char* fmt, ...)
+{
+    char t[2048];
+    char16_t u[1024];
+    va_list ap;
+    va_start(ap, fmt);
+    vsnprintf(t, sizeof t, fmt, ap);
+    va_end(ap);
+    decode(t, u, 1024);
     out_u16(o, u);
 }
+
+const char16_t* W(const char* s)
+{
+    static char16_t ring[8][512];
+    static int k;
+    char16_t* u = ring[k++ & 7];
+    decode(s ? s : "", u, 512);
+    return u;
+}
+
+const char* U8(const char16_t* s)
+{
+    static char ring[8][1024];
+    static int k;
+    char* t = ring[k++ & 7];
+    int n = 0;
+    for (; s && *s && n < 1020; s++) {
+        unsigned c = *s;
+        if (c >= 0xD800 && c < 0xDC00 && s[1] >= 0xDC00 && s[1] < 0xE000) { c = 0x10000 + ((c - 0xD800) << 10) + (s[1] - 0xDC00); s++; }
+        if (c < 0x80) t[n++] = (char)c;
+        else if (c < 0x800) { t[n++] = 0xC0 | c >> 6; t[n++] = 0x80 | (c & 0x3F); }
+        else if (c < 0x10000) { t[n++] = 0xE0 | c >> 12; t[n++] = 0x80 | (c >> 6 & 0x3F); t[n++] = 0x80 | (c & 0x3F); }
+        else { t[n++] = 0xF0 | c >> 18; t[n++] = 0x80 | (c >> 12 & 0x3F); t[n++] = 0x80 | (c >> 6 & 0x3F); t[n++] = 0x80 | (c & 0x3F); }
+    }
+    t[n] = 0;
+    return t;
+}
+
+void hs_add(Handles* h, const char16_t* s)
+{
+    if (h->n == h->cap) { h->cap = h->cap ? h->cap * 2 : 16; h->v = realloc(h->v, h->cap * sizeof *h->v); }
+    int len = 0;
+    while (s && s[len]) len++;
+    char16_t* c = malloc((len + 1) * sizeof *c);
+    for (int i = 0; i < len; i++) c[i] = s[i];
+    c[len] = 0;
+    h->v[h->n++] = c;
+}
+
+void hs_free(Handles* h)
+{
+    for (int i = 0; i < h->n; i++) free(h->v[i]);
+    free(h->v);
+    h->v = NULL; h->n = h->cap = 0;
+}
+
+void hs_sink(void* self, const char16_t* handle) { hs_add((Handles*)self, handle); }
 
 ACEXPORT int AcuteCad_AbiVersion(void) { return ABI_VERSION; }
 
@@ -154,4 +204,21 @@ ACEXPORT int AcuteCad_SelfTestHost(const AcHostVtbl* host, void* ctx, char16_t* 
     }
     if (o.len > 0 && o.buf[o.len - 1] == '\n') o.buf[--o.len] = 0;
     return bad;
+}
+
+/* The tools of the palette and the dimension commands: the hundreds of the tool number name the
+   family, whose file does the work through the host table. */
+ACEXPORT int AcuteCad_RunDimTool(const AcHostVtbl* host, void* ctx, int tool, AcDimResult* result)
+{
+    Out o = { result->msg, 1024, 0 };
+    int ok = -1;
+    switch (tool / 100) {
+    case 1: case 2: case 3: case 10: ok = dim_tools(host, ctx, tool, &o); break;
+    case 4: case 5: ok = text_tools(host, ctx, tool, &o); break;
+    case 6: case 7: case 8: case 9: ok = layer_tools(host, ctx, tool, &o); break;
+    case 11: case 12: case 13: case 14: ok = part_tools(host, ctx, tool, &o); break;
+    }
+    if (ok < 0) out_f(&o, "替身内核没有工具 %d。", tool);
+    result->ok = ok > 0;
+    return result->ok;
 }

@@ -33,7 +33,7 @@ namespace Acute.Panel.Tests
                 Assert.Contains("授权闸: rc=0", o);
                 Assert.Contains("\n---- Core 诊断 ----\n替身内核", o);
                 Assert.Contains("ABI 代次: 1\n指针宽度: 64 位\n宿主函数表 AcHostVtbl: 592 字节\n", o);
-                Assert.Contains("\n没有的导出: AcuteCad_RunDimTool AcuteCad_RunUnfold90 AcuteCad_RunSuperNest AcuteCad_RunSuperNestGrouped\n", o);
+                Assert.Contains("\n没有的导出: AcuteCad_RunUnfold90 AcuteCad_RunSuperNest AcuteCad_RunSuperNestGrouped\n", o);
                 Assert.Contains("\n---- 宿主函数表自检 ----\n√ 表大小 size = 592", o);
                 Assert.Contains("√ 73 个函数槽都不为空\n√ Tolerance() = 0.01\n√ DimStyleScale() = 1\n√ GetCurrentLayer = 0\n自检结论: 全部通过\n", o);
             }
@@ -56,11 +56,9 @@ namespace Acute.Panel.Tests
             {
                 NestCommands.AcuteNest();
                 Core32Commands.Unfold90();
-                DimCommands.AcuteDimT();
                 string o = h.Output, at = Path.Combine(Dir, "AcuteCadCore.dll");
                 Assert.Contains("\n这个核心模块版本不带锐角智排（AcuteCadCore.dll 里没有 AcuteCad_RunSuperNest 导出），请更新插件。\n" + at + "\n", o);
                 Assert.Contains("\nAcuteCadCore.dll 里没有 AcuteCad_RunUnfold90 导出。\n", o);
-                Assert.Contains("\n这个核心模块版本还不带尺寸标注（AcuteCadCore.dll 里没有 AcuteCad_RunDimTool 导出），请更新插件。\n" + at + "\n", o);
             }
         }
 
