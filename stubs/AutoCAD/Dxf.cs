@@ -1,8 +1,9 @@
 /*
  * The stand-in's drawing file: a plain ASCII DXF subset. Read: the LAYER table (name, colour,
- * off when the colour is negative, locked by flag 4, linetype) and the entities LINE, ARC,
- * CIRCLE, LWPOLYLINE, TEXT and MTEXT with their layer, colour (62) and true colour (420). Write:
- * the same, so a saved drawing reads back as it was.
+ * off when the colour is negative, locked by flag 4, linetype), block definitions (BLOCKS), the
+ * entities LINE, ARC, CIRCLE, LWPOLYLINE (with its constant width), TEXT, MTEXT and INSERT with
+ * their layer, colour (62) and true colour (420), and groups (GROUP objects named in a
+ * DICTIONARY, members by handle). Write: the same, so a saved drawing reads back as it was.
  */
 using System;
 using System.Collections.Generic;
@@ -27,6 +28,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
             for (int i = 0; i + 1 < raw.Length; i += 2)
                 pairs.Add(new KeyValuePair<int, string>(int.Parse(raw[i].Trim(), Inv), raw[i + 1].Trim()));
             string section = null;
+            BlockTableRecord block = null;
+            var handles = new Dictionary<string, long>();       // the file's entity handles to this drawing's
+            var names = new Dictionary<string, string>();       // the file's object handles to their names
+            var groups = new List<List<KeyValuePair<int, string>>>();
             for (int i = 0; i < pairs.Count; i++)
             {
                 if (pairs[i].Key != 0) continue;
@@ -36,8 +41,43 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (type == "SECTION") { section = Val(g, 2); continue; }
                 if (type == "ENDSEC") { section = null; continue; }
                 if (section == "TABLES" && type == "LAYER") ReadLayer(g);
-                else if (section == "ENTITIES" || section == null) ReadEntity(type, g);
+                else if (section == "BLOCKS")
+                {
+                    if (type == "BLOCK") block = ReadBlock(g);
+                    else if (type == "ENDBLK") block = null;
+                    else if (block != null) ReadEntity(type, g, block, handles);
+                }
+                else if (section == "OBJECTS")
+                {
+                    string key = null;
+                    foreach (var kv in g)
+                        if (type == "DICTIONARY" && kv.Key == 3) key = kv.Value;
+                        else if (type == "DICTIONARY" && kv.Key == 350 && key != null) names[kv.Value] = key;
+                    if (type == "GROUP") groups.Add(g);
+                }
+                else if (section == "ENTITIES" || section == null) ReadEntity(type, g, ModelSpace, handles);
             }
+            var gd = (DBDictionary)Find(GroupDictionaryId.H);
+            foreach (var g in groups)
+            {
+                string name;
+                if (!names.TryGetValue(Val(g, 5, ""), out name)) name = "*A" + (gd.Count + 1);
+                var grp = new Group(Val(g, 300, ""), Num(g, 71, 1) != 0);
+                gd.SetAt(name, grp);
+                long h;
+                foreach (var kv in g) if (kv.Key == 340 && handles.TryGetValue(kv.Value, out h)) grp.Append(new ObjectId(this, h));
+            }
+        }
+
+        /// <summary>A block definition of the BLOCKS section; null for the layouts' own blocks.</summary>
+        BlockTableRecord ReadBlock(List<KeyValuePair<int, string>> g)
+        {
+            string name = Val(g, 2, "");
+            var bt = (BlockTable)Find(BlockTableId.H);
+            if (name.StartsWith("*") || bt.Has(name)) return null;
+            var r = new BlockTableRecord { Name = name, Origin = new Point3d(Num(g, 10), Num(g, 20), Num(g, 30)) };
+            bt.Add(r);
+            return r;
         }
 
         static string Val(List<KeyValuePair<int, string>> g, int code, string def = null)
@@ -67,7 +107,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             r.IsLocked = (flags & 4) != 0;
         }
 
-        void ReadEntity(string type, List<KeyValuePair<int, string>> g)
+        void ReadEntity(string type, List<KeyValuePair<int, string>> g, BlockTableRecord into, Dictionary<string, long> handles)
         {
             Entity e = null;
             Point3d p10 = new Point3d(Num(g, 10), Num(g, 20), Num(g, 30));
@@ -97,6 +137,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
                         else if (kv.Key == 42 && pl.NumberOfVertices > 0) pl.SetBulgeAt(pl.NumberOfVertices - 1, double.Parse(kv.Value, Inv));
                     }
                     e = pl; break;
+                case "INSERT":
+                    var bt = (BlockTable)Find(BlockTableId.H);
+                    if (!bt.Has(Val(g, 2, ""))) return;
+                    e = new BlockReference(p10, bt[Val(g, 2)]) { Rotation = Num(g, 50) * Math.PI / 180, ScaleFactors = new Scale3d(Num(g, 41, 1), Num(g, 42, 1), Num(g, 43, 1)) };
+                    break;
             }
             if (e == null) return;
             e.Layer = Val(g, 8, "0");
@@ -104,10 +149,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
             string c = Val(g, 62), tc = Val(g, 420);
             if (c != null) e.ColorIndex = int.Parse(c, Inv);
             if (tc != null) { int v = int.Parse(tc, Inv); e.Color = Color.FromRgb((byte)(v >> 16), (byte)(v >> 8), (byte)v); }
-            ModelSpace.AppendEntity(e);
+            into.AppendEntity(e);
+            if (Val(g, 5) != null) handles[Val(g, 5)] = e.H;
         }
 
-        /// <summary>Writes the layers and model-space entities as DXF.</summary>
+        /// <summary>Writes the layers, block definitions, model-space entities and groups as DXF.</summary>
         public void DxfOut(string fileName, int precision, DwgVersion version)
         {
             var w = new StringBuilder();
@@ -121,16 +167,47 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 P(62, r.IsOff ? -ci : ci);
                 if (!r.Color.IsByAci) P(420, (r.Color.Red << 16) | (r.Color.Green << 8) | r.Color.Blue);
             }
-            P(0, "ENDTAB"); P(0, "ENDSEC"); P(0, "SECTION"); P(2, "ENTITIES");
-            foreach (ObjectId id in ModelSpace)
+            P(0, "ENDTAB"); P(0, "ENDSEC"); P(0, "SECTION"); P(2, "BLOCKS");
+            foreach (ObjectId id in (BlockTable)Find(BlockTableId.H))
             {
-                var e = (Entity)id.Object;
+                var b = (BlockTableRecord)id.Object;
+                if (b.IsLayout || b.Name.StartsWith("*")) continue;
+                P(0, "BLOCK"); P(2, b.Name); Pt(P, 10, b.Origin);
+                foreach (ObjectId eid in b) WriteEntity(P, (Entity)eid.Object);
+                P(0, "ENDBLK");
+            }
+            P(0, "ENDSEC"); P(0, "SECTION"); P(2, "ENTITIES");
+            foreach (ObjectId id in ModelSpace) WriteEntity(P, (Entity)id.Object);
+            P(0, "ENDSEC"); P(0, "SECTION"); P(2, "OBJECTS");
+            var gd = (DBDictionary)Find(GroupDictionaryId.H);
+            var live = new List<DBDictionaryEntry>();
+            foreach (DBDictionaryEntry de in gd) if (!de.Value.IsErased) live.Add(de);
+            P(0, "DICTIONARY"); P(5, gd.Handle);
+            foreach (DBDictionaryEntry de in live) { P(3, de.Key); P(350, de.Value.Handle); }
+            foreach (DBDictionaryEntry de in live)
+            {
+                var grp = (Group)de.Value.Object;
+                P(0, "GROUP"); P(5, grp.Handle); P(300, grp.Description ?? ""); P(70, 0); P(71, grp.Selectable ? 1 : 0);
+                foreach (ObjectId m in grp.GetAllEntityIds()) P(340, m.Handle);
+            }
+            P(0, "ENDSEC"); P(0, "EOF");
+            File.WriteAllText(fileName, w.ToString(), new UTF8Encoding(false));
+        }
+
+        static void WriteEntity(Action<int, object> P, Entity e)
+        {
                 string type = e.GetRXClass().DxfName;
-                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText)) continue;
+                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText || e is BlockReference)) return;
                 P(0, type); P(5, e.Handle); P(8, e.Layer);
                 if (e.Color.IsByAci || e.Color.IsByBlock) P(62, e.Color.ColorIndex);
                 else if (!e.Color.IsByLayer) P(420, (e.Color.Red << 16) | (e.Color.Green << 8) | e.Color.Blue);
-                var l = e as Line; var a = e as Arc; var ci = e as Circle; var pl = e as Polyline; var t = e as DBText; var m = e as MText;
+                var l = e as Line; var a = e as Arc; var ci = e as Circle; var pl = e as Polyline; var t = e as DBText; var m = e as MText; var br = e as BlockReference;
+                if (br != null)
+                {
+                    P(2, br.Name); Pt(P, 10, br.Position);
+                    if (br.ScaleFactors.X != 1 || br.ScaleFactors.Y != 1) { P(41, br.ScaleFactors.X); P(42, br.ScaleFactors.Y); P(43, br.ScaleFactors.Z); }
+                    if (br.Rotation != 0) P(50, br.Rotation * 180 / Math.PI);
+                }
                 if (l != null) { Pt(P, 10, l.StartPoint); Pt(P, 11, l.EndPoint); }
                 if (ci != null) { Pt(P, 10, ci.Center); P(40, ci.Radius); }
                 if (a != null) { Pt(P, 10, a.Center); P(40, a.Radius); P(50, a.StartAngle * 180 / Math.PI); P(51, a.EndAngle * 180 / Math.PI); }
@@ -154,9 +231,6 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (m.Rotation != 0) P(50, m.Rotation * 180 / Math.PI);
                     P(1, m.Contents);
                 }
-            }
-            P(0, "ENDSEC"); P(0, "EOF");
-            File.WriteAllText(fileName, w.ToString(), new UTF8Encoding(false));
         }
 
         static void Pt(Action<int, object> P, int code, Point3d p) { P(code, p.X); P(code + 10, p.Y); P(code + 20, p.Z); }

@@ -190,7 +190,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         }
         internal override string Describe()
         {
-            var sb = new System.Text.StringBuilder((_closed ? "closed" : "open") + " vertices");
+            var sb = new System.Text.StringBuilder((_closed ? "closed" : "open") + (ConstantWidth != 0 ? " width " + F(ConstantWidth) : "") + " vertices");
             for (int i = 0; i < Vs.Count; i++) sb.Append(" " + P(GetPoint3dAt(i)) + (Vs[i].Bulge != 0 ? "b" + F(Vs[i].Bulge) : ""));
             return sb.ToString();
         }

@@ -83,15 +83,20 @@ const char* U8(const char16_t* s)
     return t;
 }
 
-void hs_add(Handles* h, const char16_t* s)
+char16_t* dup16(const char16_t* s)
 {
-    if (h->n == h->cap) { h->cap = h->cap ? h->cap * 2 : 16; h->v = realloc(h->v, h->cap * sizeof *h->v); }
     int len = 0;
     while (s && s[len]) len++;
     char16_t* c = malloc((len + 1) * sizeof *c);
     for (int i = 0; i < len; i++) c[i] = s[i];
     c[len] = 0;
-    h->v[h->n++] = c;
+    return c;
+}
+
+void hs_add(Handles* h, const char16_t* s)
+{
+    if (h->n == h->cap) { h->cap = h->cap ? h->cap * 2 : 16; h->v = realloc(h->v, h->cap * sizeof *h->v); }
+    h->v[h->n++] = dup16(s);
 }
 
 void hs_free(Handles* h)

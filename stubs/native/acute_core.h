@@ -20,6 +20,9 @@ const char16_t* W(const char* s);
 /* UTF-16 text from the host as UTF-8 for out_f's %s; the result lives until eight more calls. */
 const char* U8(const char16_t* s);
 
+/* A malloc'd copy of a UTF-16 string (NULL reads as ""). */
+char16_t* dup16(const char16_t* s);
+
 /* Owned copies of the handles (or names) the host hands over. */
 typedef struct Handles { char16_t** v; int n, cap; } Handles;
 void hs_add(Handles* h, const char16_t* s);
@@ -33,4 +36,15 @@ int dim_tools(const AcHostVtbl* h, void* ctx, int tool, Out* o);
 int text_tools(const AcHostVtbl* h, void* ctx, int tool, Out* o);
 int layer_tools(const AcHostVtbl* h, void* ctx, int tool, Out* o);
 int part_tools(const AcHostVtbl* h, void* ctx, int tool, Out* o);
+
+/* Nesting (acute_nest.c): a part is its entities' handles and their box, placed copies times. */
+typedef struct NestPart { Handles hs; AcBox box; int copies; } NestPart;
+typedef struct NestTally { int placed, kinds, sheets; } NestTally;
+/* The selected parts (grouped: each group of the selection is one part), one copy each; all
+   gets the box of the whole selection. Returns the number of parts, 0 for none. */
+int nest_collect(const AcHostVtbl* h, void* ctx, int grouped, NestPart** parts, AcBox* all);
+void nest_free(NestPart* parts, int n);
+/* Asks the sheet's size and the gap and places the copies row by row beside the box all, each
+   sheet framed and labelled, in one edit; returns ok. */
+int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, NestTally* t, Out* o);
 #endif

@@ -410,7 +410,7 @@ typedef struct AcHostVtbl {                  /* sizeof 592 (x64) / 300 (x86) */
 
 /* result blocks */
 typedef struct AcDimResult   { int size; int ok; int reserved[4]; char16_t msg[1024]; } AcDimResult;      /* 2072 */
-typedef struct UnfoldInfoBlock { int size; int ok; /* +8 bends, +16 total, +24 ded: types unknown */ unsigned char mid[24]; char16_t msg[1024]; } UnfoldInfoBlock; /* 2080 */
+typedef struct UnfoldInfoBlock { int size; int ok; int bends; int pad; double total; double ded; char16_t msg[1024]; } UnfoldInfoBlock; /* 2080: bends +8, total +16, ded +24 */
 typedef struct AcNestResult  { int size; int ok; int placed; int kinds; int sheets; char16_t msg[1024]; } AcNestResult; /* 2068 */
 
 #endif

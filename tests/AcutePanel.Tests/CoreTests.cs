@@ -1,5 +1,5 @@
 // Jobs of the core commands against the stand-in core beside AcutePanel.dll: ACUTEINFO32/AC004,
-// ACUTEINFO, ACUTEAUTH, the tool commands whose exports this core lacks, and a broken core file.
+// ACUTEINFO, ACUTEAUTH and a broken core file.
 using System;
 using System.IO;
 using Xunit;
@@ -33,7 +33,7 @@ namespace Acute.Panel.Tests
                 Assert.Contains("授权闸: rc=0", o);
                 Assert.Contains("\n---- Core 诊断 ----\n替身内核", o);
                 Assert.Contains("ABI 代次: 1\n指针宽度: 64 位\n宿主函数表 AcHostVtbl: 592 字节\n", o);
-                Assert.Contains("\n没有的导出: AcuteCad_RunUnfold90 AcuteCad_RunSuperNest AcuteCad_RunSuperNestGrouped\n", o);
+                Assert.Contains("\n没有的导出:\n授权", o);
                 Assert.Contains("\n---- 宿主函数表自检 ----\n√ 表大小 size = 592", o);
                 Assert.Contains("√ 73 个函数槽都不为空\n√ Tolerance() = 0.01\n√ DimStyleScale() = 1\n√ GetCurrentLayer = 0\n自检结论: 全部通过\n", o);
             }
@@ -46,19 +46,6 @@ namespace Acute.Panel.Tests
             {
                 NestCommands.Auth();
                 Assert.Contains("\n× 打不开授权面板：这里没有授权程序（替身内核不带授权面板）。\n", h.Output);
-            }
-        }
-
-        [Fact]
-        public void ToolCommands_ReportTheMissingExports()
-        {
-            using (var h = new Host())
-            {
-                NestCommands.AcuteNest();
-                Core32Commands.Unfold90();
-                string o = h.Output, at = Path.Combine(Dir, "AcuteCadCore.dll");
-                Assert.Contains("\n这个核心模块版本不带锐角智排（AcuteCadCore.dll 里没有 AcuteCad_RunSuperNest 导出），请更新插件。\n" + at + "\n", o);
-                Assert.Contains("\nAcuteCadCore.dll 里没有 AcuteCad_RunUnfold90 导出。\n", o);
             }
         }
 
