@@ -3,12 +3,14 @@
  * empty one), loads AcutePanel.dll beside this program, creates each public IExtensionApplication
  * and calls Initialize, then runs typed lines as commands on the UI thread while the palette
  * window is live. A running command's prompts read the following lines. Host commands: LIST,
- * SAVEAS path, QUIT (also at the end of input).
+ * SAVEAS path, QUIT (also at the end of input), TOOLBOXCLICK [command...] (a user's click in the
+ * palette's toolbox engine).
  */
 using System;
 using System.Collections.Concurrent;
 using System.IO;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using System.Windows.Forms;
@@ -83,6 +85,7 @@ namespace AcuteHost
             // As on the host's command line, a space ends the command name; what follows answers its prompts.
             int sp = line.IndexOf(' ');
             string name = sp < 0 ? line : line.Substring(0, sp);
+            if (name.ToUpperInvariant() == "TOOLBOXCLICK") { ToolboxClick(sp < 0 ? null : line.Substring(sp + 1).Trim()); return; }
             if (sp >= 0) Session.Type(line.Substring(sp + 1).Split(new[] { ' ' }, StringSplitOptions.RemoveEmptyEntries));
             switch (name.ToUpperInvariant())
             {
@@ -117,6 +120,30 @@ namespace AcuteHost
             if (String.IsNullOrEmpty(path)) return;
             doc.Database.SaveAs(path, DwgVersion.Current);
             Session.Write("Saved " + Path.GetFullPath(path) + "\n");
+        }
+
+        [DllImport("libdl.so.2")] static extern IntPtr dlopen(string path, int flags);
+        [DllImport("libdl.so.2")] static extern IntPtr dlsym(IntPtr h, string name);
+        [UnmanagedFunctionPointer(CallingConvention.Cdecl, CharSet = CharSet.Unicode)]
+        delegate int ClickFn(string cmd, byte[] info, int cap);
+
+        /// <summary>
+        /// A click on a tool of the palette's toolbox: the engine in ACUTECAD_DIR, once the palette
+        /// has loaded it, reports the command to the pane (it then runs from the queue) or refuses
+        /// it; with no command it shows the size it was given and the spec it holds.
+        /// </summary>
+        static void ToolboxClick(string cmd)
+        {
+            string dir = Environment.GetEnvironmentVariable("ACUTECAD_DIR");
+            IntPtr h = String.IsNullOrEmpty(dir) ? IntPtr.Zero : dlopen(Path.Combine(dir, "AcuteCADEngine.dll"), 2 | 4 /* RTLD_NOW | RTLD_NOLOAD */);
+            IntPtr f = h == IntPtr.Zero ? IntPtr.Zero : dlsym(h, "AcuteToolboxClick");
+            if (f == IntPtr.Zero) { Session.Write("No toolbox engine loaded (set ACUTECAD_DIR to its folder, then ACUTEPANEL).\n"); return; }
+            var info = new byte[1 << 18];
+            int rc = Marshal.GetDelegateForFunctionPointer<ClickFn>(f)(cmd, info, info.Length);
+            string[] s = Encoding.UTF8.GetString(info, 0, Array.IndexOf(info, (byte)0)).Split(new[] { '\n' }, 2);
+            if (rc < 0) Session.Write("The toolbox is not attached.\n");
+            else if (cmd == null) Session.Write("Toolbox " + s[0] + ", spec:\n" + s[1] + "\n");
+            else Session.Write("Toolbox " + s[0] + ": " + (rc > 0 ? "clicked " + cmd : cmd + " is not in its spec, refused") + ".\n");
         }
 
         static void Quit()

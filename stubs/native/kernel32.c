@@ -7,6 +7,7 @@
  *                           (Marshal.GetLastWin32Error): 193 ERROR_BAD_EXE_FORMAT when the file is
  *                           no shared object of this process's class, else 126 ERROR_MOD_NOT_FOUND.
  *   GetProcAddress(h, name) dlsym; 0 when the export is missing.
+ * AcutePanel.dll.config maps user32.dll here too; see the user32 part below.
  */
 #include <dlfcn.h>
 #include <errno.h>
@@ -69,4 +70,80 @@ void* GetProcAddress(void* module, const char* name)
 {
     if (!module || !name) return NULL;
     return dlsym(module, name);
+}
+
+/*
+ * user32: the entry points QtPane.cs calls (MoveWindow, GetFocus, IsChild) and those the toolbox
+ * engine stand-in (engine.c, which links this library) makes its child window with, over a small
+ * table of the windows made here; a handle is its record's address.
+ *   CreateWindowExW   a child window of parent at x,y with size w,h; 0 when the table is full
+ *   DestroyWindow     forgets it, and the focus when it had it
+ *   MoveWindow        gives it a new place and size; 0 for a window not made here
+ *   GetClientRect     its size, as {0, 0, w, h}
+ *   SetFocus          gives it the keyboard focus (a click in it); returns the window that had it
+ *   GetFocus          the window with the focus, or 0
+ *   IsChild           whether child's chain of parents reaches parent
+ */
+typedef struct { int left, top, right, bottom; } RECT;
+typedef struct { void* parent; int x, y, w, h, used; } Wnd;
+static Wnd wnds[16];
+static void* focus;
+
+static Wnd* wnd_of(void* h)
+{
+    for (int i = 0; i < 16; i++)
+        if (wnds[i].used && h == &wnds[i]) return &wnds[i];
+    return NULL;
+}
+
+void* CreateWindowExW(uint32_t exStyle, const uint16_t* cls, const uint16_t* name, uint32_t style,
+                      int x, int y, int w, int h, void* parent, void* menu, void* inst, void* param)
+{
+    (void)exStyle; (void)cls; (void)name; (void)style; (void)menu; (void)inst; (void)param;
+    for (int i = 0; i < 16; i++)
+        if (!wnds[i].used) { wnds[i] = (Wnd){ parent, x, y, w, h, 1 }; return &wnds[i]; }
+    return NULL;
+}
+
+int DestroyWindow(void* h)
+{
+    Wnd* w = wnd_of(h);
+    if (!w) return 0;
+    if (focus == h) focus = NULL;
+    w->used = 0;
+    return 1;
+}
+
+int MoveWindow(void* h, int x, int y, int w, int hh, int repaint)
+{
+    Wnd* p = wnd_of(h);
+    (void)repaint;
+    if (!p) return 0;
+    p->x = x; p->y = y; p->w = w; p->h = hh;
+    return 1;
+}
+
+int GetClientRect(void* h, RECT* r)
+{
+    Wnd* w = wnd_of(h);
+    if (!w || !r) return 0;
+    *r = (RECT){ 0, 0, w->w, w->h };
+    return 1;
+}
+
+void* SetFocus(void* h)
+{
+    void* was = focus;
+    if (h && !wnd_of(h)) return NULL;
+    focus = h;
+    return was;
+}
+
+void* GetFocus(void) { return focus; }
+
+int IsChild(void* parent, void* child)
+{
+    for (Wnd* w = wnd_of(child); w; w = wnd_of(w->parent))
+        if (w->parent == parent) return 1;
+    return 0;
 }
