@@ -1,10 +1,12 @@
 /*
  * Stand-in of the host's window classes: the palette set as a real WinForms window holding the
- * added panes, the host's colour dialog as a real WinForms dialog, and the main window handle.
+ * added panes, the host's colour dialog as a real WinForms dialog (typed at the command line in the
+ * host's console program), and the main window handle.
  */
 using System;
 using System.Drawing;
 using System.Windows.Forms;
+using Autodesk.AutoCAD.StandIn;
 using Color = Autodesk.AutoCAD.Colors.Color;
 using ColorMethod = Autodesk.AutoCAD.Colors.ColorMethod;
 
@@ -71,6 +73,9 @@ namespace Autodesk.AutoCAD.Windows
 
         public DialogResult ShowDialog()
         {
+            // In the host's console program (typed lines come from a Reader) the colour is typed
+            // at the command line: Enter keeps the colour shown, ESC cancels.
+            if (Session.Reader != null) return Typed();
             using (var f = new Form { Text = "Select Color", FormBorderStyle = FormBorderStyle.FixedDialog, Size = new Size(320, 140), StartPosition = FormStartPosition.CenterScreen })
             {
                 var box = new TextBox { Name = "value", Text = Color.ColorNameForDisplay, Location = new Point(10, 10), Width = 280 };
@@ -86,6 +91,19 @@ namespace Autodesk.AutoCAD.Windows
                 if (c == null) return DialogResult.Cancel;
                 Color = c;
                 return r;
+            }
+        }
+
+        DialogResult Typed()
+        {
+            for (;;)
+            {
+                Session.Write("\nSelect Color [1-255/BYLAYER/BYBLOCK/R,G,B] <" + Color.ColorNameForDisplay + ">: ");
+                string s = (Session.NextInput() ?? "ESC").Trim();
+                if (s.Equals("ESC", StringComparison.OrdinalIgnoreCase)) { Session.Write("*Cancel*\n"); return DialogResult.Cancel; }
+                Color c = s.Length == 0 ? Color : Parse(s);
+                if (c != null) { Color = c; return DialogResult.OK; }
+                Session.Write("Invalid input.\n");
             }
         }
 

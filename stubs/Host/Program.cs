@@ -2,8 +2,8 @@
  * The host's part, standing in for the CAD host program: opens a drawing (a DXF file, or a new
  * empty one), loads AcutePanel.dll beside this program, creates each public IExtensionApplication
  * and calls Initialize, then runs typed lines as commands on the UI thread while the palette
- * window is live. A running command's prompts read the following lines. Host commands: LIST,
- * SAVEAS path, QUIT (also at the end of input).
+ * window is live. A running command's prompts read the following lines. Host commands: LIST
+ * (the objects, then the layers), SAVEAS path, QUIT (also at the end of input).
  */
 using System;
 using System.Collections.Concurrent;
@@ -107,6 +107,12 @@ namespace AcuteHost
                     n++;
                 }
                 Session.Write(n + " object(s)\n");
+                foreach (ObjectId id in (LayerTable)tr.GetObject(db.LayerTableId, OpenMode.ForRead))
+                {
+                    var r = (LayerTableRecord)tr.GetObject(id, OpenMode.ForRead);
+                    Session.Write(String.Format("  layer {0,-12} color {1,-10} {2}{3}{4}{5}\n", r.Name, r.Color.ColorNameForDisplay,
+                        r.IsOff ? "off" : "on", r.IsFrozen ? " frozen" : "", r.IsLocked ? " locked" : "", id == db.Clayer ? " current" : ""));
+                }
             }
         }
 
