@@ -270,6 +270,30 @@ namespace Acute.Panel.Tests
         }
 
         [Fact]
+        public void EscAtAPrompt_NothingDrawn_ReasonPrinted()
+        {
+            using (var h = new Host())
+            {
+                var s = new Sheet(h);
+                var cases = new (System.Action run, string[] typed, string why)[]
+                {
+                    (DimCommands.AcuteQSel, new[] { "ESC" }, "快速选择：没点到对象，已取消。"),
+                    (DimCommands.AcuteDelIn, new[] { "0,0", "ESC" }, "区域内删除：没给框，已取消。"),
+                    (DimCommands.AcuteGrain, new[] { "0,0", "10,0", "ESC" }, "方向标注：已取消。"),
+                    (DimCommands.AcuteSizeTxt, new[] { Hs(s.Plate), "ESC" }, "材料尺寸：已取消。"),
+                };
+                foreach (var c in cases)
+                {
+                    Session.Type(c.typed);
+                    c.run();
+                    Assert.Contains("\n× " + c.why + "\n", h.Output);
+                }
+                Assert.Empty(Added(h, s));
+                Assert.Empty(h.Doc.PickFirst);
+            }
+        }
+
+        [Fact]
         public void Rects_907_AskedSizesSideBySide_UnreadableSizeRefused()
         {
             using (var h = new Host())
