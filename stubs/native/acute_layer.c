@@ -21,16 +21,6 @@ typedef struct Ent { char16_t* layer; int kind, closed, nSegs; AcBox box; AcChai
 /* The entities of one query; hs holds their handles, ready for the table's handle arrays. */
 typedef struct Ents { Handles hs; Ent* v; int cap; } Ents;
 
-static char16_t* dup16(const char16_t* s)
-{
-    int n = 0;
-    while (s && s[n]) n++;
-    char16_t* c = malloc((n + 1) * sizeof *c);
-    memcpy(c, s ? s : u"", n * sizeof *c);
-    c[n] = 0;
-    return c;
-}
-
 static void add_ent(void* self, const AcEntIn* e)
 {
     Ents* l = self;
