@@ -485,7 +485,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override List<Seg> Segs() { var l = new List<Seg>(); for (int i = 0; i + 1 < Vx.Count; i++) l.Add(Seg.Line(Vx[i], Vx[i + 1])); return l; }
         public override void TransformBy(Matrix3d m) { for (int i = 0; i < Vx.Count; i++) Vx[i] = Vx[i].TransformBy(m); Dimtxt *= m.ScaleXY; }
         public override void Explode(DBObjectCollection into) { foreach (Seg s in Segs()) { var l = new Line(s.A, s.B); l.SetPropertiesFrom(this); into.Add(l); } }
-        internal override string Describe() { return Vx.Count + " vertices"; }
+        internal override string Describe() { var m = Annotation.Object as MText; return Vx.Count + " vertices from " + P(Vx[0]) + (m != null ? " note \"" + m.Contents + "\"" : ""); }
     }
 
     public class DBPoint : Entity

@@ -87,7 +87,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         internal override IEnumerable<Point3d> Points() { foreach (Point3d[] l in Lines()) { yield return l[0]; yield return l[1]; } yield return TextPosition; }
         internal override string DxfName { get { return "DIMENSION"; } }
-        internal override string Describe() { return "measurement " + F(IsAngle ? Measure() * 180 / Math.PI : Measure()) + " text \"" + Shown + "\" at " + P(TextPosition); }
+        /// <summary>The kind, the defining points, the measurement, the text as shown and where it sits, the scale and linear factor.</summary>
+        internal override string Describe()
+        {
+            var pts = new List<string>();
+            foreach (Point3d p in Pts) pts.Add(P(p));
+            return Kind + " " + String.Join(" ", pts.ToArray()) + " measurement " + F(IsAngle ? Measure() * 180 / Math.PI : Measure()) + " text \"" + Shown + "\" at "
+                + P(TextPosition) + (UsingDefaultTextPosition ? "" : " (moved)") + " scale " + F(Dimscale) + " lfac " + F(Dimlfac);
+        }
+        internal virtual string Kind { get { return GetType().Name.Replace("Dimension", "").ToLowerInvariant(); } }
 
         internal static Point3d Mid(Point3d a, Point3d b) { return new Point3d((a.X + b.X) / 2, (a.Y + b.Y) / 2, (a.Z + b.Z) / 2); }
         /// <summary>The point p moved along the unit direction (ux, uy) onto the line through q across it.</summary>
@@ -115,6 +123,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Rotation = rotation; Pts.Add(line1Point); Pts.Add(line2Point); Pts.Add(dimensionLinePoint); RecomputeDimensionBlock(true);
         }
         public double Rotation { get; set; }
+        internal override string Kind { get { return "rotated " + F(Rotation * 180 / Math.PI) + "°"; } }
         public Point3d XLine1Point { get { return Pts[0]; } }
         public Point3d XLine2Point { get { return Pts[1]; } }
         public Point3d DimLinePoint { get { return Pts[2]; } set { Pts[2] = value; } }
@@ -236,6 +245,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             UsingXAxis = useXAxis; Pts.Add(definingPoint); Pts.Add(leaderEndPoint); Pts.Add(Point3d.Origin); RecomputeDimensionBlock(true);
         }
         internal bool UsingXAxis;
+        internal override string Kind { get { return "ordinate " + (UsingXAxis ? "X" : "Y"); } }
         public Point3d DefiningPoint { get { return Pts[0]; } }
         public Point3d LeaderEndPoint { get { return Pts[1]; } }
         public Point3d Origin { get { return Pts[2]; } set { Pts[2] = value; } }
