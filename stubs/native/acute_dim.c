@@ -204,10 +204,15 @@ static int dims(T* t, List* l)
     return got(t, t->h->GetDims(t->c, 1, &k), l, "标注");
 }
 
-static int circles(T* t, List* l)
+/* The selected circles and arcs; for the hole tools (holes 1) the circles only. */
+static int circles(T* t, List* l, int holes)
 {
     AcCircleSink k = { l, add_circle };
-    return got(t, t->h->GetCircles(t->c, 1, &k), l, "圆或圆弧");
+    int rc = t->h->GetCircles(t->c, 1, &k), n = 0;
+    for (int i = 0; i < l->n; i++)
+        if (!holes || !((Circ*)l->v)[i].arc) ((Circ*)l->v)[n++] = ((Circ*)l->v)[i];
+    l->n = n;
+    return got(t, rc, l, holes ? "圆孔" : "圆或圆弧");
 }
 
 /* Entities by GetEnts: flags 1 asks (or takes the pickfirst set), 2 takes all, 4 one pick. */
@@ -845,8 +850,8 @@ int dim_tools(const AcHostVtbl* h, void* ctx, int tool, Out* o)
     case 108: return pick_dim(&t, 10);
     case 107: return ordinates(&t, NULL, 0);
     case 109: return chain(&t);
-    case 104: case 105: case 106: case 113: case 114: case 116: case 301: case 302: case 303: case 1002:
-        if (circles(&t, &l)) ok = tool == 114 ? ordinates(&t, (Circ*)l.v, l.n)
+    case 104: case 105: case 106: case 1002: case 113: case 114: case 116: case 301: case 302: case 303:
+        if (circles(&t, &l, tool >= 113 && tool <= 303)) ok = tool == 114 ? ordinates(&t, (Circ*)l.v, l.n)
                                 : tool == 116 || (tool >= 301 && tool <= 303) ? hole_notes(&t, tool, (Circ*)l.v, l.n) : round_dims(&t, tool, (Circ*)l.v, l.n);
         free(l.v);
         return ok;

@@ -89,7 +89,7 @@ namespace Acute.Panel.Tests
                 (DimCommands.Ac105, new[] { "Radial 10 R<>", "Radial 5 R<>", "Radial 25 R<>" }),
                 (DimCommands.AcuteDimArc, new[] { "Arc 39.27 " }),
                 (DimCommands.AcuteRoundDim, new[] { "Diametric 20 Φ<>", "Diametric 10 Φ<>", "Radial 25 R<>" }),
-                (DimCommands.AcuteDimHole, new[] { "Diametric 20 Φ<>", "Diametric 10 2×Φ<>", "Diametric 50 Φ<>" }),
+                (DimCommands.AcuteDimHole, new[] { "Diametric 20 Φ<>", "Diametric 10 2×Φ<>" }),
             };
             foreach (var c in cases)
                 using (var h = new Host())
@@ -186,8 +186,8 @@ namespace Acute.Panel.Tests
         {
             var cases = new (Action cmd, string[] typed, string[] want)[]
             {
-                (DimCommands.AcuteDimHol, new[] { "ALL" }, new[] { "2-Φ20", "Φ10", "Φ50" }),
-                (DimCommands.AcuteDimTap, new[] { "ALL", "", "M6", "" }, new[] { "2-M20", "M6", "M50" }),
+                (DimCommands.AcuteDimHol, new[] { "ALL" }, new[] { "2-Φ20", "Φ10" }),
+                (DimCommands.AcuteDimTap, new[] { "ALL", "", "M6" }, new[] { "2-M20", "M6" }),
                 (DimCommands.AcuteDimCsk, new[] { "C", "" }, new[] { "2-Φ20 沉孔Φ40×10" }),
                 (DimCommands.AcuteDimNut, new[] { "C,D", "", "M5" }, new[] { "2-螺母 M12", "螺母 M5" }),
             };
@@ -442,7 +442,7 @@ namespace Acute.Panel.Tests
                 (DimCommands.AcuteDimLtp, new[] { "A", "ESC" }, "线型标注：取消了，图没有改。"),
                 (DimCommands.AcuteAutoAng, new[] { "" }, "自动角度：没有选到对象（空选或取消了）。"),
                 (DimCommands.AcuteAreaDim, new[] { "B" }, "面积标注：没有建成标注（选中的对象里没有能标的）。"),
-                (DimCommands.AcuteDimTap, new[] { "B", "ESC" }, "攻牙标注：取消了，图没有改。"),
+                (DimCommands.AcuteDimTap, new[] { "C", "ESC" }, "攻牙标注：取消了，图没有改。"),
                 (DimCommands.AcuteDimBnd, new[] { "A", "U", "ESC" }, "折弯标注：取消了，图没有改。"),
                 (DimCommands.AcuteDimAdj, new[] { "ALL", "ESC" }, "标注调整：取消了，图没有改。"),
                 (DimCommands.AcuteDimTdy, new[] { "A" }, "标注整理：选中的对象里没有标注。"),
@@ -466,7 +466,7 @@ namespace Acute.Panel.Tests
                     Run(DimCommands.Ac104, s[1]);
                     All<Dimension>(h)[0].Dimlfac = 2;
                     int n = All<Entity>(h).Count;
-                    Run(c.cmd, c.typed.Select(x => x == "A" ? s[0] : x == "B" ? s[3] : x).ToArray());
+                    Run(c.cmd, c.typed.Select(x => x == "A" ? s[0] : x == "B" ? s[3] : x == "C" ? s[1] : x).ToArray());
                     Assert.Contains("\n× " + c.reason + "\n", h.Output);
                     Assert.Equal(n, All<Entity>(h).Count);
                     Assert.Equal(2.0, All<Dimension>(h)[0].Dimlfac);
