@@ -114,9 +114,12 @@ namespace Autodesk.AutoCAD.EditorInput
             return s;
         }
 
+        /// <summary>A prompt that does not end in a colon gets one.</summary>
+        static string Colon(string m) { string t = (m ?? "").TrimEnd(); return t.EndsWith(":") || t.EndsWith("：") ? m : m + ": "; }
+
         public PromptResult GetString(PromptStringOptions o)
         {
-            string s = Ask(o.Message + ": ");
+            string s = Ask(Colon(o.Message));
             if (s == null) return new PromptResult(PromptStatus.Cancel, null);
             if (!o.AllowSpaces) { int sp = s.IndexOf(' '); if (sp >= 0) s = s.Substring(0, sp); }
             if (s.Length == 0 && o.DefaultValue != null) s = o.DefaultValue;
@@ -144,7 +147,7 @@ namespace Autodesk.AutoCAD.EditorInput
 
         public PromptSelectionResult GetSelection(PromptSelectionOptions o, SelectionFilter f)
         {
-            string s = Ask((String.IsNullOrEmpty(o.MessageForAdding) ? "\nSelect objects" : o.MessageForAdding) + ": ");
+            string s = Ask(Colon(String.IsNullOrEmpty(o.MessageForAdding) ? "\nSelect objects" : o.MessageForAdding));
             if (s == null) return new PromptSelectionResult(PromptStatus.Cancel, null);
             List<ObjectId> ids;
             if (String.Equals(s.Trim(), "ALL", StringComparison.OrdinalIgnoreCase)) ids = AllIn(f);
