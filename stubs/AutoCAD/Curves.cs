@@ -4,7 +4,7 @@
  * offsets, intersections, stretch points and explode work on that path. Parameters follow the
  * host: a line runs 0..length, an arc from its start angle over its sweep (radians), a circle
  * 0..2π, a polyline 0..number of segments (one a segment). Also the other curve and entity
- * kinds the plug-in tests for: 2D/3D polylines, splines (their control polygon), ellipses, rays,
+ * kinds the plug-in tests for: 2D/3D polylines, splines and ellipses (sampled by parameter), rays,
  * xlines, leaders, points, hatches and regions.
  */
 using System;
@@ -449,15 +449,116 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
     public class Polyline3d : Polyline2d { }
 
-    /// <summary>A spline, held as its control points; its path here is the control polygon.</summary>
-    public class Spline : Polyline2d
+    /// <summary>
+    /// A spline (weights aside): control points over a clamped knot vector, evaluated by de Boor's
+    /// steps. One made from fit points passes through them: a cubic piece between each two, its
+    /// tangents from the neighbours. Its path here is the curve sampled at even steps of parameter.
+    /// </summary>
+    public class Spline : Curve
     {
-        public int NumControlPoints { get { return Vx.Count; } }
-        public Point3d GetControlPointAt(int index) { return Vx[index]; }
+        internal int Degree = 3;
+        internal List<Point3d> Ctrl = new List<Point3d>();
+        internal List<double> Knots = new List<double>();
+        internal bool IsClosed;
+
+        public Spline() { }
+        /// <summary>Through the fit points (order and tolerance aside).</summary>
+        public Spline(Point3dCollection fitPoints, int order, double fitTolerance)
+        {
+            int n = fitPoints.Count;
+            if (n < 2) throw new Runtime.Exception("eInvalidInput");
+            Ctrl.Add(fitPoints[0]);
+            Knots.AddRange(new double[] { 0, 0, 0, 0 });
+            for (int i = 0; i + 1 < n; i++)
+            {
+                Point3d a = fitPoints[Math.Max(0, i - 1)], b = fitPoints[i], c = fitPoints[i + 1], d = fitPoints[Math.Min(n - 1, i + 2)];
+                Ctrl.Add(b + (c - a) * (1.0 / 6)); Ctrl.Add(c + (b - d) * (1.0 / 6)); Ctrl.Add(c);
+                Knots.AddRange(i + 2 < n ? new double[] { i + 1, i + 1, i + 1 } : new double[] { i + 1, i + 1, i + 1, i + 1 });
+            }
+            IsClosed = fitPoints[0].DistanceTo(fitPoints[n - 1]) < 1e-9;
+        }
+        /// <summary>On control points; knots that do not fit their number become a clamped uniform vector.</summary>
+        public Spline(int degree, bool rational, bool closed, bool periodic, Point3dCollection controlPoints, DoubleCollection knots,
+                      DoubleCollection weights, double controlPointTolerance, double knotTolerance)
+        {
+            foreach (Point3d p in controlPoints) Ctrl.Add(p);
+            if (Ctrl.Count < 2) throw new Runtime.Exception("eInvalidInput");
+            Degree = Math.Max(1, Math.Min(degree, Ctrl.Count - 1));
+            IsClosed = closed;
+            if (knots != null && knots.Count == Ctrl.Count + Degree + 1) Knots.AddRange(knots.L);
+            else for (int i = 0; i <= Ctrl.Count + Degree; i++) Knots.Add(Math.Max(0, Math.Min(i - Degree, Ctrl.Count - Degree)));
+        }
+
+        public int NumControlPoints { get { return Ctrl.Count; } }
+        public Point3d GetControlPointAt(int index) { return Ctrl[index]; }
+        public override bool Closed { get { return IsClosed; } set { IsClosed = value; } }
+        public override double StartParam { get { return Knots[Degree]; } }
+        double Last { get { return Knots[Ctrl.Count]; } }
+        int Pieces { get { return 16 * (Ctrl.Count - Degree); } }
+
+        /// <summary>The point at parameter t.</summary>
+        Point3d At(double t)
+        {
+            int p = Degree, k = p;
+            while (k < Ctrl.Count - 1 && t >= Knots[k + 1]) k++;
+            var d = new Point3d[p + 1];
+            for (int j = 0; j <= p; j++) d[j] = Ctrl[j + k - p];
+            for (int r = 1; r <= p; r++)
+                for (int j = p; j >= r; j--)
+                {
+                    double lo = Knots[j + k - p], hi = Knots[j + 1 + k - r];
+                    d[j] = d[j - 1] + (d[j] - d[j - 1]) * (hi > lo ? (t - lo) / (hi - lo) : 0);
+                }
+            return d[p];
+        }
+        internal override List<Seg> Segs()
+        {
+            var l = new List<Seg>(); int n = Pieces; double t0 = StartParam, t1 = Last;
+            for (int i = 0; i < n; i++) l.Add(Seg.Line(At(t0 + (t1 - t0) * i / n), At(t0 + (t1 - t0) * (i + 1) / n)));
+            return l;
+        }
+        internal override double Span(Seg s) { return (Last - StartParam) / Pieces; }
+        public override Point3d StartPoint { get { return At(StartParam); } }
+        public override Point3d EndPoint { get { return At(Last); } }
+        public override void TransformBy(Matrix3d m) { for (int i = 0; i < Ctrl.Count; i++) Ctrl[i] = Ctrl[i].TransformBy(m); }
+        internal override string Describe() { return "degree " + Degree + " " + Ctrl.Count + " control points from " + P(StartPoint) + " to " + P(EndPoint); }
     }
 
-    /// <summary>An ellipse: only its kind is asked for.</summary>
-    public class Ellipse : Polyline2d { }
+    /// <summary>An ellipse or elliptical arc: centre, major axis, ratio of minor to major and the range of parameter; its path is sampled every 1/64 turn.</summary>
+    public class Ellipse : Curve
+    {
+        double _p0, _p1 = 2 * Math.PI;
+        public Ellipse() { MajorAxis = Vector3d.XAxis; RadiusRatio = 1; }
+        /// <summary>The start and end here are parameters (an angle about the centre of the unscaled circle).</summary>
+        public Ellipse(Point3d center, Vector3d unitNormal, Vector3d majorAxis, double radiusRatio, double startAngle, double endAngle)
+        {
+            Center = center; MajorAxis = majorAxis; RadiusRatio = radiusRatio; _p0 = startAngle;
+            _p1 = endAngle; while (_p1 <= _p0 + 1e-12) _p1 += 2 * Math.PI;
+        }
+        public Point3d Center { get; set; }
+        public Vector3d MajorAxis { get; set; }
+        public double RadiusRatio { get; set; }
+        public Vector3d MinorAxis { get { return new Vector3d(-MajorAxis.Y, MajorAxis.X, 0) * RadiusRatio; } }
+        public override double StartParam { get { return _p0; } }
+        public override bool Closed { get { return _p1 - _p0 >= 2 * Math.PI - 1e-9; } }
+        int Pieces { get { return Math.Max(4, (int)Math.Ceiling(64 * (_p1 - _p0) / (2 * Math.PI))); } }
+        Point3d At(double t) { return Center + MajorAxis * Math.Cos(t) + MinorAxis * Math.Sin(t); }
+        internal override List<Seg> Segs()
+        {
+            var l = new List<Seg>(); int n = Pieces;
+            for (int i = 0; i < n; i++) l.Add(Seg.Line(At(_p0 + (_p1 - _p0) * i / n), At(_p0 + (_p1 - _p0) * (i + 1) / n)));
+            return l;
+        }
+        internal override double Span(Seg s) { return (_p1 - _p0) / Pieces; }
+        public override Point3d StartPoint { get { return At(_p0); } }
+        public override Point3d EndPoint { get { return At(_p1); } }
+        public override void TransformBy(Matrix3d m)
+        {
+            if (!m.UniformXY) throw new Runtime.Exception("eCannotScaleNonUniformly");
+            MajorAxis = MajorAxis.TransformBy(m); Center = Center.TransformBy(m);
+        }
+        internal override string Describe() { return "center " + P(Center) + " major axis " + F(MajorAxis.Length) + " ratio " + F(RadiusRatio); }
+    }
 
     /// <summary>A half-infinite line from a base point; only its kind is asked for.</summary>
     public class Ray : Curve

@@ -1,8 +1,8 @@
 /*
  * The stand-in's drawing file: a plain ASCII DXF subset. Read: the LAYER table (name, colour,
  * off when the colour is negative, locked by flag 4, linetype) and the entities LINE, ARC,
- * CIRCLE, LWPOLYLINE, TEXT and MTEXT with their layer, colour (62) and true colour (420). Write:
- * the same, so a saved drawing reads back as it was.
+ * CIRCLE, LWPOLYLINE, TEXT and MTEXT with their layer, colour (62) and true colour (420), and
+ * SPLINE and ELLIPSE. Write: the same but SPLINE and ELLIPSE, so the rest reads back as it was.
  */
 using System;
 using System.Collections.Generic;
@@ -76,6 +76,16 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 case "LINE": e = new Line(p10, new Point3d(Num(g, 11), Num(g, 21), Num(g, 31))); break;
                 case "CIRCLE": e = new Circle(p10, Vector3d.ZAxis, Num(g, 40)); break;
                 case "ARC": e = new Arc(p10, Num(g, 40), Num(g, 50) * Math.PI / 180, Num(g, 51) * Math.PI / 180); break;
+                case "ELLIPSE": e = new Ellipse(p10, Vector3d.ZAxis, new Vector3d(Num(g, 11), Num(g, 21), Num(g, 31)), Num(g, 40, 1), Num(g, 41), Num(g, 42, 2 * Math.PI)); break;
+                case "SPLINE":
+                    // Control points (10) with their knots (40), or else the fit points (11) it passes through.
+                    var ctrl = new Point3dCollection(); var fit = new Point3dCollection(); var knots = new DoubleCollection();
+                    for (int k = 0; k + 1 < g.Count; k++)
+                        if ((g[k].Key == 10 || g[k].Key == 11) && g[k + 1].Key == g[k].Key + 10)
+                            (g[k].Key == 10 ? ctrl : fit).Add(new Point3d(double.Parse(g[k].Value, Inv), double.Parse(g[k + 1].Value, Inv), 0));
+                        else if (g[k].Key == 40) knots.Add(double.Parse(g[k].Value, Inv));
+                    e = ctrl.Count > 1 ? new Spline((int)Num(g, 71, 3), false, ((int)Num(g, 70) & 1) != 0, false, ctrl, knots, null, 0, 0) : new Spline(fit, 4, 0);
+                    break;
                 case "TEXT":
                     var t = new DBText { Position = p10, Height = Num(g, 40, 2.5), TextString = Val(g, 1, ""), Rotation = Num(g, 50) * Math.PI / 180, WidthFactor = Num(g, 41, 1) };
                     t.HorizontalMode = (TextHorizontalMode)(int)Num(g, 72); t.VerticalMode = (TextVerticalMode)(int)Num(g, 73);

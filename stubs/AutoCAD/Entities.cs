@@ -1,7 +1,7 @@
 /*
  * Stand-in of the host's entities: the common entity properties (colour, layer, linetype),
  * extents and transforms, and the entity types a drawing of the DXF subset holds: lines, arcs,
- * circles, lightweight polylines, single-line and multi-line text.
+ * circles, lightweight polylines, single-line and multi-line text (which explodes into its lines).
  */
 using System;
 using System.Collections.Generic;
@@ -265,6 +265,21 @@ namespace Autodesk.AutoCAD.DatabaseServices
             Point3d dir = Location.Add(Direction).TransformBy(m);
             Location = Location.TransformBy(m); TextHeight *= m.ScaleXY; Width *= m.ScaleXY;
             Rotation = Math.Atan2(dir.Y - Location.Y, dir.X - Location.X);
+        }
+
+        /// <summary>One single-line text a line, each on its baseline inside the box.</summary>
+        public override void Explode(DBObjectCollection into)
+        {
+            string[] lines = Lines;
+            int a = (int)Attachment - 1; double x = -(a % 3) * ActualWidth / 2, top = -(2 - a / 3) * ActualHeight / 2 + ActualHeight;
+            double c = Math.Cos(Rotation), s = Math.Sin(Rotation);
+            for (int i = 0; i < lines.Length; i++)
+            {
+                double y = top - TextHeight * (1 + 1.6 * i);
+                var t = new DBText { Position = new Point3d(Location.X + x * c - y * s, Location.Y + x * s + y * c, Location.Z), Height = TextHeight, Rotation = Rotation, TextString = lines[i] };
+                t.SetPropertiesFrom(this);
+                into.Add(t);
+            }
         }
 
         internal override IEnumerable<Point3d> Points()
