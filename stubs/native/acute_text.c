@@ -599,15 +599,22 @@ static int spl2pl(const AcHostVtbl* h, void* ctx, Out* o)
     return n > 0;
 }
 
+/* Two points asked, the second from the first: their distance, or 0 with the reason. */
+static double two_points(const AcHostVtbl* h, void* ctx, const char* label, const char* first, const char* second,
+                         AcPt* a, AcPt* b, Out* o)
+{
+    if (h->AskPointFrom(ctx, W(first), NULL, a) != 1 || h->AskPointFrom(ctx, W(second), a, b) != 1) return cancelled(o, label);
+    if (dist(*a, *b) > h->Tolerance(ctx)) return dist(*a, *b);
+    out_f(o, "%s：两点重合。", label);
+    return 0;
+}
+
 /* 506: a polyline arrow from the first point to the tip, its head as long as asked. */
 static int arrow(const AcHostVtbl* h, void* ctx, Out* o)
 {
     AcPt a, b;
-    double hl;
-    if (h->AskPointFrom(ctx, W("箭头起点"), NULL, &a) != 1 || h->AskPointFrom(ctx, W("箭头尖"), &a, &b) != 1)
-        return cancelled(o, "箭头");
-    double len = dist(a, b);
-    if (len <= h->Tolerance(ctx)) { out_f(o, "箭头：两点重合，画不出箭头。"); return 0; }
+    double hl, len = two_points(h, ctx, "箭头", "箭头起点", "箭头尖", &a, &b, o);
+    if (len <= 0) return 0;
     if (!h->AskReal(ctx, W("箭头长度"), len / 4, &hl)) return cancelled(o, "箭头");
     hl = fmin(fmax(hl, 0), len);
     AcPt m = { b.x - (b.x - a.x) * hl / len, b.y - (b.y - a.y) * hl / len };
@@ -902,11 +909,8 @@ static int dim_drive(const AcHostVtbl* h, void* ctx, Out* o)
 static int arc_by_length(const AcHostVtbl* h, void* ctx, Out* o)
 {
     AcPt a, b;
-    double len;
-    if (h->AskPointFrom(ctx, W("弧的起点"), NULL, &a) != 1 || h->AskPointFrom(ctx, W("弧的终点"), &a, &b) != 1)
-        return cancelled(o, "弧长画弧");
-    double c = dist(a, b);
-    if (c <= h->Tolerance(ctx)) { out_f(o, "弧长画弧：两点重合。"); return 0; }
+    double len, c = two_points(h, ctx, "弧长画弧", "弧的起点", "弧的终点", &a, &b, o);
+    if (c <= 0) return 0;
     if (!h->AskReal(ctx, W("弧长"), c * M_PI / 2, &len)) return cancelled(o, "弧长画弧");
     if (!(len > c)) { out_f(o, "弧长画弧：弧长要比弦长 %g 长。", c); return 0; }
     /* the sweep th in (0, 2pi) with chord / length = sin(th/2) / (th/2), which falls as th grows */
