@@ -51,6 +51,11 @@ namespace Autodesk.AutoCAD.DatabaseServices
         {
             return IsArc ? Arc(C, R, A0 + f0 * Sw, (f1 - f0) * Sw) : Line(At(f0), At(f1));
         }
+        /// <summary>The piece ending (or starting) at a point on its line or circle instead; an arc keeps its way round.</summary>
+        public Seg EndAt(Point3d p) { return IsArc ? Arc(C, R, A0, Sw + Turn(AngleTo(p) - A0 - Sw)) : Line(A, p); }
+        public Seg StartAt(Point3d p) { double d = IsArc ? Turn(AngleTo(p) - A0) : 0; return IsArc ? Arc(C, R, A0 + d, Sw - d) : Line(p, B); }
+        double AngleTo(Point3d p) { return Math.Atan2(p.Y - C.Y, p.X - C.X); }
+        static double Turn(double a) { a %= 2 * Math.PI; return a > Math.PI ? a - 2 * Math.PI : a <= -Math.PI ? a + 2 * Math.PI : a; }
 
         /// <summary>Where along the arc (0..1) the angle lies, or a value outside 0..1.</summary>
         public double FracOfAngle(double ang)
@@ -83,8 +88,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return Line(new Point3d(A.X + nx, A.Y + ny, A.Z), new Point3d(B.X + nx, B.Y + ny, B.Z));
         }
 
-        /// <summary>The fractions (on this piece) where two pieces cross.</summary>
-        public IEnumerable<Point3d> Cross(Seg o)
+        /// <summary>The points where two pieces cross; extended, lines run on and arcs are whole circles.</summary>
+        public IEnumerable<Point3d> Cross(Seg o, bool extend = false)
         {
             var res = new List<Point3d>();
             const double e = 1e-9;
@@ -93,10 +98,10 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 double rx = B.X - A.X, ry = B.Y - A.Y, sx = o.B.X - o.A.X, sy = o.B.Y - o.A.Y, den = rx * sy - ry * sx;
                 if (Math.Abs(den) < 1e-15) return res;
                 double t = ((o.A.X - A.X) * sy - (o.A.Y - A.Y) * sx) / den, u = ((o.A.X - A.X) * ry - (o.A.Y - A.Y) * rx) / den;
-                if (t >= -e && t <= 1 + e && u >= -e && u <= 1 + e) res.Add(At(t));
+                if (extend || (t >= -e && t <= 1 + e && u >= -e && u <= 1 + e)) res.Add(At(t));
                 return res;
             }
-            if (IsArc && !o.IsArc) return o.Cross(this);
+            if (IsArc && !o.IsArc) return o.Cross(this, extend);
             if (!IsArc)
             {
                 double dx = B.X - A.X, dy = B.Y - A.Y, fx = A.X - o.C.X, fy = A.Y - o.C.Y;
@@ -106,7 +111,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 foreach (double t in disc == 0 ? new[] { -b / (2 * a) } : new[] { (-b - disc) / (2 * a), (-b + disc) / (2 * a) })
                 {
                     Point3d p = At(t);
-                    if (t >= -e && t <= 1 + e && o.FracOfAngle(Math.Atan2(p.Y - o.C.Y, p.X - o.C.X)) <= 1 + e) res.Add(p);
+                    if (extend || (t >= -e && t <= 1 + e && o.FracOfAngle(Math.Atan2(p.Y - o.C.Y, p.X - o.C.X)) <= 1 + e)) res.Add(p);
                 }
                 return res;
             }
@@ -117,7 +122,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (int sg in h == 0 ? new[] { 1 } : new[] { 1, -1 })
             {
                 var p = new Point3d(mx + sg * h * (o.C.Y - C.Y) / d, my - sg * h * (o.C.X - C.X) / d, C.Z);
-                if (FracOfAngle(Math.Atan2(p.Y - C.Y, p.X - C.X)) <= 1 + e && o.FracOfAngle(Math.Atan2(p.Y - o.C.Y, p.X - o.C.X)) <= 1 + e) res.Add(p);
+                if (extend || (FracOfAngle(Math.Atan2(p.Y - C.Y, p.X - C.X)) <= 1 + e && o.FracOfAngle(Math.Atan2(p.Y - o.C.Y, p.X - o.C.X)) <= 1 + e)) res.Add(p);
             }
             return res;
         }
@@ -311,19 +316,17 @@ namespace Autodesk.AutoCAD.DatabaseServices
                 if (h.R < 0) throw new Runtime.Exception("eInvalidInput");
                 o.Add(h);
             }
-            // Straight neighbours meet where their offset lines cross.
+            // Neighbours that no longer meet are cut or run on to where they cross nearest their corner.
             int n = o.Count;
             for (int i = 0; i < n; i++)
             {
                 int j = i + 1;
                 if (j == n) { if (!Closed) break; j = 0; }
-                if (o[i].IsArc || o[j].IsArc) continue;
-                Seg a = o[i], b = o[j];
-                double rx = a.B.X - a.A.X, ry = a.B.Y - a.A.Y, sx = b.B.X - b.A.X, sy = b.B.Y - b.A.Y, den = rx * sy - ry * sx;
-                if (Math.Abs(den) < 1e-12) continue;
-                double t = ((b.A.X - a.A.X) * sy - (b.A.Y - a.A.Y) * sx) / den;
-                Point3d x = a.At(t);
-                a.B = x; b.A = x; o[i] = a; o[j] = b;
+                if (o[i].B.DistanceTo(o[j].A) < 1e-9) continue;
+                Point3d corner = s[i].B, x = corner; bool found = false;
+                foreach (Point3d p in o[i].Cross(o[j], true))
+                    if (!found || p.DistanceTo(corner) < x.DistanceTo(corner)) { x = p; found = true; }
+                if (found) { o[i] = o[i].EndAt(x); o[j] = o[j].StartAt(x); }
             }
             Curve c = Make(o);
             c.SetPropertiesFrom(this);

@@ -222,10 +222,13 @@ namespace Acute.Panel.Tests
             using (var h = new Host())
             {
                 ObjectId ln = h.Line(0, 0, 10, 0), ci = h.Add(new Circle(P(0, 20), Vector3d.ZAxis, 5)), pl = h.Add(Poly(true, 0, -20, 10, -20, 10, -10, 0, -10));
-                Assert.Contains("\n批量偏移：3 条线偏移 2，得到 3 条新线", Run(h, DimCommands.AcuteOffs, Hs(ln, ci, pl), "2", "5,5"));
+                var bent = Poly(false, 0, -40, 10, -40, 20, -40); bent.SetBulgeAt(1, 0.5);
+                ObjectId bp = h.Add(bent);
+                Assert.Contains("\n批量偏移：4 条线偏移 2，得到 4 条新线", Run(h, DimCommands.AcuteOffs, Hs(ln, ci, pl, bp), "2", "5,5"));
                 Assert.Equal("0,2>10,2", Ln(All<Line>(h)[1]));
                 Assert.Equal(7, All<Circle>(h)[1].Radius, 9);
-                Assert.Equal("-2,-22 12,-22 12,-8 -2,-8 c", Pl(All<Polyline>(h)[1]));
+                Assert.Equal("-2,-22 12,-22 12,-8 -2,-8 c", Pl(All<Polyline>(h)[2]));
+                Assert.Equal("0,-38 11.127,-38(0.57) 18.4,-38.8", Pl(All<Polyline>(h)[3]));   // the line runs on to the offset arc
             }
         }
 
