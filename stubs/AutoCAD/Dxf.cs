@@ -208,7 +208,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         static void WriteEntity(Action<int, object> P, Entity e)
         {
                 string type = e.GetRXClass().DxfName;
-                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText || e is BlockReference)) return;
+                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText || e is BlockReference || e is Spline || e is Ellipse)) return;
                 P(0, type); P(5, e.Handle); P(8, e.Layer);
                 if (e.Color.IsByAci || e.Color.IsByBlock) P(62, e.Color.ColorIndex);
                 else if (!e.Color.IsByLayer) P(420, (e.Color.Red << 16) | (e.Color.Green << 8) | e.Color.Blue);
@@ -219,6 +219,14 @@ namespace Autodesk.AutoCAD.DatabaseServices
                     if (br.ScaleFactors.X != 1 || br.ScaleFactors.Y != 1) { P(41, br.ScaleFactors.X); P(42, br.ScaleFactors.Y); P(43, br.ScaleFactors.Z); }
                     if (br.Rotation != 0) P(50, br.Rotation * 180 / Math.PI);
                 }
+                var sp = e as Spline; var el = e as Ellipse;
+                if (sp != null)
+                {
+                    P(70, sp.IsClosed ? 1 : 0); P(71, sp.Degree); P(72, sp.Knots.Count); P(73, sp.Ctrl.Count);
+                    foreach (double k in sp.Knots) P(40, k);
+                    foreach (Point3d c in sp.Ctrl) Pt(P, 10, c);
+                }
+                if (el != null) { Pt(P, 10, el.Center); Pt(P, 11, Point3d.Origin + el.MajorAxis); P(40, el.RadiusRatio); P(41, el.StartParam); P(42, el.EndParam); }
                 if (l != null) { Pt(P, 10, l.StartPoint); Pt(P, 11, l.EndPoint); }
                 if (ci != null) { Pt(P, 10, ci.Center); P(40, ci.Radius); }
                 if (a != null) { Pt(P, 10, a.Center); P(40, a.Radius); P(50, a.StartAngle * 180 / Math.PI); P(51, a.EndAngle * 180 / Math.PI); }
