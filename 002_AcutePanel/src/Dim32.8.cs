@@ -416,7 +416,7 @@ namespace Acute.Panel
                 // /＼ 混写、大小写不同、相对路径，在 GetFullPath 之前都当它不是同一张；
                 // GetFullPath 不碰磁盘（文件不在它照样给出一个像样的绝对路径），
                 // 路径里有问题（空串、带引号之类）就原样往下走，反正后面会说「文件不在」。
-                try { path = System.IO.Path.GetFullPath(path.Replace('/', '\\')); } catch { }
+                try { path = System.IO.Path.GetFullPath(path.Replace(Path.AltDirectorySeparatorChar, Path.DirectorySeparatorChar)); } catch { }
                 // Without the application context, the active document cannot be switched, so the
                 // call fails early with a message that can be shown to the user.
                 if (!dm.IsApplicationContext)

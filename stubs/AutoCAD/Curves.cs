@@ -10,6 +10,7 @@
 using System;
 using System.Collections.Generic;
 using Autodesk.AutoCAD.Geometry;
+using Clipper2Lib;
 
 namespace Autodesk.AutoCAD.DatabaseServices
 {
@@ -506,10 +507,15 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override string Describe() { return Boundary.Count + " boundary points"; }
     }
 
-    /// <summary>A region: closed loops of curves. A union keeps the loops of both (right for regions that do not overlap).</summary>
+    /// <summary>
+    /// A region: an area bounded by closed loops of curves. The area itself is kept as polygons
+    /// (arcs sampled every 5°) and its union is worked out by the Clipper2 package; a loop that a
+    /// union leaves as it was explodes back into its own curves, any other into a closed polyline.
+    /// </summary>
     public class Region : Entity
     {
-        internal List<Curve> Loops = new List<Curve>();
+        internal List<List<Curve>> Loops = new List<List<Curve>>();
+        internal PathsD Area = new PathsD();
 
         /// <summary>One region a closed curve, and one a chain of open curves that closes end to end.</summary>
         public static DBObjectCollection CreateFromCurves(DBObjectCollection curves)
@@ -520,7 +526,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
             {
                 var c = o as Curve;
                 if (c == null) continue;
-                if (c.Closed || c.StartPoint.DistanceTo(c.EndPoint) < 1e-9) res.Add(new Region { Loops = { (Curve)c.Clone() } });
+                if (c.Closed || c.StartPoint.DistanceTo(c.EndPoint) < 1e-9) res.Add(Of(new List<Curve> { c }));
                 else open.Add(c);
             }
             while (open.Count > 0)
@@ -537,27 +543,86 @@ namespace Autodesk.AutoCAD.DatabaseServices
                             chain.Add(open[i]); open.RemoveAt(i); grew = true; break;
                         }
                 }
-                if (end.DistanceTo(start) > 1e-9) continue;
-                var r = new Region();
-                foreach (Curve c in chain) r.Loops.Add((Curve)c.Clone());
-                res.Add(r);
+                if (end.DistanceTo(start) <= 1e-9) res.Add(Of(chain));
             }
             return res;
+        }
+
+        /// <summary>The region of one loop, its polygon turned counter-clockwise.</summary>
+        static Region Of(List<Curve> loop)
+        {
+            var r = new Region();
+            r.Loops.Add(loop.ConvertAll(c => (Curve)c.Clone()));
+            PathD p = Sample(loop);
+            if (Clipper.Area(p) < 0) p.Reverse();
+            r.Area.Add(p);
+            return r;
+        }
+
+        /// <summary>The loop's curves end to end as points, each curve turned to follow the one before.</summary>
+        static PathD Sample(List<Curve> loop)
+        {
+            var path = new PathD();
+            Point3d end = loop[0].StartPoint;
+            foreach (Curve c in loop)
+            {
+                List<Seg> segs = c.Segs();
+                if (c.StartPoint.DistanceTo(end) > 1e-9 && c.EndPoint.DistanceTo(end) <= 1e-9)
+                {
+                    segs.Reverse();
+                    segs = segs.ConvertAll(s => s.IsArc ? Seg.Arc(s.C, s.R, s.A0 + s.Sw, -s.Sw) : Seg.Line(s.B, s.A));
+                }
+                foreach (Seg s in segs)
+                {
+                    int n = s.IsArc ? Math.Max(2, (int)Math.Ceiling(Math.Abs(s.Sw) / (Math.PI / 36))) : 1;
+                    for (int k = 0; k < n; k++) { Point3d p = s.At((double)k / n); path.Add(new PointD(p.X, p.Y)); }
+                    end = s.B;
+                }
+            }
+            return path;
         }
 
         public void BooleanOperation(BooleanOperationType operation, Region otherRegion)
         {
             if (operation != BooleanOperationType.BoolUnite) throw new Runtime.Exception("eNotImplemented");
+            Area = Clipper.Union(Area, otherRegion.Area, FillRule.NonZero, 6);
             Loops.AddRange(otherRegion.Loops);
-            otherRegion.Loops = new List<Curve>();
+            otherRegion.Loops = new List<List<Curve>>();
+            otherRegion.Area = new PathsD();
         }
 
+        /// <summary>Each boundary of the area: the curves of the loop it came from, or a closed polyline.</summary>
         public override void Explode(DBObjectCollection into)
         {
-            foreach (Curve c in Loops) { var k = (Curve)c.Clone(); k.SetPropertiesFrom(this); into.Add(k); }
+            foreach (PathD p in Area)
+            {
+                List<Curve> from = Loops.Find(l => Same(Sample(l), p));
+                if (from != null) foreach (Curve c in from) { var k = (Curve)c.Clone(); k.SetPropertiesFrom(this); into.Add(k); }
+                else
+                {
+                    var pl = new Polyline();
+                    foreach (PointD q in p) pl.AddVertexAt(pl.NumberOfVertices, new Point2d(q.x, q.y), 0, 0, 0);
+                    pl.Closed = true;
+                    pl.SetPropertiesFrom(this);
+                    into.Add(pl);
+                }
+            }
         }
-        public override void TransformBy(Matrix3d m) { foreach (Curve c in Loops) c.TransformBy(m); }
-        internal override IEnumerable<Point3d> Points() { foreach (Curve c in Loops) foreach (Point3d p in c.Points()) yield return p; }
-        internal override string Describe() { return Loops.Count + " loops"; }
+
+        /// <summary>The same polygon, whatever its start and direction: as many points, the same size and place.</summary>
+        static bool Same(PathD a, PathD b)
+        {
+            if (a.Count != b.Count || Math.Abs(Math.Abs(Clipper.Area(a)) - Math.Abs(Clipper.Area(b))) > 1e-3 * (1 + Math.Abs(Clipper.Area(a)))) return false;
+            RectD x = Clipper.GetBounds(a), y = Clipper.GetBounds(b);
+            return Math.Abs(x.left - y.left) < 1e-3 && Math.Abs(x.top - y.top) < 1e-3 && Math.Abs(x.right - y.right) < 1e-3 && Math.Abs(x.bottom - y.bottom) < 1e-3;
+        }
+
+        public override void TransformBy(Matrix3d m)
+        {
+            foreach (List<Curve> l in Loops) foreach (Curve c in l) c.TransformBy(m);
+            Area = new PathsD(Area.ConvertAll(p => new PathD(p.ConvertAll(q => { Point3d t = new Point3d(q.x, q.y, 0).TransformBy(m); return new PointD(t.X, t.Y); }))));
+        }
+        internal override IEnumerable<Point3d> Points() { foreach (PathD p in Area) foreach (PointD q in p) yield return new Point3d(q.x, q.y, 0); }
+        internal override string Describe() { return Area.Count + " loops"; }
     }
 }

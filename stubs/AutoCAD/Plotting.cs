@@ -1,9 +1,10 @@
 /*
  * Stand-in of the host's layouts and plotting, a plain stand-in: plot settings and layouts as
  * objects of the drawing, a layout manager that makes and switches layouts of the working
- * drawing, a validator that knows two devices ("None" and a PDF writer with a few ISO sheets)
- * and two style sheets, and a plot engine that, plotting to a file, writes a short text record
- * of the job (device, sheet, window, scale and the entities plotted) instead of a real sheet.
+ * drawing, a validator that knows three devices ("None", a PDF writer and a plot-file writer,
+ * both with a few ISO sheets) and two style sheets, and a plot engine that, plotting to a file,
+ * writes a short text record of the job (device, sheet, window, scale and the entities plotted)
+ * instead of a real sheet.
  */
 using System;
 using System.Collections.Generic;
@@ -138,6 +139,7 @@ namespace Autodesk.AutoCAD.DatabaseServices
         static readonly PlotSettingsValidator _current = new PlotSettingsValidator();
         public static PlotSettingsValidator Current { get { return _current; } }
         internal const string Pdf = "DWG To PDF.pc3";
+        static readonly string[] Devices = { "None", "DWF6 ePlot.pc3", Pdf };
         static readonly string[] Sheets = { "ISO_full_bleed_A4_(297.00_x_210.00_MM)", "ISO_A4_(297.00_x_210.00_MM)", "ISO_full_bleed_A3_(420.00_x_297.00_MM)", "ISO_A3_(420.00_x_297.00_MM)", "ISO_expand_A3_(420.00_x_297.00_MM)" };
         static readonly string[] StyleSheets = { "acad.ctb", "monochrome.ctb" };
 
@@ -148,25 +150,25 @@ namespace Autodesk.AutoCAD.DatabaseServices
             return m.Success ? new[] { double.Parse(m.Groups[1].Value, CultureInfo.InvariantCulture), double.Parse(m.Groups[2].Value, CultureInfo.InvariantCulture) } : new[] { 0.0, 0.0 };
         }
 
-        public StringCollection GetPlotDeviceList() { var c = new StringCollection(); c.Add("None"); c.Add(Pdf); return c; }
+        public StringCollection GetPlotDeviceList() { var c = new StringCollection(); c.AddRange(Devices); return c; }
         public StringCollection GetCanonicalMediaNameList(PlotSettings ps)
         {
             var c = new StringCollection();
-            if (ps.PlotConfigurationName == Pdf) c.AddRange(Sheets);
+            if (ps.PlotConfigurationName != "None") c.AddRange(Sheets);
             return c;
         }
         public void RefreshLists(PlotSettings ps) { }
 
         public void SetPlotConfigurationName(PlotSettings ps, string plotDeviceName, string mediaName)
         {
-            if (plotDeviceName != "None" && plotDeviceName != Pdf) throw new Runtime.Exception("eInvalidInput");
+            if (Array.IndexOf(Devices, plotDeviceName) < 0) throw new Runtime.Exception("eInvalidInput");
             if (mediaName != null && (plotDeviceName == "None" || Array.IndexOf(Sheets, mediaName) < 0)) throw new Runtime.Exception("eInvalidInput");
             ps.PlotConfigurationName = plotDeviceName;
-            ps.CanonicalMediaName = mediaName ?? (plotDeviceName == Pdf ? Sheets[1] : "");
+            ps.CanonicalMediaName = mediaName ?? (plotDeviceName != "None" ? Sheets[1] : "");
         }
         public void SetCanonicalMediaName(PlotSettings ps, string mediaName)
         {
-            if (ps.PlotConfigurationName != Pdf || Array.IndexOf(Sheets, mediaName) < 0) throw new Runtime.Exception("eInvalidInput");
+            if (ps.PlotConfigurationName == "None" || Array.IndexOf(Sheets, mediaName) < 0) throw new Runtime.Exception("eInvalidInput");
             ps.CanonicalMediaName = mediaName;
         }
         public void SetCurrentStyleSheet(PlotSettings ps, string styleSheetName)
