@@ -5,7 +5,7 @@
  * host: a line runs 0..length, an arc from its start angle over its sweep (radians), a circle
  * 0..2π, a polyline 0..number of segments (one a segment). Also the other curve and entity
  * kinds the plug-in tests for: 2D/3D polylines, splines (their control polygon), ellipses, rays,
- * xlines, leaders, points, hatches and regions.
+ * xlines, leaders, points, hatches and regions (their areas united by the Clipper2 package).
  */
 using System;
 using System.Collections.Generic;

@@ -613,16 +613,25 @@ static int fill_region(const AcHostVtbl* h, void* ctx, Out* o)
     return placed > 0;
 }
 
-/* ---- 1111: regions numbered -------------------------------------------------------------- */
+/* ---- 1111, 1112, 1113: numbered, rotated, arrayed parts ---------------------------------- */
+
+/* The selected parts (nest_collect) and a number asked for them; 0 with the reason when there
+   are none or the prompt is cancelled. */
+static int parts_asking(const AcHostVtbl* h, void* ctx, const char* none, const char* ask, double* v, NestPart** p, AcBox* all, Out* o)
+{
+    int n = nest_collect(h, ctx, 0, p, all);
+    if (n == 0) { out_f(o, "%s", none); return 0; }
+    if (!h->AskReal(ctx, W(ask), *v, v)) { nest_free(*p, n); out_f(o, "已取消。"); return 0; }
+    return n;
+}
 
 static int number_regions(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = nest_collect(h, ctx, 0, &p, &all);
-    if (n == 0) { out_f(o, "没选中区域。"); return 0; }
     double start = 1;
-    if (!h->AskReal(ctx, W("起始编号"), 1, &start)) { nest_free(p, n); out_f(o, "已取消。"); return 0; }
+    int n = parts_asking(h, ctx, "没选中区域。", "起始编号", &start, &p, &all, o);
+    if (n == 0) return 0;
     /* In reading order: the parts' boxes sorted, each carrying its part's index in valid. */
     AcBox* order = malloc(n * sizeof *order);
     double th = 0;
@@ -653,16 +662,13 @@ static int number_regions(const AcHostVtbl* h, void* ctx, Out* o)
     return numbered > 0;
 }
 
-/* ---- 1112, 1113: rotate each, array ------------------------------------------------------- */
-
 static int rotate_each(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = nest_collect(h, ctx, 0, &p, &all);
-    if (n == 0) { out_f(o, "没选中要转的零件。"); return 0; }
     double deg = 90;
-    if (!h->AskReal(ctx, W("每个零件转的角度"), 90, &deg)) { nest_free(p, n); out_f(o, "已取消。"); return 0; }
+    int n = parts_asking(h, ctx, "没选中要转的零件。", "每个零件转的角度", &deg, &p, &all, o);
+    if (n == 0) return 0;
     double c = cos(deg * M_PI / 180), s = sin(deg * M_PI / 180);
     int turned = 0;
     h->BeginEdit(ctx);
@@ -682,11 +688,10 @@ static int smart_array(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = nest_collect(h, ctx, 0, &p, &all);
-    if (n == 0) { out_f(o, "没选中要阵列的图形。"); return 0; }
     double rows = 2, cols = 3, gap = 5;
-    if (!h->AskReal(ctx, W("行数"), 2, &rows) || !h->AskReal(ctx, W("列数"), 3, &cols) || !h->AskReal(ctx, W("间距"), 5, &gap))
-        { nest_free(p, n); out_f(o, "已取消。"); return 0; }
+    int n = parts_asking(h, ctx, "没选中要阵列的图形。", "行数", &rows, &p, &all, o);
+    if (n == 0) return 0;
+    if (!h->AskReal(ctx, W("列数"), 3, &cols) || !h->AskReal(ctx, W("间距"), 5, &gap)) { nest_free(p, n); out_f(o, "已取消。"); return 0; }
     if (rows < 1 || cols < 1 || gap < 0 || rows * cols > 10000) { nest_free(p, n); out_f(o, "行数、列数要至少 1（合计不过 10000），间距不能为负。"); return 0; }
     Handles hs = { 0 };
     for (int i = 0; i < n; i++) for (int k = 0; k < p[i].hs.n; k++) hs_add(&hs, p[i].hs.v[k]);
@@ -841,37 +846,57 @@ static int merge_drawings(const AcHostVtbl* h, void* ctx, Out* o)
 
 /* ---- 1203: only the outer contour ---------------------------------------------------------- */
 
+/* The box of a segment, an arc taken at 16 points. */
+static void seg_box(AcChainSeg g, AcBox* b)
+{
+    double th = 4 * atan(g.bulge), dx = g.b.x - g.a.x, dy = g.b.y - g.a.y, c = hypot(dx, dy);
+    double e = g.bulge == 0 ? 0 : c / 2 / tan(th / 2), cx = (g.a.x + g.b.x) / 2 - dy / c * e, cy = (g.a.y + g.b.y) / 2 + dx / c * e;
+    double r = hypot(g.a.x - cx, g.a.y - cy), a0 = atan2(g.a.y - cy, g.a.x - cx);
+    for (int j = 0; j <= 16; j++) {
+        AcPt q = g.bulge == 0 || j == 0 ? (j < 8 ? g.a : g.b) : (AcPt){ cx + r * cos(a0 + th * j / 16), cy + r * sin(a0 + th * j / 16) };
+        grow(b, (AcBox){ q.x, q.y, q.x, q.y, 1 });
+    }
+}
+
 static int keep_outer(const AcHostVtbl* h, void* ctx, Out* o)
 {
-    NestPart* p;
-    AcBox all;
-    int n = nest_collect(h, ctx, 0, &p, &all);
-    if (n == 0) { out_f(o, "没选中零件。"); return 0; }
-    int parts = 0, drawn = 0, erased = 0;
+    Ents l = { 0 };
+    if (!ents_get(h, ctx, Q_PROMPT, "", "选择要只留外轮廓的零件", &l)) { out_f(o, "没选中零件。"); return 0; }
+    Handles cv = { 0 };
+    for (int i = 0; i < l.n; i++) if (l.v[i].kind >= 1 && l.v[i].kind <= 8) hs_add(&cv, l.v[i].handle);
+    Segs s = { 0 };
+    if (!cv.n || !outline_of(h, ctx, &cv, &s)) { out_f(o, "选中的 %d 个对象围不成区域。", l.n); ents_free(&l); hs_free(&cv); free(s.v); return 0; }
+    /* Each outer loop is drawn anew and the curves within it erased; a loop that is one curve
+       with nothing inside stays as it is. */
+    int* starts = malloc((s.n + 1) * sizeof *starts);
+    int loops = loops_of(&s, starts), drawn = 0, erased = 0;
     h->BeginEdit(ctx);
-    for (int i = 0; i < n; i++) {
-        Segs s = { 0 };
-        if (p[i].hs.n < 2 || !outline_of(h, ctx, &p[i].hs, &s)) { free(s.v); continue; }
-        Ent first = { 0 };
-        ent_now(h, ctx, p[i].hs.v[0], "", &first);
-        int* starts = malloc((s.n + 1) * sizeof *starts);
-        int loops = loops_of(&s, starts), made = 0;
-        for (int k = 0; k < loops; k++) {
-            int m = starts[k + 1] - starts[k];
-            AcPt* pts = malloc(m * sizeof *pts);
-            double* bulges = malloc(m * sizeof *bulges);
-            for (int j = 0; j < m; j++) { pts[j] = s.v[starts[k] + j].a; bulges[j] = s.v[starts[k] + j].bulge; }
-            char16_t hd[32];
-            made += h->DrawPolyline(ctx, pts, bulges, m, 1, first.layer ? first.layer : W(""), hd, 32) > 0;
-            free(pts); free(bulges);
+    for (int k = 0; k < loops; k++) {
+        int m = starts[k + 1] - starts[k];
+        AcBox box = { 0 };
+        for (int j = 0; j < m; j++) seg_box(s.v[starts[k] + j], &box);
+        Handles in = { 0 };
+        const char16_t* layer = u"";   /* the layer of the largest curve within: the outline's */
+        double big = -1;
+        for (int i = 0; i < l.n; i++) {
+            AcBox e = l.v[i].box;
+            if (l.v[i].kind < 1 || l.v[i].kind > 8 || !e.valid) continue;
+            if (e.minx < box.minx - 1e-6 || e.miny < box.miny - 1e-6 || e.maxx > box.maxx + 1e-6 || e.maxy > box.maxy + 1e-6) continue;
+            if ((e.maxx - e.minx) * (e.maxy - e.miny) > big) { big = (e.maxx - e.minx) * (e.maxy - e.miny); layer = l.v[i].layer; }
+            hs_add(&in, l.v[i].handle);
         }
-        if (made) { erased += h->Erase(ctx, HV(p[i].hs), p[i].hs.n) > 0 ? p[i].hs.n : 0; parts++; drawn += made; }
-        free(starts); free(s.v); free(first.handle); free(first.layer); free(first.block);
+        AcPt* pts = malloc(m * sizeof *pts);
+        double* bulges = malloc(m * sizeof *bulges);
+        for (int j = 0; j < m; j++) { pts[j] = s.v[starts[k] + j].a; bulges[j] = s.v[starts[k] + j].bulge; }
+        char16_t hd[32];
+        if (in.n > 1 && h->DrawPolyline(ctx, pts, bulges, m, 1, layer, hd, 32)) { drawn++; erased += h->Erase(ctx, HV(in), in.n) > 0 ? in.n : 0; }
+        free(pts); free(bulges); hs_free(&in);
     }
-    h->EndEdit(ctx, parts > 0);
-    nest_free(p, n);
-    if (!parts) { out_f(o, "%d 个零件都已经只有外轮廓，或者围不成区域。", n); return 0; }
-    out_f(o, "只留外轮廓：%d 个零件换成 %d 条外轮廓，删掉 %d 个原图元。", parts, drawn, erased);
+    h->EndEdit(ctx, drawn > 0);
+    free(starts); free(s.v); hs_free(&cv);
+    ents_free(&l);
+    if (!drawn) { out_f(o, "%d 个外轮廓里都没有别的图形，已经只有外轮廓。", loops); return 0; }
+    out_f(o, "只留外轮廓：%d 条外轮廓重画，删掉 %d 个原图元。", drawn, erased);
     return 1;
 }
 
@@ -945,11 +970,12 @@ static double box_gap(AcBox a, AcBox b)
 
 /* The selected parts (GetSelection), each with copies as its quantity text says (GetTexts, on
    the same selection): a text inside a part (or a block's attribute) counts for it, a text on
-   its own for the nearest part, and is no part itself. Returns the number of parts. */
-static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all)
+   its own for the nearest part, and is no part itself. Returns the number of parts; for none,
+   0 with the reason none. */
+static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all, const char* none, Out* o)
 {
     int n = nest_collect(h, ctx, 0, out, all);
-    if (n == 0) return 0;
+    if (n == 0) { out_f(o, "%s", none); return 0; }
     NestPart* p = *out;
     Qty q = { { 0 }, NULL, NULL };
     AcTextSink ts = { &q, add_text };
@@ -976,7 +1002,7 @@ static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* al
         else p[m++] = p[i];
     }
     free(label); hs_free(&q.hs); free(q.n); free(q.box);
-    if (m == 0) { free(p); *out = NULL; }
+    if (m == 0) { free(p); *out = NULL; out_f(o, "%s", none); }
     return m;
 }
 
@@ -984,8 +1010,8 @@ static int custom_nest(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all);
-    if (n == 0) { out_f(o, "没选中要套料的零件。"); return 0; }
+    int n = collect_qty(h, ctx, &p, &all, "没选中要套料的零件。", o);
+    if (n == 0) return 0;
     if (s_cnest) nest_free(s_cnest, s_ncnest);
     s_cnest = p; s_ncnest = n; s_cnestAll = all;
     int total = 0;
@@ -1008,8 +1034,8 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all);
-    if (n == 0) { out_f(o, "没选中要报价的零件。"); return 0; }
+    int n = collect_qty(h, ctx, &p, &all, "没选中要报价的零件。", o);
+    if (n == 0) return 0;
     double pc = 2, pa = 300;
     if (!h->AskReal(ctx, W("切割单价（元/米）"), 2, &pc) || !h->AskReal(ctx, W("材料单价（元/平方米）"), 300, &pa))
         { nest_free(p, n); out_f(o, "已取消。"); return 0; }

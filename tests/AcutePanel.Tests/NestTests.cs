@@ -13,16 +13,16 @@ namespace Acute.Panel.Tests
 {
     public class NestTests
     {
-        static ObjectId Poly(Host h, bool closed, params double[] xy)
+        internal static ObjectId Poly(Host h, bool closed, params double[] xy)
         {
             var pl = new Polyline();
             for (int i = 0; i < xy.Length / 2; i++) pl.AddVertexAt(i, new Point2d(xy[2 * i], xy[2 * i + 1]), 0, 0, 0);
             pl.Closed = closed;
             return h.Add(pl, "PARTS");
         }
-        static ObjectId Rect(Host h, double x, double y, double w, double ht) { return Poly(h, true, x, y, x + w, y, x + w, y + ht, x, y + ht); }
-        static ObjectId Circle(Host h, double x, double y, double r) { return h.Add(new Circle(new Point3d(x, y, 0), Vector3d.ZAxis, r), "PARTS"); }
-        static string Hs(params ObjectId[] ids) { return string.Join(",", ids.Select(i => i.Handle.ToString())); }
+        internal static ObjectId Rect(Host h, double x, double y, double w, double ht) { return Poly(h, true, x, y, x + w, y, x + w, y + ht, x, y + ht); }
+        internal static ObjectId Circle(Host h, double x, double y, double r) { return h.Add(new Circle(new Point3d(x, y, 0), Vector3d.ZAxis, r), "PARTS"); }
+        internal static string Hs(params ObjectId[] ids) { return string.Join(",", ids.Select(i => i.Handle.ToString())); }
 
         /// <summary>Every entity of model space that the command added.</summary>
         static List<Entity> Added(Host h, int before)
