@@ -90,7 +90,7 @@ static int ent_now(const AcHostVtbl* h, void* ctx, const char16_t* handle, const
     Ents all = { 0 };
     ents_get(h, ctx, Q_ALL, types, "", &all);
     Ent* e = ent_of(&all, handle);
-    if (e) { *out = *e; out->handle = dup16(e->handle); out->layer = dup16(e->layer); out->block = dup16(e->block); }
+    if (e) *out = (Ent){ dup16(e->handle), dup16(e->layer), NULL, dup16(e->block), NULL, NULL, NULL, e->kind, e->box, e->length, e->insert };
     ents_free(&all);
     return e != NULL;
 }
