@@ -83,6 +83,12 @@ const char* U8(const char16_t* s)
     return t;
 }
 
+int eq16(const char16_t* a, const char16_t* b)
+{
+    while (*a && *a == *b) a++, b++;
+    return *a == *b;
+}
+
 char16_t* dup16(const char16_t* s)
 {
     int len = 0;

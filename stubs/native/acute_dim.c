@@ -35,12 +35,6 @@ static void* push(List* l, size_t sz)
     return e;
 }
 
-static int eq16(const char16_t* a, const char16_t* b)
-{
-    while (*a && *a == *b) a++, b++;
-    return *a == *b;
-}
-
 static void cp(char16_t* d, const char16_t* s, int cap)
 {
     int i = 0;

@@ -139,16 +139,10 @@ static void grow(AcBox* b, double x, double y)
     if (y > b->maxy) b->maxy = y;
 }
 
-static int same_handle(const char16_t* a, const char16_t* b)
-{
-    while (*a && *a == *b) a++, b++;
-    return *a == *b;
-}
-
 /* The item of a handle; a block reference's curves all come under the reference's handle. */
 static Item* item_of(Items* l, const char16_t* handle)
 {
-    for (int i = 0; i < l->n; i++) if (same_handle(l->v[i].handle, handle)) return &l->v[i];
+    for (int i = 0; i < l->n; i++) if (eq16(l->v[i].handle, handle)) return &l->v[i];
     if (l->n == l->cap) { l->cap = l->cap ? l->cap * 2 : 16; l->v = realloc(l->v, l->cap * sizeof *l->v); }
     Item* it = &l->v[l->n++];
     *it = (Item){ dup16(handle), { 0 }, NULL, 0, 0, -1 };
@@ -186,7 +180,7 @@ static void add_group(void* self, const char16_t* name, const char16_t* const* h
     int any = 0;
     for (int k = 0; k < n; k++)
         for (int i = 0; i < g->items->n; i++)
-            if (g->items->v[i].part < 0 && same_handle(g->items->v[i].handle, handles[k])) { g->items->v[i].part = g->parts; any = 1; }
+            if (g->items->v[i].part < 0 && eq16(g->items->v[i].handle, handles[k])) { g->items->v[i].part = g->parts; any = 1; }
     g->parts += any;
 }
 

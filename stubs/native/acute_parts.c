@@ -72,15 +72,9 @@ static int ents_get(const AcHostVtbl* h, void* ctx, int flags, const char* types
     return l->n;
 }
 
-static int same16(const char16_t* a, const char16_t* b)
-{
-    while (*a && *a == *b) a++, b++;
-    return *a == *b;
-}
-
 static Ent* ent_of(Ents* l, const char16_t* handle)
 {
-    for (int i = 0; i < l->n; i++) if (l->v[i].kind != KIND_ATTRIB && same16(l->v[i].handle, handle)) return &l->v[i];
+    for (int i = 0; i < l->n; i++) if (l->v[i].kind != KIND_ATTRIB && eq16(l->v[i].handle, handle)) return &l->v[i];
     return NULL;
 }
 
@@ -99,7 +93,7 @@ static int ent_now(const AcHostVtbl* h, void* ctx, const char16_t* handle, const
 static const char16_t* att_of(const Ents* l, const char16_t* ref, const char* tag)
 {
     for (int i = 0; i < l->n; i++)
-        if (l->v[i].kind == KIND_ATTRIB && same16(l->v[i].container, ref) && !strcmp(U8(l->v[i].tag), tag)) return l->v[i].text;
+        if (l->v[i].kind == KIND_ATTRIB && eq16(l->v[i].container, ref) && !strcmp(U8(l->v[i].tag), tag)) return l->v[i].text;
     return NULL;
 }
 
@@ -450,13 +444,13 @@ static int sort_parts(const AcHostVtbl* h, void* ctx, Out* o)
         double x = base.x, rowH = 0;
         int count = 0;
         for (int j = i; j < n; j++) {
-            if (done[j] || !same16(cls[j], cls[i])) continue;
+            if (done[j] || !eq16(cls[j], cls[i])) continue;
             AcBox b = refs[j]->box;
             if (b.maxy - b.miny > rowH) rowH = b.maxy - b.miny;
         }
         y -= rowH;
         for (int j = i; j < n; j++) {
-            if (done[j] || !same16(cls[j], cls[i])) continue;
+            if (done[j] || !eq16(cls[j], cls[i])) continue;
             AcBox b = refs[j]->box;
             double m[6] = { 1, 0, 0, 1, x - b.minx, y - b.miny };
             moved += h->TransformEnts(ctx, (const char16_t* const*)&refs[j]->handle, 1, m);
@@ -490,7 +484,7 @@ static int export_parts(const AcHostVtbl* h, void* ctx, Out* o)
     for (int i = 0; i < l.n; i++) {
         Ent* e = &l.v[i];
         int seen = 0;
-        for (int j = 0; j < i; j++) seen |= same16(l.v[j].block, e->block);
+        for (int j = 0; j < i; j++) seen |= eq16(l.v[j].block, e->block);
         if (seen) continue;
         kinds++;
         char path[1024];
@@ -523,11 +517,11 @@ static int part_list(const AcHostVtbl* h, void* ctx, Out* o)
     for (int i = 0; i < l.n; i++) {
         Ent* e = &l.v[i];
         int seen = e->kind != KIND_INSERT, qty = 0;
-        for (int j = 0; j < i && !seen; j++) seen = l.v[j].kind == KIND_INSERT && same16(l.v[j].block, e->block);
+        for (int j = 0; j < i && !seen; j++) seen = l.v[j].kind == KIND_INSERT && eq16(l.v[j].block, e->block);
         if (seen) continue;
         const char16_t* mat = att_of(&l, e->handle, "MATERIAL");
         for (int j = i; j < l.n; j++) {
-            if (l.v[j].kind != KIND_INSERT || !same16(l.v[j].block, e->block)) continue;
+            if (l.v[j].kind != KIND_INSERT || !eq16(l.v[j].block, e->block)) continue;
             const char16_t* q = att_of(&l, l.v[j].handle, "QTY");
             qty += q && atoi(U8(q)) > 0 ? atoi(U8(q)) : 1;
         }
@@ -599,7 +593,7 @@ static int fill_region(const AcHostVtbl* h, void* ctx, Out* o)
                   && inside_segs(&s, x + w, y + ht) && inside_segs(&s, x + w / 2, y + ht / 2);
             for (int k = 0; k < in.n && ok; k++) {
                 AcBox e = in.v[k].box;
-                if (!e.valid || same16(in.v[k].handle, bh.v[0]) || e.minx < bb.minx || e.maxx > bb.maxx || e.miny < bb.miny || e.maxy > bb.maxy) continue;
+                if (!e.valid || eq16(in.v[k].handle, bh.v[0]) || e.minx < bb.minx || e.maxx > bb.maxx || e.miny < bb.miny || e.maxy > bb.maxy) continue;
                 ok = x + w + gap <= e.minx || x >= e.maxx + gap || y + ht + gap <= e.miny || y >= e.maxy + gap;
             }
             if (!ok) continue;
@@ -984,14 +978,14 @@ static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* al
     for (int k = 0; k < q.hs.n; k++)
         for (int i = 0; i < n; i++)
             for (int j = 0; j < p[i].hs.n; j++)
-                if (same16(p[i].hs.v[j], q.hs.v[k])) {
+                if (eq16(p[i].hs.v[j], q.hs.v[k])) {
                     AcBox b = p[i].box, t = q.box[k];
                     int alone = p[i].hs.n == 1 && (!t.valid || (b.maxx - b.minx) * (b.maxy - b.miny) <= 1.5 * (t.maxx - t.minx) * (t.maxy - t.miny));
                     if (alone) label[i] = 1; else p[i].copies = q.n[k];
                 }
     for (int k = 0; k < q.hs.n; k++) {
         int at = -1, best = -1;
-        for (int i = 0; i < n; i++) if (label[i] && same16(p[i].hs.v[0], q.hs.v[k])) at = i;
+        for (int i = 0; i < n; i++) if (label[i] && eq16(p[i].hs.v[0], q.hs.v[k])) at = i;
         for (int i = 0; i < n && at >= 0; i++)
             if (!label[i] && (best < 0 || box_gap(p[i].box, p[at].box) < box_gap(p[best].box, p[at].box))) best = i;
         if (best >= 0) p[best].copies = q.n[k];
@@ -1051,7 +1045,7 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
             Ent* e = ent_of(&l, p[i].hs.v[k]);
             hs_add(&sel, p[i].hs.v[k]);
             if (e && e->kind == KIND_INSERT) {
-                for (int j = 0; j < l.n; j++) if (l.v[j].owner[0] && same16(l.v[j].owner, e->block)) pl += l.v[j].length;
+                for (int j = 0; j < l.n; j++) if (l.v[j].owner[0] && eq16(l.v[j].owner, e->block)) pl += l.v[j].length;
             } else if (e) pl += e->length;
         }
         Segs s = { 0 };

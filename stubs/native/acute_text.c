@@ -25,7 +25,6 @@ typedef struct Ent {
 typedef struct Ents { Ent* v; int n, cap; AcPt pick; } Ents;
 
 static int len16(const char16_t* s) { int n = 0; while (s && s[n]) n++; return n; }
-static int eq16(const char16_t* a, const char16_t* b) { while (*a && *a == *b) a++, b++; return *a == *b; }
 static int starts16(const char16_t* s, const char16_t* p) { while (*p && *s == *p) s++, p++; return !*p; }
 
 static Ent* grow(Ents* l)
