@@ -207,49 +207,49 @@ namespace Autodesk.AutoCAD.DatabaseServices
 
         static void WriteEntity(Action<int, object> P, Entity e)
         {
-                string type = e.GetRXClass().DxfName;
-                if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText || e is BlockReference || e is Spline || e is Ellipse)) return;
-                P(0, type); P(5, e.Handle); P(8, e.Layer);
-                if (e.Color.IsByAci || e.Color.IsByBlock) P(62, e.Color.ColorIndex);
-                else if (!e.Color.IsByLayer) P(420, (e.Color.Red << 16) | (e.Color.Green << 8) | e.Color.Blue);
-                var l = e as Line; var a = e as Arc; var ci = e as Circle; var pl = e as Polyline; var t = e as DBText; var m = e as MText; var br = e as BlockReference;
-                if (br != null)
-                {
-                    P(2, br.Name); Pt(P, 10, br.Position);
-                    if (br.ScaleFactors.X != 1 || br.ScaleFactors.Y != 1) { P(41, br.ScaleFactors.X); P(42, br.ScaleFactors.Y); P(43, br.ScaleFactors.Z); }
-                    if (br.Rotation != 0) P(50, br.Rotation * 180 / Math.PI);
-                }
-                var sp = e as Spline; var el = e as Ellipse;
-                if (sp != null)
-                {
-                    P(70, sp.IsClosed ? 1 : 0); P(71, sp.Degree); P(72, sp.Knots.Count); P(73, sp.Ctrl.Count);
-                    foreach (double k in sp.Knots) P(40, k);
-                    foreach (Point3d c in sp.Ctrl) Pt(P, 10, c);
-                }
-                if (el != null) { Pt(P, 10, el.Center); Pt(P, 11, Point3d.Origin + el.MajorAxis); P(40, el.RadiusRatio); P(41, el.StartParam); P(42, el.EndParam); }
-                if (l != null) { Pt(P, 10, l.StartPoint); Pt(P, 11, l.EndPoint); }
-                if (ci != null) { Pt(P, 10, ci.Center); P(40, ci.Radius); }
-                if (a != null) { Pt(P, 10, a.Center); P(40, a.Radius); P(50, a.StartAngle * 180 / Math.PI); P(51, a.EndAngle * 180 / Math.PI); }
-                if (pl != null)
-                {
-                    P(90, pl.NumberOfVertices); P(70, pl.Closed ? 1 : 0);
-                    if (pl.Elevation != 0) P(38, pl.Elevation);
-                    if (pl.ConstantWidth != 0) P(43, pl.ConstantWidth);
-                    for (int i = 0; i < pl.NumberOfVertices; i++) { P(10, pl.GetPoint2dAt(i).X); P(20, pl.GetPoint2dAt(i).Y); if (pl.GetBulgeAt(i) != 0) P(42, pl.GetBulgeAt(i)); }
-                }
-                if (t != null)
-                {
-                    Pt(P, 10, t.Position); P(40, t.Height); P(1, t.TextString);
-                    if (t.Rotation != 0) P(50, t.Rotation * 180 / Math.PI);
-                    if (t.WidthFactor != 1) P(41, t.WidthFactor);
-                    if (!t.IsDefaultAlignment) { P(72, (int)t.HorizontalMode); P(73, (int)t.VerticalMode); Pt(P, 11, t.AlignmentPoint); }
-                }
-                if (m != null)
-                {
-                    Pt(P, 10, m.Location); P(40, m.TextHeight); P(41, m.Width); P(71, (int)m.Attachment);
-                    if (m.Rotation != 0) P(50, m.Rotation * 180 / Math.PI);
-                    P(1, m.Contents);
-                }
+            string type = e.GetRXClass().DxfName;
+            if (!(e is Line || e is Arc || e is Circle || e is Polyline || e is DBText || e is MText || e is BlockReference || e is Spline || e is Ellipse)) return;
+            P(0, type); P(5, e.Handle); P(8, e.Layer);
+            if (e.Color.IsByAci || e.Color.IsByBlock) P(62, e.Color.ColorIndex);
+            else if (!e.Color.IsByLayer) P(420, (e.Color.Red << 16) | (e.Color.Green << 8) | e.Color.Blue);
+            var l = e as Line; var a = e as Arc; var ci = e as Circle; var pl = e as Polyline; var t = e as DBText; var m = e as MText; var br = e as BlockReference;
+            if (br != null)
+            {
+                P(2, br.Name); Pt(P, 10, br.Position);
+                if (br.ScaleFactors.X != 1 || br.ScaleFactors.Y != 1) { P(41, br.ScaleFactors.X); P(42, br.ScaleFactors.Y); P(43, br.ScaleFactors.Z); }
+                if (br.Rotation != 0) P(50, br.Rotation * 180 / Math.PI);
+            }
+            var sp = e as Spline; var el = e as Ellipse;
+            if (sp != null)
+            {
+                P(70, sp.IsClosed ? 1 : 0); P(71, sp.Degree); P(72, sp.Knots.Count); P(73, sp.Ctrl.Count);
+                foreach (double k in sp.Knots) P(40, k);
+                foreach (Point3d c in sp.Ctrl) Pt(P, 10, c);
+            }
+            if (el != null) { Pt(P, 10, el.Center); Pt(P, 11, Point3d.Origin + el.MajorAxis); P(40, el.RadiusRatio); P(41, el.StartParam); P(42, el.EndParam); }
+            if (l != null) { Pt(P, 10, l.StartPoint); Pt(P, 11, l.EndPoint); }
+            if (ci != null) { Pt(P, 10, ci.Center); P(40, ci.Radius); }
+            if (a != null) { Pt(P, 10, a.Center); P(40, a.Radius); P(50, a.StartAngle * 180 / Math.PI); P(51, a.EndAngle * 180 / Math.PI); }
+            if (pl != null)
+            {
+                P(90, pl.NumberOfVertices); P(70, pl.Closed ? 1 : 0);
+                if (pl.Elevation != 0) P(38, pl.Elevation);
+                if (pl.ConstantWidth != 0) P(43, pl.ConstantWidth);
+                for (int i = 0; i < pl.NumberOfVertices; i++) { P(10, pl.GetPoint2dAt(i).X); P(20, pl.GetPoint2dAt(i).Y); if (pl.GetBulgeAt(i) != 0) P(42, pl.GetBulgeAt(i)); }
+            }
+            if (t != null)
+            {
+                Pt(P, 10, t.Position); P(40, t.Height); P(1, t.TextString);
+                if (t.Rotation != 0) P(50, t.Rotation * 180 / Math.PI);
+                if (t.WidthFactor != 1) P(41, t.WidthFactor);
+                if (!t.IsDefaultAlignment) { P(72, (int)t.HorizontalMode); P(73, (int)t.VerticalMode); Pt(P, 11, t.AlignmentPoint); }
+            }
+            if (m != null)
+            {
+                Pt(P, 10, m.Location); P(40, m.TextHeight); P(41, m.Width); P(71, (int)m.Attachment);
+                if (m.Rotation != 0) P(50, m.Rotation * 180 / Math.PI);
+                P(1, m.Contents);
+            }
         }
 
         static void Pt(Action<int, object> P, int code, Point3d p) { P(code, p.X); P(code + 10, p.Y); P(code + 20, p.Z); }
