@@ -83,6 +83,16 @@ const char* U8(const char16_t* s)
     return t;
 }
 
+void box_add(AcBox* b, AcBox x)
+{
+    if (!x.valid) return;
+    if (!b->valid) { *b = x; return; }
+    if (x.minx < b->minx) b->minx = x.minx;
+    if (x.miny < b->miny) b->miny = x.miny;
+    if (x.maxx > b->maxx) b->maxx = x.maxx;
+    if (x.maxy > b->maxy) b->maxy = x.maxy;
+}
+
 int eq16(const char16_t* a, const char16_t* b)
 {
     while (*a && *a == *b) a++, b++;

@@ -20,6 +20,8 @@ const char16_t* W(const char* s);
 /* UTF-16 text from the host as UTF-8 for out_f's %s; the result lives until eight more calls. */
 const char* U8(const char16_t* s);
 
+/* Grows b to hold x; a box with valid 0 adds nothing. */
+void box_add(AcBox* b, AcBox x);
 /* 1 when two UTF-16 strings are the same. */
 int eq16(const char16_t* a, const char16_t* b);
 /* A malloc'd copy of a UTF-16 string (NULL reads as ""). */

@@ -83,13 +83,7 @@ static const char* aci_name(int aci)
 static AcBox box_of(const Ents* l)
 {
     AcBox b = { 0 };
-    for (int i = 0; i < l->hs.n; i++) {
-        const AcBox* x = &l->v[i].box;
-        if (!x->valid) continue;
-        if (!b.valid) { b = *x; continue; }
-        b.minx = fmin(b.minx, x->minx); b.miny = fmin(b.miny, x->miny);
-        b.maxx = fmax(b.maxx, x->maxx); b.maxy = fmax(b.maxy, x->maxy);
-    }
+    for (int i = 0; i < l->hs.n; i++) box_add(&b, l->v[i].box);
     return b;
 }
 

@@ -130,15 +130,6 @@ ACEXPORT int AcuteCad_RunUnfold90(const AcHostVtbl* h, void* ctx, UnfoldInfoBloc
 typedef struct Item { char16_t* handle; AcBox box; AcPt* pts; int n, closed, part; } Item;
 typedef struct Items { Item* v; int n, cap; double tol; } Items;
 
-static void grow(AcBox* b, double x, double y)
-{
-    if (!b->valid) { b->minx = b->maxx = x; b->miny = b->maxy = y; b->valid = 1; return; }
-    if (x < b->minx) b->minx = x;
-    if (x > b->maxx) b->maxx = x;
-    if (y < b->miny) b->miny = y;
-    if (y > b->maxy) b->maxy = y;
-}
-
 /* The item of a handle; a block reference's curves all come under the reference's handle. */
 static Item* item_of(Items* l, const char16_t* handle)
 {
@@ -156,8 +147,7 @@ static void add_curve(void* self, const AcCurveIn* c)
     double t = ((Items*)self)->tol;
     for (int i = 0; i < c->nPts; i++) {
         it->pts[it->n++] = c->pts[i];
-        grow(&it->box, c->pts[i].x - t, c->pts[i].y - t);
-        grow(&it->box, c->pts[i].x + t, c->pts[i].y + t);
+        box_add(&it->box, (AcBox){ c->pts[i].x - t, c->pts[i].y - t, c->pts[i].x + t, c->pts[i].y + t, 1 });
     }
     it->closed = it->n == c->nPts && c->closed;
 }
@@ -166,8 +156,7 @@ static void add_other(void* self, const AcOtherIn* e)
 {
     if (!e->box.valid) return;
     Item* it = item_of(self, e->handle);
-    grow(&it->box, e->box.minx, e->box.miny);
-    grow(&it->box, e->box.maxx, e->box.maxy);
+    box_add(&it->box, e->box);
 }
 
 /* Groups reported by GetGroups: each names the items that belong to one part. */
@@ -241,10 +230,8 @@ int nest_collect(const AcHostVtbl* h, void* ctx, int grouped, NestPart** out, Ac
     for (int i = 0; i < l.n; i++) {
         NestPart* q = &p[l.v[i].part];
         hs_add(&q->hs, l.v[i].handle);
-        grow(&q->box, l.v[i].box.minx, l.v[i].box.miny);
-        grow(&q->box, l.v[i].box.maxx, l.v[i].box.maxy);
-        grow(all, l.v[i].box.minx, l.v[i].box.miny);
-        grow(all, l.v[i].box.maxx, l.v[i].box.maxy);
+        box_add(&q->box, l.v[i].box);
+        box_add(all, l.v[i].box);
         q->copies = 1;
         free(l.v[i].handle); free(l.v[i].pts);
     }

@@ -97,22 +97,12 @@ static const char16_t* att_of(const Ents* l, const char16_t* ref, const char* ta
     return NULL;
 }
 
-static void grow(AcBox* b, AcBox x)
-{
-    if (!x.valid) return;
-    if (!b->valid) { *b = x; return; }
-    if (x.minx < b->minx) b->minx = x.minx;
-    if (x.miny < b->miny) b->miny = x.miny;
-    if (x.maxx > b->maxx) b->maxx = x.maxx;
-    if (x.maxy > b->maxy) b->maxy = x.maxy;
-}
-
 /* Handles of the selected entities (attributes left out) and the box around them. */
 static void handles_of(const Ents* l, Handles* hs, AcBox* box)
 {
     *box = (AcBox){ 0 };
     for (int i = 0; i < l->n; i++)
-        if (l->v[i].kind != KIND_ATTRIB) { hs_add(hs, l->v[i].handle); grow(box, l->v[i].box); }
+        if (l->v[i].kind != KIND_ATTRIB) { hs_add(hs, l->v[i].handle); box_add(box, l->v[i].box); }
 }
 
 #define HV(hs) ((const char16_t* const*)(hs).v)
@@ -781,7 +771,7 @@ static int batch_pdf(const AcHostVtbl* h, void* ctx, Out* o)
         Ents l = { 0 };
         AcBox box = { 0 };
         ents_get(h, ctx, Q_ALL, "", "", &l);
-        for (int k = 0; k < l.n; k++) grow(&box, l.v[k].box);
+        for (int k = 0; k < l.n; k++) box_add(&box, l.v[k].box);
         ents_free(&l);
         char pdf[1100];
         snprintf(pdf, sizeof pdf, "%s", files[i]);
@@ -809,7 +799,7 @@ static int merge_drawings(const AcHostVtbl* h, void* ctx, Out* o)
     Ents l = { 0 };
     AcBox ext = { 0 };
     ents_get(h, ctx, Q_ALL, "", "", &l);
-    for (int k = 0; k < l.n; k++) grow(&ext, l.v[k].box);
+    for (int k = 0; k < l.n; k++) box_add(&ext, l.v[k].box);
     ents_free(&l);
     double gap = ext.valid ? fmax(ext.maxx - ext.minx, ext.maxy - ext.miny) / 20 : 10;
     double x = ext.valid ? ext.maxx + gap : 0, y = ext.valid ? ext.miny : 0;
@@ -848,7 +838,7 @@ static void seg_box(AcChainSeg g, AcBox* b)
     double r = hypot(g.a.x - cx, g.a.y - cy), a0 = atan2(g.a.y - cy, g.a.x - cx);
     for (int j = 0; j <= 16; j++) {
         AcPt q = g.bulge == 0 || j == 0 ? (j < 8 ? g.a : g.b) : (AcPt){ cx + r * cos(a0 + th * j / 16), cy + r * sin(a0 + th * j / 16) };
-        grow(b, (AcBox){ q.x, q.y, q.x, q.y, 1 });
+        box_add(b, (AcBox){ q.x, q.y, q.x, q.y, 1 });
     }
 }
 
