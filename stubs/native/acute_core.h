@@ -31,6 +31,8 @@ char16_t* dup16(const char16_t* s);
 typedef struct Handles { char16_t** v; int n, cap; } Handles;
 void hs_add(Handles* h, const char16_t* s);
 void hs_free(Handles* h);
+/* A list's handles as the table's handle arrays take them. */
+#define HV(hs) ((const char16_t* const*)(hs).v)
 /* An AcHandleSink's addHandle for a Handles list (self = the list). */
 void hs_sink(void* self, const char16_t* handle);
 

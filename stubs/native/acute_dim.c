@@ -759,7 +759,7 @@ static int one_to_one(T* t, int geom, Dim* d, int n)
             while (j < hs.n && !eq16(hs.v[j], d[i].h)) j++;
             if (j == hs.n) hs_add(&hs, d[i].h);
         }
-        if (ok && !t->h->ScaleEntities(t->c, (const char16_t* const*)hs.v, hs.n, &b, f)) ok = no(t, "宿主没有缩放这些对象。");
+        if (ok && !t->h->ScaleEntities(t->c, HV(hs), hs.n, &b, f)) ok = no(t, "宿主没有缩放这些对象。");
         if (!ok) { hs_free(&hs); return 0; }
     }
     int k = 0;
@@ -787,7 +787,7 @@ static int check(T* t, Dim* d, int n)
         val(t, "%s 显示 %s 实测 %s", U8(d[i].h), fixed ? U8(d[i].t) : N(d[i].m * d[i].lf), N(d[i].m));
     }
     if (hs.n) {
-        t->h->Select(t->c, (const char16_t* const*)hs.v, hs.n);
+        t->h->Select(t->c, HV(hs), hs.n);
         out_f(t->o, "%s：%d 个标注里 %d 个显示的不是实测值（已选中）：%s。", t->name, n, hs.n, t->vals);
     } else out_f(t->o, "%s：%d 个标注显示的都是实测值。", t->name, n);
     hs_free(&hs);

@@ -41,8 +41,6 @@ static void ents_free(Ents* l)
     l->v = NULL; l->cap = 0;
 }
 
-static const char16_t* const* HV(const Handles* h) { return (const char16_t* const*)h->v; }
-
 static int same16(const char16_t* a, const char16_t* b)
 {
     for (;; a++, b++) {
@@ -155,7 +153,7 @@ static int move_to(const AcHostVtbl* h, void* ctx, Handles* hs, const char* laye
 {
     if (hs->n == 0) return 0;
     if (aci) { h->EnsureLayer(ctx, W(layer), aci); h->SetLayerColor(ctx, W(layer), aci); }
-    return h->SetEntityLayer(ctx, HV(hs), hs->n, W(layer), 1);
+    return h->SetEntityLayer(ctx, HV(*hs), hs->n, W(layer), 1);
 }
 
 /* Texts go to textLayer when one is given, everything else to layer; a layer with a colour is
@@ -193,8 +191,8 @@ static int isolate_layers(const AcHostVtbl* h, void* ctx, Out* o)
     }
     AcLayerEdit on = { sizeof on, kLyOn | kLyThaw | kLyCurrent, 0, NULL, 1 };
     AcLayerEdit off = { sizeof off, kLyOthers | kLyOn, 0, NULL, 0 };
-    h->EditLayers(ctx, HV(&keep), keep.n, &on);
-    int n = h->EditLayers(ctx, HV(&keep), keep.n, &off);
+    h->EditLayers(ctx, HV(keep), keep.n, &on);
+    int n = h->EditLayers(ctx, HV(keep), keep.n, &off);
     out_f(o, "图层隔离：留下");
     for (int k = 0; k < keep.n; k++) out_f(o, "%s「%s」", k ? "、" : "", U8(keep.v[k]));
     out_f(o, "，其余 %d 个图层已关闭，当前层是「%s」。", n, U8(keep.v[0]));
@@ -209,7 +207,7 @@ static int all_layers_on(const AcHostVtbl* h, void* ctx, Out* o)
     AcNameSink s = { &names, hs_sink };
     if (!h->GetLayerNames(ctx, &s) || names.n == 0) { out_f(o, "打开全部图层：读不到图层表。"); hs_free(&names); return 0; }
     AcLayerEdit on = { sizeof on, kLyOn | kLyThaw, 0, NULL, 1 };
-    int n = h->EditLayers(ctx, HV(&names), names.n, &on);
+    int n = h->EditLayers(ctx, HV(names), names.n, &on);
     out_f(o, "打开全部图层：%d 个图层都已打开、解冻。", n);
     hs_free(&names);
     return n > 0;
@@ -225,7 +223,7 @@ static int quick_select(const AcHostVtbl* h, void* ctx, Out* o)
     }
     Ents l = { 0 };
     get_ents(h, ctx, kQAll, "", NULL, layer, NULL, 0, &l);
-    if (l.hs.n) h->Select(ctx, HV(&l.hs), l.hs.n);
+    if (l.hs.n) h->Select(ctx, HV(l.hs), l.hs.n);
     out_f(o, "快速选择：图层「%s」上选中 %d 个对象。", U8(layer), l.hs.n);
     ents_free(&l);
     return 1;
@@ -234,7 +232,7 @@ static int quick_select(const AcHostVtbl* h, void* ctx, Out* o)
 /* 702 and 703 erase what they found. */
 static int erase_found(const AcHostVtbl* h, void* ctx, Out* o, const char* label, Handles* hs, const char* what)
 {
-    if (!h->Erase(ctx, HV(hs), hs->n)) { out_f(o, "%s：%d 个%s一个也没删掉。", label, hs->n, what); return 0; }
+    if (!h->Erase(ctx, HV(*hs), hs->n)) { out_f(o, "%s：%d 个%s一个也没删掉。", label, hs->n, what); return 0; }
     out_f(o, "%s：删掉 %d 个%s。", label, hs->n, what);
     return 1;
 }

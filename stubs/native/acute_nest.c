@@ -308,7 +308,7 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
                 x = gap; y = gap; rowH = 0;
             }
             /* Turned 90° about the origin, the box's low corner is (-maxy, minx). */
-            AcPlaceOrder po = { (const char16_t* const*)p->hs.v, p->hs.n, { sheet.x + x, sheet.y + y }, turned ? 90 : 0, 0,
+            AcPlaceOrder po = { HV(p->hs), p->hs.n, { sheet.x + x, sheet.y + y }, turned ? 90 : 0, 0,
                                 { turned ? -p->box.maxy : p->box.minx, turned ? p->box.minx : p->box.miny } };
             if (!h->PlaceCopy(ctx, &po, NULL)) continue;
             x += w + gap;

@@ -105,8 +105,6 @@ static void handles_of(const Ents* l, Handles* hs, AcBox* box)
         if (l->v[i].kind != KIND_ATTRIB) { hs_add(hs, l->v[i].handle); box_add(box, l->v[i].box); }
 }
 
-#define HV(hs) ((const char16_t* const*)(hs).v)
-
 /* printf-style text appended to a report kept until its counts are known. */
 static void cat(char* b, size_t cap, const char* fmt, ...)
 {

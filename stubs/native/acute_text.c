@@ -242,7 +242,7 @@ static int txt_lines(const AcHostVtbl* h, void* ctx, Out* o)
         for (int k = 0; k < src.n; k++) seen |= eq16(src.v[k], t->handle);
         if (!seen) hs_add(&src, t->handle);
     }
-    h->Erase(ctx, (const char16_t* const*)src.v, src.n);
+    h->Erase(ctx, HV(src), src.n);
     h->EndEdit(ctx, 1);
     out_f(o, "炸字成线：%d 个文字变成 %d 条多段线。", src.n, lines);
     hs_free(&src); ents_free(&g);
@@ -386,7 +386,7 @@ static int txt_find(const AcHostVtbl* h, void* ctx, Out* o)
     int ok = hit.n > 0;
     if (!ok) out_f(o, "按文字查找：图里 %d 个文字都不含“%s”。", l.n, U8(key));
     else {
-        h->Select(ctx, (const char16_t* const*)hit.v, hit.n);
+        h->Select(ctx, HV(hit), hit.n);
         if (box.valid) h->ZoomTo(ctx, &box);
         out_f(o, "按文字查找：“%s”找到 %d 个文字（%s），已选中。", U8(key), hit.n, hlist(&hit));
     }
@@ -426,12 +426,12 @@ static int line_dup(const AcHostVtbl* h, void* ctx, Out* o)
     if (!dup.n) out_f(o, "查找重复线：%d 条线里没有重复的。", l.n);
     else {
         char16_t kw[16];
-        h->Select(ctx, (const char16_t* const*)dup.v, dup.n);
+        h->Select(ctx, HV(dup), dup.n);
         out_f(o, "查找重复线：%d 条线里 %d 条重复（%s）", l.n, dup.n, hlist(&dup));
         if (!h->AskKeyword(ctx, W("删掉重复的线吗 [删除(D)/保留(K)]"), W("Delete Keep"), W("Keep"), kw, 16)) {
             out_f(o, "，已选中；删不删已取消。");
             ok = 0;
-        } else if (!strcmp(U8(kw), "Delete") && h->Erase(ctx, (const char16_t* const*)dup.v, dup.n)) out_f(o, "，已删除。");
+        } else if (!strcmp(U8(kw), "Delete") && h->Erase(ctx, HV(dup), dup.n)) out_f(o, "，已删除。");
         else out_f(o, "，已选中。");
     }
     hs_free(&dup); ents_free(&l);
@@ -483,7 +483,7 @@ static int join(const AcHostVtbl* h, void* ctx, Out* o)
             e.layer = W(""); e.color = -1; e.match = part.v[0]; e.segs = c; e.nSegs = n;
             e.closed = same_pt(c[0].a, c[n - 1].b, tol);
             if (h->CreateEnt(ctx, &e, made, 64)) {
-                h->Erase(ctx, (const char16_t* const*)part.v, part.n);
+                h->Erase(ctx, HV(part), part.n);
                 chains++; used_n += part.n;
             }
         }
@@ -747,7 +747,7 @@ static int chk_close(const AcHostVtbl* h, void* ctx, Out* o)
     }
     if (!open.n) out_f(o, "检查闭合：%d 条线都闭合。", l.n);
     else {
-        h->Select(ctx, (const char16_t* const*)open.v, open.n);
+        h->Select(ctx, HV(open), open.n);
         out_f(o, "检查闭合：%d 条线里 %d 条不闭合（%s），已选中。", l.n, open.n, hlist(&open));
     }
     hs_free(&open); ents_free(&l);
@@ -782,7 +782,7 @@ static int force_explode(const AcHostVtbl* h, void* ctx, Out* o)
     Handles all = { 0 }, parts = { 0 };
     AcHandleSink sink = { &parts, hs_sink };
     handles_of(&l, &all);
-    int groups = h->DissolveGroups(ctx, (const char16_t* const*)all.v, all.n);
+    int groups = h->DissolveGroups(ctx, HV(all), all.n);
     for (int i = 0; i < l.n; i++) {
         int k = l.v[i].kind;
         if (k == 1 || k == 2 || k == 3 || k == 9 || k == 13 || k == 17) continue;
@@ -848,7 +848,7 @@ static int turn(const AcHostVtbl* h, void* ctx, int tool, Out* o)
     double m[6] = { c, -s, s, c, b.x - (c * b.x - s * b.y), b.y - (s * b.x + c * b.y) };
     Handles all = { 0 };
     handles_of(&l, &all);
-    int n = h->TransformEnts(ctx, (const char16_t* const*)all.v, all.n, m);
+    int n = h->TransformEnts(ctx, HV(all), all.n, m);
     if (tool == 515) out_f(o, "摆正：%d 个对象绕 (%g,%g) 转了 %g°，参考边摆成%s。", n, b.x, b.y, a * DEG,
                            fabs(sin(to)) < 0.5 ? "水平" : "竖直");
     else out_f(o, "两点旋转：%d 个对象绕 (%g,%g) 转了 %g°。", n, b.x, b.y, a * DEG);
@@ -888,7 +888,7 @@ static int dim_drive(const AcHostVtbl* h, void* ctx, Out* o)
     AcPt c1 = { box.minx - 1, box.miny - 1 }, c2 = { box.maxx + 1, box.maxy + 1 };
     if (fabs(ux) >= fabs(uy)) { if (k->p2.x > mid.x) c1.x = mid.x; else c2.x = mid.x; }
     else { if (k->p2.y > mid.y) c1.y = mid.y; else c2.y = mid.y; }
-    int n = h->StretchEnts(ctx, (const char16_t* const*)all.v, all.n, &c1, &c2, &disp);
+    int n = h->StretchEnts(ctx, HV(all), all.n, &c1, &c2, &disp);
     out_f(o, "尺寸驱动：尺寸 %g 改成 %g，拉伸了 %d 个对象。", k->measurement, v, n);
     hs_free(&all); ents_free(&d); ents_free(&l);
     return n > 0;
@@ -935,7 +935,7 @@ static int erase_path(const AcHostVtbl* h, void* ctx, Out* o)
     Handles all = { 0 };
     get_ents(h, ctx, 512, "", "", p, n, &l);
     handles_of(&l, &all);
-    int ok = all.n > 0 && h->Erase(ctx, (const char16_t* const*)all.v, all.n);
+    int ok = all.n > 0 && h->Erase(ctx, HV(all), all.n);
     if (ok) out_f(o, "路径擦除：%d 点的路径擦掉 %d 个对象（%s）。", n, all.n, hlist(&all));
     else out_f(o, "路径擦除：路径没碰到任何对象。");
     hs_free(&all); ents_free(&l);
