@@ -74,6 +74,8 @@ namespace Autodesk.AutoCAD.DatabaseServices
             foreach (ObjectId id in def)
             {
                 var e = (Entity)((Entity)id.Object).Clone();
+                // Scaled unlike in X and Y, a circle or arc comes out as an ellipse or elliptical arc.
+                if (!t.UniformXY && (e is Circle || e is Arc)) e = Ellipse.Of(e);
                 e.TransformBy(t);
                 into.Add(e);
             }

@@ -556,10 +556,23 @@ namespace Autodesk.AutoCAD.DatabaseServices
         internal override double Span(Seg s) { return (_p1 - _p0) / Pieces; }
         public override Point3d StartPoint { get { return At(_p0); } }
         public override Point3d EndPoint { get { return At(_p1); } }
+        /// <summary>Any affine map: the images of the two half-axes are conjugate; the new major one lies at
+        /// the parameter t0 where their sum is longest, and a mirror turns the parameter's direction.</summary>
         public override void TransformBy(Matrix3d m)
         {
-            if (!m.UniformXY) throw new Runtime.Exception("eCannotScaleNonUniformly");
-            MajorAxis = MajorAxis.TransformBy(m); Center = Center.TransformBy(m);
+            Vector3d a = MajorAxis.TransformBy(m), b = MinorAxis.TransformBy(m);
+            double ab = a.X * b.X + a.Y * b.Y, t0 = 0.5 * Math.Atan2(2 * ab, a.Length * a.Length - b.Length * b.Length), p0 = _p0;
+            Vector3d u = a * Math.Cos(t0) + b * Math.Sin(t0), v = b * Math.Cos(t0) + a * -Math.Sin(t0);
+            Center = Center.TransformBy(m); MajorAxis = u; RadiusRatio = v.Length / u.Length;
+            if (m.Mirrors) { _p0 = t0 - _p1; _p1 = t0 - p0; } else { _p0 -= t0; _p1 -= t0; }
+        }
+        /// <summary>The ellipse that a circle or arc is, with its properties.</summary>
+        internal static Ellipse Of(Entity e)
+        {
+            var a = e as Arc; var c = e as Circle;
+            var l = a != null ? new Ellipse(a.Center, a.Normal, Vector3d.XAxis * a.Radius, 1, a.StartAngle, a.EndAngle)
+                              : new Ellipse(c.Center, c.Normal, Vector3d.XAxis * c.Radius, 1, 0, 2 * Math.PI);
+            l.SetPropertiesFrom(e); return l;
         }
         internal override string Describe() { return "center " + P(Center) + " major axis " + F(MajorAxis.Length) + " ratio " + F(RadiusRatio); }
     }

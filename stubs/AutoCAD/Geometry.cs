@@ -45,6 +45,7 @@ namespace Autodesk.AutoCAD.Geometry
         public Vector3d CrossProduct(Vector3d v) { return new Vector3d(Y * v.Z - Z * v.Y, Z * v.X - X * v.Z, X * v.Y - Y * v.X); }
         public Vector3d TransformBy(Matrix3d m) { return m.Apply(new Point3d(X, Y, Z)) - m.Apply(Point3d.Origin); }
         public static Vector3d operator *(Vector3d v, double k) { return new Vector3d(v.X * k, v.Y * k, v.Z * k); }
+        public static Vector3d operator +(Vector3d a, Vector3d b) { return new Vector3d(a.X + b.X, a.Y + b.Y, a.Z + b.Z); }
     }
 
     /// <summary>Row-major 4x4 matrix; translation in elements 3, 7 and 11.</summary>

@@ -73,7 +73,7 @@ namespace Acute.Panel.Tests
             {
                 var s = new Sheet(h);
                 h.Lock("BEND");
-                AnswerColor("3");
+                AnswerColor("0,250,0");
                 Session.Type(Hs(s.Plate, s.Hole1, s.Bend));
                 DimCommands.AcuteColor();
                 Assert.Equal(new[] { 3, 3, 256, 256 }, new[] { s.Plate, s.Hole1, s.Hole2, s.Bend }.Select(i => (int)h.Open<Entity>(i).ColorIndex));

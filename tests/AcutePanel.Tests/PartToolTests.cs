@@ -287,13 +287,14 @@ namespace Acute.Panel.Tests
         {
             using (var h = new Host())
             {
-                ObjectId r = Rect(h, 10, 10, 100, 50);
-                Session.Type(Hs(r), "2", "0.5", "10,10");
+                Session.Type(Hs(Part(h, 10, 10, 100, 50, 10)), "2", "0.5", "10,10");
                 DimCommands.AcuteXyscale();
-                Assert.Contains("\nXY 缩放：1 个对象以 (10.00, 10.00) 为基点，X 向 ×2、Y 向 ×0.5。\n", h.Output);
-                Extents3d e = Ents(h).Single().GeometricExtents;
+                Assert.Contains("\nXY 缩放：2 个对象以 (10.00, 10.00) 为基点，X 向 ×2、Y 向 ×0.5。\n", h.Output);
+                Extents3d e = Ents(h).OfType<Polyline>().Single().GeometricExtents;
                 Assert.Equal(new Point3d(210, 35, 0), e.MaxPoint);
                 Assert.Equal(new Point3d(10, 10, 0), e.MinPoint);
+                Ellipse hole = Ents(h).OfType<Ellipse>().Single();
+                Assert.Equal((110.0, 22.5, 20.0, 0.25), (hole.Center.X, hole.Center.Y, hole.MajorAxis.Length, Math.Round(hole.RadiusRatio, 9)));
             }
         }
 
