@@ -78,7 +78,10 @@ ACEXPORT int AcuteCad_RunUnfold90(const AcHostVtbl* h, void* ctx, UnfoldInfoBloc
     char16_t why[256] = { 0 };
     if (!h->PickChain(ctx, &sink, why, 256) || s.n == 0) { out_u16(&o, why[0] ? why : W("没选到折弯轮廓。")); free(s.v); return 0; }
     double tol = h->Tolerance(ctx);
-    int left = chain(&s, tol);
+    int n = 0;
+    for (int i = 0; i < s.n; i++) if (!same(s.v[i].a, s.v[i].b, tol)) s.v[n++] = s.v[i];   /* a piece of no length is no piece */
+    s.n = n;
+    int left = n ? chain(&s, tol) : 0;
     if (left > 0) { out_f(&o, "选中的 %d 段连不成一条：有 %d 段和其余的接不上。", s.n + left, left); free(s.v); return 0; }
     int closed = s.n > 1 && same(s.v[s.n - 1].b, s.v[0].a, tol);
     /* Straight lengths run to the sharp corner: an arc of sweep θ and radius R adds R·tan(θ/2) to

@@ -64,7 +64,7 @@ namespace Acute.Panel.Tests
         {
             using (var h = new Host())
             {
-                ObjectId u = Poly(h, false, 0, 50, 0, 0, 100, 0, 100, 50);
+                ObjectId u = Poly(h, false, 100, 50, 100, 0, 0, 0, 0, 0, 0, 50);   // a repeated vertex is no piece
                 Session.Type(Hs(u), "2", "0,-300");
                 Core32Commands.Unfold90();
                 Assert.Contains("\n2 处 90° 折弯，直边合计 200.00，每处扣 2.00，展开长 196.00。", h.Output);
