@@ -131,7 +131,7 @@ ACEXPORT int AcuteCad_RunUnfold90(const AcHostVtbl* h, void* ctx, UnfoldInfoBloc
 
 /* One selected entity: its handle, its box and, for a curve, its sampled outline. */
 typedef struct Item { char16_t* handle; AcBox box; AcPt* pts; int n, closed, part; } Item;
-typedef struct Items { Item* v; int n, cap; double tol; } Items;
+typedef struct Items { Item* v; int n, cap; } Items;
 
 /* The item of a handle; a block reference's curves all come under the reference's handle. */
 static Item* item_of(Items* l, const char16_t* handle)
@@ -147,10 +147,9 @@ static void add_curve(void* self, const AcCurveIn* c)
 {
     Item* it = item_of(self, c->handle);
     it->pts = realloc(it->pts, (it->n + c->nPts) * sizeof *it->pts);
-    double t = ((Items*)self)->tol;
     for (int i = 0; i < c->nPts; i++) {
         it->pts[it->n++] = c->pts[i];
-        box_add(&it->box, (AcBox){ c->pts[i].x - t, c->pts[i].y - t, c->pts[i].x + t, c->pts[i].y + t, 1 });
+        box_add(&it->box, (AcBox){ c->pts[i].x, c->pts[i].y, c->pts[i].x, c->pts[i].y, 1 });
     }
     it->closed = it->n == c->nPts && c->closed;
 }
@@ -205,7 +204,7 @@ static int by_area(const void* a, const void* b)
 
 int nest_collect(const AcHostVtbl* h, void* ctx, int grouped, NestPart** out, AcBox* all)
 {
-    Items l = { .tol = h->Tolerance(ctx) };
+    Items l = { 0 };
     AcSelSink sink = { &l, add_curve, add_other };
     *out = NULL;
     if (!h->GetSelection(ctx, 1, &sink) || l.n == 0) { free(l.v); return 0; }

@@ -110,7 +110,7 @@ namespace Acute.Panel.Tests
                 Circle(h, 750, 650, 20);   // a hole of the tall part: it goes along with it
                 Session.Type("ALL", "1000", "500", "5");
                 NestCommands.AcuteNest();
-                Assert.Contains("\n9 件排进 2 张 1000.00×500.00 的板，间距 5.00。比板大、没排：" + big.Handle + "（1200.02×80.02）。\n（排入 9 件 / 4 种 / 用板 2 张）\n", h.Output);
+                Assert.Contains("\n9 件排进 2 张 1000.00×500.00 的板，间距 5.00。比板大、没排：" + big.Handle + "（1200.00×80.00）。\n（排入 9 件 / 4 种 / 用板 2 张）\n", h.Output);
                 List<Entity> copies = CheckSheets(h, 11, 2, new[] { 2, 7 });
                 Assert.Equal(10, copies.Count);
                 Polyline turned = copies.OfType<Polyline>().Single(p => p.GeometricExtents.MaxPoint.X - p.GeometricExtents.MinPoint.X > 699);

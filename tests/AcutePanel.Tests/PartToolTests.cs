@@ -107,6 +107,7 @@ namespace Acute.Panel.Tests
                 Session.Type(Hs(c), "P");
                 DimCommands.AcuteAutoblk2();
                 Assert.Contains("自动成块：1 个零件做成了 1 个块：P1（参照 " + Ref(h, "P1").Handle + "）。", h.Output);
+                Assert.Equal(new Point3d(0, 100, 0), Ref(h, "P1").Position);
                 Assert.Equal(3, Ents(h).Count);
 
                 Session.Type("ESC");
@@ -276,9 +277,9 @@ namespace Acute.Panel.Tests
                 ObjectId[] a = Part(h, 0, 0, 100, 50, 10);
                 Session.Type("ALL", "2", "3", "10");
                 DimCommands.Ac1113();
-                Assert.Contains("\n智能阵列：2 行 × 3 列，按 100.02×50.02 加间距 10.00 排，加了 5 份副本（每份 2 个对象）。\n", h.Output);
+                Assert.Contains("\n智能阵列：2 行 × 3 列，按 100.00×50.00 加间距 10.00 排，加了 5 份副本（每份 2 个对象）。\n", h.Output);
                 var xs = Ents(h).OfType<Circle>().Select(c => (Math.Round(c.Center.X, 2), Math.Round(c.Center.Y, 2))).OrderBy(p => p).ToList();
-                Assert.Equal(new[] { (50.0, 25.0), (50.0, 85.02), (160.02, 25.0), (160.02, 85.02), (270.04, 25.0), (270.04, 85.02) }, xs);
+                Assert.Equal(new[] { (50.0, 25.0), (50.0, 85.0), (160.0, 25.0), (160.0, 85.0), (270.0, 25.0), (270.0, 85.0) }, xs);
             }
         }
 
