@@ -285,7 +285,7 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
     double step = sw * 1.1;
     AcPt sheet = { all.maxx + sw * 0.1, all.miny };
     double x = gap, y = gap, rowH = 0;
-    int onSheet = 0, sizes = 0;
+    int onSheet = 0, sizes = 0, more = 0;
     double* seen = malloc(2 * n * sizeof *seen);
     char left[512] = "";
     *t = (NestTally){ 0, 0, 1 };
@@ -295,8 +295,10 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
         double w = bw(p), ht = bh(p);
         int fits = w + 2 * gap <= sw && ht + 2 * gap <= sh, turned = !fits && ht + 2 * gap <= sw && w + 2 * gap <= sh;
         if (!fits && !turned) {
-            size_t k = strlen(left);
-            snprintf(left + k, sizeof left - k, "%s%s（%.2f×%.2f）", k ? "、" : "", U8(p->hs.v[0]), w, ht);
+            /* Each entry whole; past the room kept for "等 N 件", only counted. */
+            char e[128];
+            snprintf(e, sizeof e, "%s%s（%.2f×%.2f）", left[0] ? "、" : "", U8(p->hs.v[0]), w, ht);
+            if (!more && strlen(left) + strlen(e) < sizeof left - 32) strcat(left, e); else more++;
             continue;
         }
         if (turned) { double s = w; w = ht; ht = s; }
@@ -323,6 +325,7 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
         while (placedHere && k < sizes && !(fabs(seen[2 * k] - big) < 0.01 && fabs(seen[2 * k + 1] - small) < 0.01)) k++;
         if (placedHere && k == sizes) { seen[2 * sizes] = big; seen[2 * sizes + 1] = small; sizes++; }
     }
+    if (more) snprintf(left + strlen(left), 32, "等 %d 件", more);
     if (onSheet > 0) sheet_done(h, ctx, sheet, sw, sh, t->sheets, onSheet);
     else t->sheets--;
     h->EndEdit(ctx, t->placed > 0);
