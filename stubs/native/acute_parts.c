@@ -188,6 +188,21 @@ static double outline_area(Segs* s)
     return big - rest;
 }
 
+/* The area of a part: its outline's less that of each closed curve within it (RegionOutline unites
+   them all, a hole into the outer loop); -1 when the part forms no region. */
+static double part_area(const AcHostVtbl* h, void* ctx, const Handles* hs)
+{
+    Segs s = { 0 };
+    double a = outline_of(h, ctx, hs, &s) ? outline_area(&s) : -1;
+    for (int k = 1; k < hs->n && a >= 0; k++) {
+        Handles one = { &hs->v[k], 1, 1 };
+        s.n = 0;
+        if (outline_of(h, ctx, &one, &s)) a -= outline_area(&s);
+    }
+    free(s.v);
+    return a;
+}
+
 /* Even-odd test against every segment, arcs taken as 16 chords. */
 static int inside_segs(const Segs* s, double x, double y)
 {
@@ -626,10 +641,8 @@ static int number_regions(const AcHostVtbl* h, void* ctx, Out* o)
     int k = (int)start, numbered = 0;
     h->BeginEdit(ctx);
     for (int i = 0; i < n; i++) {
-        Segs s = { 0 };
-        if (!outline_of(h, ctx, &p[order[i].valid].hs, &s)) continue;
-        double area = outline_area(&s);
-        free(s.v);
+        double area = part_area(h, ctx, &p[order[i].valid].hs);
+        if (area < 0) continue;
         char t[32];
         snprintf(t, sizeof t, "%d", k);
         AcPt at = { (order[i].minx + order[i].maxx) / 2 - th * 0.35 * strlen(t), (order[i].miny + order[i].maxy) / 2 - th / 2 };
@@ -1036,9 +1049,7 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
                 for (int j = 0; j < l.n; j++) if (l.v[j].owner[0] && eq16(l.v[j].owner, e->block)) pl += l.v[j].length;
             } else if (e) pl += e->length;
         }
-        Segs s = { 0 };
-        double a = outline_of(h, ctx, &p[i].hs, &s) ? outline_area(&s) : 0;
-        free(s.v);
+        double a = fmax(part_area(h, ctx, &p[i].hs), 0);
         len += pl * p[i].copies; area += a * p[i].copies; pieces += p[i].copies;
     }
     ents_free(&l);

@@ -241,7 +241,7 @@ namespace Acute.Panel.Tests
                 Part(h, 0, 0, 100, 50, 10); Part(h, 200, 100, 60, 40, 5); Part(h, 0, 100, 80, 80, 20);
                 Session.Type("ALL", "5");
                 DimCommands.AcuteRegno2();
-                Assert.Contains("\n区域编号：5（面积 6400.00）、6（面积 2400.00）、7（面积 5000.00），共 3 个区域。\n", h.Output);
+                Assert.Contains("\n区域编号：5（面积 5143.36）、6（面积 2321.46）、7（面积 4685.84），共 3 个区域。\n", h.Output);
                 var nums = Ents(h, 6).Cast<DBText>().ToList();
                 Assert.Equal(new[] { "5", "6", "7" }, nums.Select(t => t.TextString));
                 Assert.True(Within(nums[0].GeometricExtents, new Extents3d(new Point3d(0, 100, 0), new Point3d(80, 180, 0))));
@@ -428,7 +428,7 @@ namespace Acute.Panel.Tests
 
                 Session.Type(Hs(a) + "," + Hs(b, x3), "2", "300");
                 DimCommands.AcuteQuote();
-                Assert.Contains("\n报价：2 种零件共 4 件，切割长 842.83 mm × 2.00 元/米 = 1.69 元，面积 9800.00 mm² × 300.00 元/平方米 = 2.94 元，合计 4.63 元。\n", h.Output);
+                Assert.Contains("\n报价：2 种零件共 4 件，切割长 842.83 mm × 2.00 元/米 = 1.69 元，面积 9485.84 mm² × 300.00 元/平方米 = 2.85 元，合计 4.53 元。\n", h.Output);
                 Assert.Equal(new[] { a[0], a[1], b }, h.Doc.PickFirst.OrderBy(i => i.Handle.Value));
                 h.Doc.PickFirst = new ObjectId[0];
                 Session.Type("ESC");
