@@ -631,29 +631,29 @@ static int number_regions(const AcHostVtbl* h, void* ctx, Out* o)
     if (n == 0) return 0;
     /* In reading order: the parts' boxes sorted, each carrying its part's index in valid. */
     AcBox* order = malloc(n * sizeof *order);
-    double th = 0;
+    double th = 0, *area = malloc(n * sizeof *area);
     for (int i = 0; i < n; i++) {
         order[i] = p[i].box; order[i].valid = i;
+        area[i] = part_area(h, ctx, &p[i].hs);
         double m = fmin(p[i].box.maxx - p[i].box.minx, p[i].box.maxy - p[i].box.miny) / 4;
-        if (th == 0 || m < th) th = m;
+        if (area[i] >= 0 && (th == 0 || m < th)) th = m;   /* from the outlines only, not texts */
     }
     qsort(order, n, sizeof *order, by_place);
     int k = (int)start, numbered = 0;
     h->BeginEdit(ctx);
     for (int i = 0; i < n; i++) {
-        double area = part_area(h, ctx, &p[order[i].valid].hs);
-        if (area < 0) continue;
+        if (area[order[i].valid] < 0) continue;
         char t[32];
         snprintf(t, sizeof t, "%d", k);
         AcPt at = { (order[i].minx + order[i].maxx) / 2 - th * 0.35 * strlen(t), (order[i].miny + order[i].maxy) / 2 - th / 2 };
         char16_t hd[32];
         if (!h->DrawTextOn(ctx, &at, th, W(t), W(""), hd, 32)) continue;
-        out_f(o, "%s%d（面积 %.2f）", numbered++ ? "、" : "区域编号：", k++, area);
+        out_f(o, "%s%d（面积 %.2f）", numbered++ ? "、" : "区域编号：", k++, area[order[i].valid]);
     }
     h->EndEdit(ctx, numbered > 0);
     if (numbered) out_f(o, "，共 %d 个区域。", numbered);
     else out_f(o, "选中的 %d 个图形都围不成区域。", n);
-    free(order); nest_free(p, n);
+    free(order); free(area); nest_free(p, n);
     return numbered > 0;
 }
 
