@@ -965,9 +965,9 @@ static double box_gap(AcBox a, AcBox b)
 
 /* The selected parts (GetSelection), each with copies as its quantity text says (GetTexts, on
    the same selection): a text inside a part (or a block's attribute) counts for it, a text on
-   its own for the nearest part, and is no part itself. Returns the number of parts; for none,
-   0 with the reason none. */
-static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all, const char* none, Out* o)
+   its own for the nearest part, and is no part itself (its handle added to texts, when given).
+   Returns the number of parts; for none, 0 with the reason none. */
+static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all, Handles* texts, const char* none, Out* o)
 {
     int n = nest_collect(h, ctx, 0, out, all);
     if (n == 0) { out_f(o, "%s", none); return 0; }
@@ -989,7 +989,7 @@ static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* al
         for (int i = 0; i < n; i++) if (label[i] && eq16(p[i].hs.v[0], q.hs.v[k])) at = i;
         for (int i = 0; i < n && at >= 0; i++)
             if (!label[i] && (best < 0 || box_gap(p[i].box, p[at].box) < box_gap(p[best].box, p[at].box))) best = i;
-        if (best >= 0) p[best].copies = q.n[k];
+        if (best >= 0) { p[best].copies = q.n[k]; if (texts) hs_add(texts, q.hs.v[k]); }
     }
     int m = 0;
     for (int i = 0; i < n; i++) {
@@ -1005,7 +1005,7 @@ static int custom_nest(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all, "没选中要套料的零件。", o);
+    int n = collect_qty(h, ctx, &p, &all, NULL, "没选中要套料的零件。", o);
     if (n == 0) return 0;
     if (s_cnest) nest_free(s_cnest, s_ncnest);
     s_cnest = p; s_ncnest = n; s_cnestAll = all;
@@ -1029,17 +1029,17 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all, "没选中要报价的零件。", o);
+    Handles sel = { 0 };   /* the parts and the texts that gave their quantities, kept selected */
+    int n = collect_qty(h, ctx, &p, &all, &sel, "没选中要报价的零件。", o);
     if (n == 0) return 0;
     double pc = 2, pa = 300;
     if (!h->AskReal(ctx, W("切割单价（元/米）"), 2, &pc) || !h->AskReal(ctx, W("材料单价（元/平方米）"), 300, &pa))
-        { nest_free(p, n); out_f(o, "已取消。"); return 0; }
+        { nest_free(p, n); hs_free(&sel); out_f(o, "已取消。"); return 0; }
     /* Cut length: every curve of the part (a block reference's from its definition). */
     Ents l = { 0 };
     ents_get(h, ctx, Q_ALL | Q_BLOCKDEFS, "", "", &l);
     double len = 0, area = 0;
     int pieces = 0;
-    Handles sel = { 0 };
     for (int i = 0; i < n; i++) {
         double pl = 0;
         for (int k = 0; k < p[i].hs.n; k++) {

@@ -429,7 +429,7 @@ namespace Acute.Panel.Tests
                 Session.Type(Hs(a) + "," + Hs(b, x3), "2", "300");
                 DimCommands.AcuteQuote();
                 Assert.Contains("\n报价：2 种零件共 4 件，切割长 842.83 mm × 2.00 元/米 = 1.69 元，面积 9485.84 mm² × 300.00 元/平方米 = 2.85 元，合计 4.53 元。\n", h.Output);
-                Assert.Equal(new[] { a[0], a[1], b }, h.Doc.PickFirst.OrderBy(i => i.Handle.Value));
+                Assert.Equal(new[] { a[0], a[1], b, x3 }, h.Doc.PickFirst.OrderBy(i => i.Handle.Value));
                 h.Doc.PickFirst = new ObjectId[0];
                 Session.Type("ESC");
                 DimCommands.Ac1401();
