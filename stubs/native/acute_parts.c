@@ -771,7 +771,7 @@ static int batch_pdf(const AcHostVtbl* h, void* ctx, Out* o)
     if (!pick_device(h, ctx, "PDF", dev, sizeof dev) || !strstr(dev, "PDF")) { out_f(o, "没有 PDF 打印设备。"); return 0; }
     char** files;
     int n = drawings_in(folder, self, &files);
-    if (n <= 0) { out_f(o, "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
+    if (n <= 0) { out_f(o, n < 0 ? "文件夹 %s 不存在。" : "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
     char p8[64];
     snprintf(p8, sizeof p8, "%s", U8(paper));
     int done = 0;
@@ -805,7 +805,7 @@ static int merge_drawings(const AcHostVtbl* h, void* ctx, Out* o)
     if (!ask_folder(h, ctx, folder, sizeof folder, self, sizeof self)) { out_f(o, "已取消。"); return 0; }
     char** files;
     int n = drawings_in(folder, self, &files);
-    if (n <= 0) { out_f(o, "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
+    if (n <= 0) { out_f(o, n < 0 ? "文件夹 %s 不存在。" : "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
     /* Side by side to the right of what the drawing holds, a twentieth of its width apart. */
     Ents l = { 0 };
     AcBox ext = { 0 };
