@@ -78,7 +78,10 @@ ACEXPORT int AcuteCad_RunUnfold90(const AcHostVtbl* h, void* ctx, UnfoldInfoBloc
     char16_t why[256] = { 0 };
     if (!h->PickChain(ctx, &sink, why, 256) || s.n == 0) { out_u16(&o, why[0] ? why : W("没选到折弯轮廓。")); free(s.v); return 0; }
     double tol = h->Tolerance(ctx);
-    int left = chain(&s, tol);
+    int n = 0;
+    for (int i = 0; i < s.n; i++) if (!same(s.v[i].a, s.v[i].b, tol)) s.v[n++] = s.v[i];   /* a piece of no length is no piece */
+    s.n = n;
+    int left = n ? chain(&s, tol) : 0;
     if (left > 0) { out_f(&o, "选中的 %d 段连不成一条：有 %d 段和其余的接不上。", s.n + left, left); free(s.v); return 0; }
     int closed = s.n > 1 && same(s.v[s.n - 1].b, s.v[0].a, tol);
     /* Straight lengths run to the sharp corner: an arc of sweep θ and radius R adds R·tan(θ/2) to
@@ -128,7 +131,7 @@ ACEXPORT int AcuteCad_RunUnfold90(const AcHostVtbl* h, void* ctx, UnfoldInfoBloc
 
 /* One selected entity: its handle, its box and, for a curve, its sampled outline. */
 typedef struct Item { char16_t* handle; AcBox box; AcPt* pts; int n, closed, part; } Item;
-typedef struct Items { Item* v; int n, cap; double tol; } Items;
+typedef struct Items { Item* v; int n, cap; } Items;
 
 /* The item of a handle; a block reference's curves all come under the reference's handle. */
 static Item* item_of(Items* l, const char16_t* handle)
@@ -144,10 +147,9 @@ static void add_curve(void* self, const AcCurveIn* c)
 {
     Item* it = item_of(self, c->handle);
     it->pts = realloc(it->pts, (it->n + c->nPts) * sizeof *it->pts);
-    double t = ((Items*)self)->tol;
     for (int i = 0; i < c->nPts; i++) {
         it->pts[it->n++] = c->pts[i];
-        box_add(&it->box, (AcBox){ c->pts[i].x - t, c->pts[i].y - t, c->pts[i].x + t, c->pts[i].y + t, 1 });
+        box_add(&it->box, (AcBox){ c->pts[i].x, c->pts[i].y, c->pts[i].x, c->pts[i].y, 1 });
     }
     it->closed = it->n == c->nPts && c->closed;
 }
@@ -202,7 +204,7 @@ static int by_area(const void* a, const void* b)
 
 int nest_collect(const AcHostVtbl* h, void* ctx, int grouped, NestPart** out, AcBox* all)
 {
-    Items l = { .tol = h->Tolerance(ctx) };
+    Items l = { 0 };
     AcSelSink sink = { &l, add_curve, add_other };
     *out = NULL;
     if (!h->GetSelection(ctx, 1, &sink) || l.n == 0) { free(l.v); return 0; }
@@ -283,7 +285,7 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
     double step = sw * 1.1;
     AcPt sheet = { all.maxx + sw * 0.1, all.miny };
     double x = gap, y = gap, rowH = 0;
-    int onSheet = 0, sizes = 0;
+    int onSheet = 0, sizes = 0, more = 0;
     double* seen = malloc(2 * n * sizeof *seen);
     char left[512] = "";
     *t = (NestTally){ 0, 0, 1 };
@@ -293,8 +295,10 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
         double w = bw(p), ht = bh(p);
         int fits = w + 2 * gap <= sw && ht + 2 * gap <= sh, turned = !fits && ht + 2 * gap <= sw && w + 2 * gap <= sh;
         if (!fits && !turned) {
-            size_t k = strlen(left);
-            snprintf(left + k, sizeof left - k, "%s%s（%.2f×%.2f）", k ? "、" : "", U8(p->hs.v[0]), w, ht);
+            /* Each entry whole; past the room kept for "等 N 件", only counted. */
+            char e[128];
+            snprintf(e, sizeof e, "%s%s（%.2f×%.2f）", left[0] ? "、" : "", U8(p->hs.v[0]), w, ht);
+            if (!more && strlen(left) + strlen(e) < sizeof left - 32) strcat(left, e); else more++;
             continue;
         }
         if (turned) { double s = w; w = ht; ht = s; }
@@ -321,6 +325,7 @@ int nest_run(const AcHostVtbl* h, void* ctx, NestPart* parts, int n, AcBox all, 
         while (placedHere && k < sizes && !(fabs(seen[2 * k] - big) < 0.01 && fabs(seen[2 * k + 1] - small) < 0.01)) k++;
         if (placedHere && k == sizes) { seen[2 * sizes] = big; seen[2 * sizes + 1] = small; sizes++; }
     }
+    if (more) snprintf(left + strlen(left), 32, "等 %d 件", more);
     if (onSheet > 0) sheet_done(h, ctx, sheet, sw, sh, t->sheets, onSheet);
     else t->sheets--;
     h->EndEdit(ctx, t->placed > 0);

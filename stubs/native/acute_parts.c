@@ -188,6 +188,21 @@ static double outline_area(Segs* s)
     return big - rest;
 }
 
+/* The area of a part: its outline's less that of each closed curve within it (RegionOutline unites
+   them all, a hole into the outer loop); -1 when the part forms no region. */
+static double part_area(const AcHostVtbl* h, void* ctx, const Handles* hs)
+{
+    Segs s = { 0 };
+    double a = outline_of(h, ctx, hs, &s) ? outline_area(&s) : -1;
+    for (int k = 1; k < hs->n && a >= 0; k++) {
+        Handles one = { &hs->v[k], 1, 1 };
+        s.n = 0;
+        if (outline_of(h, ctx, &one, &s)) a -= outline_area(&s);
+    }
+    free(s.v);
+    return a;
+}
+
 /* Even-odd test against every segment, arcs taken as 16 chords. */
 static int inside_segs(const Segs* s, double x, double y)
 {
@@ -616,31 +631,29 @@ static int number_regions(const AcHostVtbl* h, void* ctx, Out* o)
     if (n == 0) return 0;
     /* In reading order: the parts' boxes sorted, each carrying its part's index in valid. */
     AcBox* order = malloc(n * sizeof *order);
-    double th = 0;
+    double th = 0, *area = malloc(n * sizeof *area);
     for (int i = 0; i < n; i++) {
         order[i] = p[i].box; order[i].valid = i;
+        area[i] = part_area(h, ctx, &p[i].hs);
         double m = fmin(p[i].box.maxx - p[i].box.minx, p[i].box.maxy - p[i].box.miny) / 4;
-        if (th == 0 || m < th) th = m;
+        if (area[i] >= 0 && (th == 0 || m < th)) th = m;   /* from the outlines only, not texts */
     }
     qsort(order, n, sizeof *order, by_place);
     int k = (int)start, numbered = 0;
     h->BeginEdit(ctx);
     for (int i = 0; i < n; i++) {
-        Segs s = { 0 };
-        if (!outline_of(h, ctx, &p[order[i].valid].hs, &s)) continue;
-        double area = outline_area(&s);
-        free(s.v);
+        if (area[order[i].valid] < 0) continue;
         char t[32];
         snprintf(t, sizeof t, "%d", k);
         AcPt at = { (order[i].minx + order[i].maxx) / 2 - th * 0.35 * strlen(t), (order[i].miny + order[i].maxy) / 2 - th / 2 };
         char16_t hd[32];
         if (!h->DrawTextOn(ctx, &at, th, W(t), W(""), hd, 32)) continue;
-        out_f(o, "%s%d（面积 %.2f）", numbered++ ? "、" : "区域编号：", k++, area);
+        out_f(o, "%s%d（面积 %.2f）", numbered++ ? "、" : "区域编号：", k++, area[order[i].valid]);
     }
     h->EndEdit(ctx, numbered > 0);
     if (numbered) out_f(o, "，共 %d 个区域。", numbered);
     else out_f(o, "选中的 %d 个图形都围不成区域。", n);
-    free(order); nest_free(p, n);
+    free(order); free(area); nest_free(p, n);
     return numbered > 0;
 }
 
@@ -758,7 +771,7 @@ static int batch_pdf(const AcHostVtbl* h, void* ctx, Out* o)
     if (!pick_device(h, ctx, "PDF", dev, sizeof dev) || !strstr(dev, "PDF")) { out_f(o, "没有 PDF 打印设备。"); return 0; }
     char** files;
     int n = drawings_in(folder, self, &files);
-    if (n <= 0) { out_f(o, "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
+    if (n <= 0) { out_f(o, n < 0 ? "文件夹 %s 不存在。" : "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
     char p8[64];
     snprintf(p8, sizeof p8, "%s", U8(paper));
     int done = 0;
@@ -792,7 +805,7 @@ static int merge_drawings(const AcHostVtbl* h, void* ctx, Out* o)
     if (!ask_folder(h, ctx, folder, sizeof folder, self, sizeof self)) { out_f(o, "已取消。"); return 0; }
     char** files;
     int n = drawings_in(folder, self, &files);
-    if (n <= 0) { out_f(o, "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
+    if (n <= 0) { out_f(o, n < 0 ? "文件夹 %s 不存在。" : "文件夹 %s 里没有图纸。", folder); names_free(files, 0); return 0; }
     /* Side by side to the right of what the drawing holds, a twentieth of its width apart. */
     Ents l = { 0 };
     AcBox ext = { 0 };
@@ -952,9 +965,9 @@ static double box_gap(AcBox a, AcBox b)
 
 /* The selected parts (GetSelection), each with copies as its quantity text says (GetTexts, on
    the same selection): a text inside a part (or a block's attribute) counts for it, a text on
-   its own for the nearest part, and is no part itself. Returns the number of parts; for none,
-   0 with the reason none. */
-static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all, const char* none, Out* o)
+   its own for the nearest part, and is no part itself (its handle added to texts, when given).
+   Returns the number of parts; for none, 0 with the reason none. */
+static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* all, Handles* texts, const char* none, Out* o)
 {
     int n = nest_collect(h, ctx, 0, out, all);
     if (n == 0) { out_f(o, "%s", none); return 0; }
@@ -976,7 +989,7 @@ static int collect_qty(const AcHostVtbl* h, void* ctx, NestPart** out, AcBox* al
         for (int i = 0; i < n; i++) if (label[i] && eq16(p[i].hs.v[0], q.hs.v[k])) at = i;
         for (int i = 0; i < n && at >= 0; i++)
             if (!label[i] && (best < 0 || box_gap(p[i].box, p[at].box) < box_gap(p[best].box, p[at].box))) best = i;
-        if (best >= 0) p[best].copies = q.n[k];
+        if (best >= 0) { p[best].copies = q.n[k]; if (texts) hs_add(texts, q.hs.v[k]); }
     }
     int m = 0;
     for (int i = 0; i < n; i++) {
@@ -992,7 +1005,7 @@ static int custom_nest(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all, "没选中要套料的零件。", o);
+    int n = collect_qty(h, ctx, &p, &all, NULL, "没选中要套料的零件。", o);
     if (n == 0) return 0;
     if (s_cnest) nest_free(s_cnest, s_ncnest);
     s_cnest = p; s_ncnest = n; s_cnestAll = all;
@@ -1016,17 +1029,17 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
 {
     NestPart* p;
     AcBox all;
-    int n = collect_qty(h, ctx, &p, &all, "没选中要报价的零件。", o);
+    Handles sel = { 0 };   /* the parts and the texts that gave their quantities, kept selected */
+    int n = collect_qty(h, ctx, &p, &all, &sel, "没选中要报价的零件。", o);
     if (n == 0) return 0;
     double pc = 2, pa = 300;
     if (!h->AskReal(ctx, W("切割单价（元/米）"), 2, &pc) || !h->AskReal(ctx, W("材料单价（元/平方米）"), 300, &pa))
-        { nest_free(p, n); out_f(o, "已取消。"); return 0; }
+        { nest_free(p, n); hs_free(&sel); out_f(o, "已取消。"); return 0; }
     /* Cut length: every curve of the part (a block reference's from its definition). */
     Ents l = { 0 };
     ents_get(h, ctx, Q_ALL | Q_BLOCKDEFS, "", "", &l);
     double len = 0, area = 0;
     int pieces = 0;
-    Handles sel = { 0 };
     for (int i = 0; i < n; i++) {
         double pl = 0;
         for (int k = 0; k < p[i].hs.n; k++) {
@@ -1036,9 +1049,7 @@ static int quotation(const AcHostVtbl* h, void* ctx, Out* o)
                 for (int j = 0; j < l.n; j++) if (l.v[j].owner[0] && eq16(l.v[j].owner, e->block)) pl += l.v[j].length;
             } else if (e) pl += e->length;
         }
-        Segs s = { 0 };
-        double a = outline_of(h, ctx, &p[i].hs, &s) ? outline_area(&s) : 0;
-        free(s.v);
+        double a = fmax(part_area(h, ctx, &p[i].hs), 0);
         len += pl * p[i].copies; area += a * p[i].copies; pieces += p[i].copies;
     }
     ents_free(&l);

@@ -107,6 +107,7 @@ namespace Acute.Panel.Tests
                 Session.Type(Hs(c), "P");
                 DimCommands.AcuteAutoblk2();
                 Assert.Contains("自动成块：1 个零件做成了 1 个块：P1（参照 " + Ref(h, "P1").Handle + "）。", h.Output);
+                Assert.Equal(new Point3d(0, 100, 0), Ref(h, "P1").Position);
                 Assert.Equal(3, Ents(h).Count);
 
                 Session.Type("ESC");
@@ -240,7 +241,7 @@ namespace Acute.Panel.Tests
                 Part(h, 0, 0, 100, 50, 10); Part(h, 200, 100, 60, 40, 5); Part(h, 0, 100, 80, 80, 20);
                 Session.Type("ALL", "5");
                 DimCommands.AcuteRegno2();
-                Assert.Contains("\n区域编号：5（面积 6400.00）、6（面积 2400.00）、7（面积 5000.00），共 3 个区域。\n", h.Output);
+                Assert.Contains("\n区域编号：5（面积 5143.36）、6（面积 2321.46）、7（面积 4685.84），共 3 个区域。\n", h.Output);
                 var nums = Ents(h, 6).Cast<DBText>().ToList();
                 Assert.Equal(new[] { "5", "6", "7" }, nums.Select(t => t.TextString));
                 Assert.True(Within(nums[0].GeometricExtents, new Extents3d(new Point3d(0, 100, 0), new Point3d(80, 180, 0))));
@@ -276,9 +277,9 @@ namespace Acute.Panel.Tests
                 ObjectId[] a = Part(h, 0, 0, 100, 50, 10);
                 Session.Type("ALL", "2", "3", "10");
                 DimCommands.Ac1113();
-                Assert.Contains("\n智能阵列：2 行 × 3 列，按 100.02×50.02 加间距 10.00 排，加了 5 份副本（每份 2 个对象）。\n", h.Output);
+                Assert.Contains("\n智能阵列：2 行 × 3 列，按 100.00×50.00 加间距 10.00 排，加了 5 份副本（每份 2 个对象）。\n", h.Output);
                 var xs = Ents(h).OfType<Circle>().Select(c => (Math.Round(c.Center.X, 2), Math.Round(c.Center.Y, 2))).OrderBy(p => p).ToList();
-                Assert.Equal(new[] { (50.0, 25.0), (50.0, 85.02), (160.02, 25.0), (160.02, 85.02), (270.04, 25.0), (270.04, 85.02) }, xs);
+                Assert.Equal(new[] { (50.0, 25.0), (50.0, 85.0), (160.0, 25.0), (160.0, 85.0), (270.0, 25.0), (270.0, 85.0) }, xs);
             }
         }
 
@@ -428,8 +429,8 @@ namespace Acute.Panel.Tests
 
                 Session.Type(Hs(a) + "," + Hs(b, x3), "2", "300");
                 DimCommands.AcuteQuote();
-                Assert.Contains("\n报价：2 种零件共 4 件，切割长 842.83 mm × 2.00 元/米 = 1.69 元，面积 9800.00 mm² × 300.00 元/平方米 = 2.94 元，合计 4.63 元。\n", h.Output);
-                Assert.Equal(new[] { a[0], a[1], b }, h.Doc.PickFirst.OrderBy(i => i.Handle.Value));
+                Assert.Contains("\n报价：2 种零件共 4 件，切割长 842.83 mm × 2.00 元/米 = 1.69 元，面积 9485.84 mm² × 300.00 元/平方米 = 2.85 元，合计 4.53 元。\n", h.Output);
+                Assert.Equal(new[] { a[0], a[1], b, x3 }, h.Doc.PickFirst.OrderBy(i => i.Handle.Value));
                 h.Doc.PickFirst = new ObjectId[0];
                 Session.Type("ESC");
                 DimCommands.Ac1401();
