@@ -55,17 +55,20 @@ static const char* N(double v)
     return s;
 }
 
-/* Adds a value to the run's list for the message. */
+/* Adds a value to the run's list for the message; the first value that does not fit whole ends
+   the list with "…". */
 static void val(T* t, const char* fmt, ...) __attribute__((format(printf, 2, 3)));
 static void val(T* t, const char* fmt, ...)
 {
-    size_t n = strlen(t->vals);
-    if (n && n < sizeof t->vals) n += snprintf(t->vals + n, sizeof t->vals - n, "%s", t->sep);
-    if (n >= sizeof t->vals) return;
+    char v[sizeof t->vals];
+    size_t n = strlen(t->vals), more = strlen("…");
     va_list ap;
     va_start(ap, fmt);
-    vsnprintf(t->vals + n, sizeof t->vals - n, fmt, ap);
+    vsnprintf(v, sizeof v, fmt, ap);
     va_end(ap);
+    if (n >= more && !strcmp(t->vals + n - more, "…")) return;
+    if (n + strlen(t->sep) + strlen(v) + more < sizeof t->vals) snprintf(t->vals + n, sizeof t->vals - n, "%s%s", n ? t->sep : "", v);
+    else strcat(t->vals, "…");
 }
 
 /* The reason a tool stops without a change. */
