@@ -577,7 +577,8 @@ static int reset(T* t, int full, Dim* d, int n)
 }
 
 /* 207 T, 208 TT, 209 Φ, 211 the asked tolerance, 220 the asked prefix and suffix; an affix the
-   text already has is not added again. */
+   text already has is not added again: TT takes the place of a trailing T, and a text that
+   carries Φ (or %%c) anywhere gets no second one. */
 static int affix(T* t, int tool, Dim* d, int n)
 {
     char pre[200] = "", suf[200] = "";
@@ -601,8 +602,9 @@ static int affix(T* t, int tool, Dim* d, int n)
         char base[300], text[704];
         snprintf(base, sizeof base, "%s", d[i].t[0] ? U8(d[i].t) : "<>");
         size_t lb = strlen(base), ls = strlen(suf);
-        snprintf(text, sizeof text, "%s%s%s", strncmp(base, pre, strlen(pre)) ? pre : "", base,
-                 lb >= ls && !strcmp(base + lb - ls, suf) ? "" : suf);
+        if (tool == 208 && lb && base[lb - 1] == 'T' && (lb < 2 || base[lb - 2] != 'T')) base[--lb] = 0;
+        int has = tool == 209 ? strstr(base, pre) || strstr(base, "%%c") || strstr(base, "%%C") : !strncmp(base, pre, strlen(pre));
+        snprintf(text, sizeof text, "%s%s%s", has ? "" : pre, base, lb >= ls && !strcmp(base + lb - ls, suf) ? "" : suf);
         if (t->h->SetDimText(t->c, d[i].h, W(text))) { k++; val(t, "%s", shown(text, N(d[i].m * d[i].lf))); }
     }
     out_f(t->o, "%s：%d 个标注改成 %s。", t->name, k, t->vals);

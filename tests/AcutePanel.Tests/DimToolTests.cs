@@ -242,11 +242,13 @@ namespace Acute.Panel.Tests
             using (var h = new Host())
             {
                 var d = Outline(h, Sample(h));
+                d[1].DimensionText = "2×Φ<>";
                 Run(DimCommands.AcuteDimT, Handle(d[0]));
                 Run(DimCommands.AcuteDimT, Handle(d[0]));
-                Run(DimCommands.AcuteDimPhi, Handle(d[0]));
-                Assert.Equal("Φ<>T", All<Dimension>(h)[0].DimensionText);
-                Assert.Contains("\n标注后加Φ：1 个标注改成 Φ200T。\n", h.Output);
+                Run(DimCommands.AcuteDimPhi, "ALL");
+                Run(DimCommands.AcuteDimTt, Handle(d[0]));
+                Assert.Equal(new[] { "Φ<>TT", "2×Φ<>" }, All<Dimension>(h).Select(x => x.DimensionText));
+                Assert.Contains("\n标注后加Φ：2 个标注改成 Φ200T、2×Φ100。\n", h.Output);
             }
         }
 
