@@ -680,20 +680,25 @@ static int split(T* t, Dim* d, int n)
     return 1;
 }
 
-/* 212: the sum of the values the selected linear dimensions show. */
+/* 212: the sum of the values the selected linear dimensions show; the kinds left out (angular,
+   diameter, radius, arc length) are named. */
 static int sum(T* t, Dim* d, int n)
 {
     double s = 0;
     int k = 0;
+    char left[64] = "";
     t->sep = " + ";
     for (int i = 0; i < n; i++) {
-        if (d[i].kind == 5) continue;
+        const char* kind = d[i].kind == 3 ? "直径" : d[i].kind == 4 ? "半径" : d[i].kind == 5 ? "角度" : d[i].kind == 7 ? "弧长" : NULL;
+        if (kind && !strstr(left, kind)) snprintf(left + strlen(left), sizeof left - strlen(left), "%s%s", *left ? "、" : "", kind);
+        if (kind) continue;
         s += d[i].m * d[i].lf;
         k++;
         val(t, "%s", N(d[i].m * d[i].lf));
     }
-    if (!k) return no(t, "选中的只有角度标注，没有可加的长度。");
-    out_f(t->o, "%s：%d 个标注 %s = %s%s。", t->name, k, t->vals, N(s), k < n ? "（角度标注不计）" : "");
+    if (!k) { out_f(t->o, "%s：选中的只有%s标注，没有可加的长度。", t->name, left); return 0; }
+    out_f(t->o, "%s：%d 个标注 %s = %s", t->name, k, t->vals, N(s));
+    out_f(t->o, *left ? "（%s标注不计）。" : "%s。", left);
     return 1;
 }
 

@@ -325,11 +325,12 @@ namespace Acute.Panel.Tests
         {
             using (var h = new Host())
             {
-                Sample(h);
+                var s = Sample(h);
                 Chain(h);
                 Run(DimCommands.Ac108, "0,0", "200,0", "0,100", "10,10");
+                Run(DimCommands.Ac104, s[1]);
                 Run(DimCommands.AcuteDimSum, "ALL");
-                Assert.Contains("\n标注求和：3 个标注 50 + 100 + 50 = 200（角度标注不计）。\n", h.Output);
+                Assert.Contains("\n标注求和：3 个标注 50 + 100 + 50 = 200（角度、直径标注不计）。\n", h.Output);
                 Run(DimCommands.AcuteDimDel, "ALL");
                 Assert.Empty(All<Dimension>(h));
                 Assert.Equal(4, All<Entity>(h).Count);
