@@ -151,14 +151,14 @@ static void leader(T* t, AcPt on, const char* note)
 
 /* ---- what the host hands over ---- */
 
-typedef struct Dim { char16_t h[32], t[256]; int kind; AcPt p1, p2, tp; double m, rot, sc, lf; } Dim;
+typedef struct Dim { char16_t h[32], t[256], layer[256]; int kind; AcPt p1, p2, tp; double m, rot, sc, lf; } Dim;
 typedef struct Circ { char16_t h[32]; AcPt c; double r, a0, a1; int arc; } Circ;
 typedef struct Ent { char16_t h[32]; int kind, closed, n; AcBox b; AcChainSeg* s; AcPt c; double r, a0, a1; } Ent;
 
 static void add_dim(void* self, const AcDimIn* d)
 {
     Dim* x = push(self, sizeof *x);
-    cp(x->h, d->handle, 32); cp(x->t, d->text, 256);
+    cp(x->h, d->handle, 32); cp(x->t, d->text, 256); cp(x->layer, d->layer, 256);
     x->kind = d->kind; x->p1 = d->p1; x->p2 = d->p2; x->tp = d->textPos;
     x->m = d->measurement; x->rot = d->rotationRad; x->sc = d->scale; x->lf = d->linearFactor;
 }
@@ -538,7 +538,20 @@ static int place(T* t, int tool, Dim* d, int n)
     return 1;
 }
 
-/* 222: erase duplicates, put the rest on the dimension layer, line up those of one direction. */
+/* Where p lies across the direction a. */
+static double across(AcPt p, double a) { return p.y * cos(a) - p.x * sin(a); }
+
+/* 1 when the dimension lines of d and e both lie beyond one side of the four points they measure. */
+static int one_side(const Dim* d, const Dim* e, double a)
+{
+    AcPt q[4] = { d->p1, d->p2, e->p1, e->p2 };
+    double lo = INFINITY, hi = -INFINITY, u = across(d->tp, a), v = across(e->tp, a);
+    for (int k = 0; k < 4; k++) { lo = fmin(lo, across(q[k], a)); hi = fmax(hi, across(q[k], a)); }
+    return (u < lo - EPS && v < lo - EPS) || (u > hi + EPS && v > hi + EPS);
+}
+
+/* 222: erase duplicates, put the rest on the dimension layer, line each up with the first of its
+   direction on the same side of what they measure; the counts are of those that changed. */
 static int tidy(T* t, Dim* d, int n)
 {
     char* gone = calloc(n, 1);
@@ -550,15 +563,15 @@ static int tidy(T* t, Dim* d, int n)
                 && erase1(t, d[i].h)) { gone[i] = 1; dup++; break; }
     for (int i = 0; i < n; i++) {
         if (gone[i]) continue;
-        lay += t->h->SetDimLayer(t->c, d[i].h, W(LAYER));
+        if (!eq16(d[i].layer, W(LAYER))) lay += t->h->SetDimLayer(t->c, d[i].h, W(LAYER));
         for (int j = 0; j < i && dir(&d[i], &a); j++)
-            if (!gone[j] && d[j].kind == d[i].kind && dir(&d[j], &b) && fabs(a - b) < EPS) {
-                lined += t->h->SetDimLinePos(t->c, d[i].h, &d[j].tp);
+            if (!gone[j] && d[j].kind == d[i].kind && dir(&d[j], &b) && fabs(a - b) < EPS && one_side(&d[i], &d[j], a)) {
+                if (fabs(across(d[j].tp, a) - across(d[i].tp, a)) > EPS && t->h->SetDimLinePos(t->c, d[i].h, &d[j].tp)) { lined++; d[i].tp = d[j].tp; }
                 break;
             }
     }
     free(gone);
-    out_f(t->o, "%s：%d 个标注，删了 %d 个重复，%d 个的标注线对齐到同方向的第一个上，%d 个放到%s层。", t->name, n, dup, lined, lay, LAYER);
+    out_f(t->o, "%s：%d 个标注，删了 %d 个重复，%d 个的标注线对齐到同方向、同一侧的第一个上，%d 个放到%s层。", t->name, n, dup, lined, lay, LAYER);
     return 1;
 }
 
