@@ -229,18 +229,22 @@ namespace Acute.Panel.Tests
             using (var h = new Host())
             {
                 var s = new Sheet(h);
+                var pl = h.Open<Polyline>(s.Plate);   // an L: Hole2 in the cut-away corner, two grid holes across its edge
+                pl.SetPointAt(1, new Point2d(212, 0));
+                pl.AddVertexAt(2, new Point2d(212, 82), 0, 0, 0);
+                pl.AddVertexAt(3, new Point2d(300, 82), 0, 0, 0);
                 Session.Type(Hs(s.Plate), "5", "40");
                 DimCommands.AcuteHoles();
                 var holes = Added(h, s).Cast<Circle>().ToList();
-                Assert.Equal(24, holes.Count);
+                Assert.Equal(20, holes.Count);
                 Assert.All(holes, c => Assert.Equal(2.5, c.Radius));
                 Assert.Equal(new[] { 50.0, 90, 130, 170, 210, 250 }, holes.Select(c => c.Center.X).Distinct().OrderBy(x => x));
                 Assert.Equal(new[] { 40.0, 80, 120, 160 }, holes.Select(c => c.Center.Y).Distinct().OrderBy(y => y));
-                Assert.Contains("\n打孔：1 个轮廓里打了 24 个 Φ5 孔，孔距 40。\n", h.Output);
+                Assert.Contains("\n打孔：1 个轮廓里打了 20 个 Φ5 孔，孔距 40。\n", h.Output);
 
                 Session.Type("ALL");
                 DimCommands.AcutePunch();
-                Assert.Contains("\n冲孔率：26 个孔共 1099.56，板面积 60000.00，冲孔率 1.83%。\n", h.Output);
+                Assert.Contains("\n冲孔率：21 个孔共 706.86，板面积 52784.00，冲孔率 1.34%。\n", h.Output);
             }
         }
 
