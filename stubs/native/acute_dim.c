@@ -55,17 +55,20 @@ static const char* N(double v)
     return s;
 }
 
-/* Adds a value to the run's list for the message. */
+/* Adds a value to the run's list for the message; the first value that does not fit whole ends
+   the list with "…". */
 static void val(T* t, const char* fmt, ...) __attribute__((format(printf, 2, 3)));
 static void val(T* t, const char* fmt, ...)
 {
-    size_t n = strlen(t->vals);
-    if (n && n < sizeof t->vals) n += snprintf(t->vals + n, sizeof t->vals - n, "%s", t->sep);
-    if (n >= sizeof t->vals) return;
+    char v[sizeof t->vals];
+    size_t n = strlen(t->vals), more = strlen("…");
     va_list ap;
     va_start(ap, fmt);
-    vsnprintf(t->vals + n, sizeof t->vals - n, fmt, ap);
+    vsnprintf(v, sizeof v, fmt, ap);
     va_end(ap);
+    if (n >= more && !strcmp(t->vals + n - more, "…")) return;
+    if (n + strlen(t->sep) + strlen(v) + more < sizeof t->vals) snprintf(t->vals + n, sizeof t->vals - n, "%s%s", n ? t->sep : "", v);
+    else strcat(t->vals, "…");
 }
 
 /* The reason a tool stops without a change. */
@@ -148,14 +151,14 @@ static void leader(T* t, AcPt on, const char* note)
 
 /* ---- what the host hands over ---- */
 
-typedef struct Dim { char16_t h[32], t[256]; int kind; AcPt p1, p2, tp; double m, rot, sc, lf; } Dim;
+typedef struct Dim { char16_t h[32], t[256], layer[256]; int kind; AcPt p1, p2, tp; double m, rot, sc, lf; } Dim;
 typedef struct Circ { char16_t h[32]; AcPt c; double r, a0, a1; int arc; } Circ;
 typedef struct Ent { char16_t h[32]; int kind, closed, n; AcBox b; AcChainSeg* s; AcPt c; double r, a0, a1; } Ent;
 
 static void add_dim(void* self, const AcDimIn* d)
 {
     Dim* x = push(self, sizeof *x);
-    cp(x->h, d->handle, 32); cp(x->t, d->text, 256);
+    cp(x->h, d->handle, 32); cp(x->t, d->text, 256); cp(x->layer, d->layer, 256);
     x->kind = d->kind; x->p1 = d->p1; x->p2 = d->p2; x->tp = d->textPos;
     x->m = d->measurement; x->rot = d->rotationRad; x->sc = d->scale; x->lf = d->linearFactor;
 }
@@ -535,7 +538,20 @@ static int place(T* t, int tool, Dim* d, int n)
     return 1;
 }
 
-/* 222: erase duplicates, put the rest on the dimension layer, line up those of one direction. */
+/* Where p lies across the direction a. */
+static double across(AcPt p, double a) { return p.y * cos(a) - p.x * sin(a); }
+
+/* 1 when the dimension lines of d and e both lie beyond one side of the four points they measure. */
+static int one_side(const Dim* d, const Dim* e, double a)
+{
+    AcPt q[4] = { d->p1, d->p2, e->p1, e->p2 };
+    double lo = INFINITY, hi = -INFINITY, u = across(d->tp, a), v = across(e->tp, a);
+    for (int k = 0; k < 4; k++) { lo = fmin(lo, across(q[k], a)); hi = fmax(hi, across(q[k], a)); }
+    return (u < lo - EPS && v < lo - EPS) || (u > hi + EPS && v > hi + EPS);
+}
+
+/* 222: erase duplicates, put the rest on the dimension layer, line each up with the first of its
+   direction on the same side of what they measure; the counts are of those that changed. */
 static int tidy(T* t, Dim* d, int n)
 {
     char* gone = calloc(n, 1);
@@ -547,15 +563,15 @@ static int tidy(T* t, Dim* d, int n)
                 && erase1(t, d[i].h)) { gone[i] = 1; dup++; break; }
     for (int i = 0; i < n; i++) {
         if (gone[i]) continue;
-        lay += t->h->SetDimLayer(t->c, d[i].h, W(LAYER));
+        if (!eq16(d[i].layer, W(LAYER))) lay += t->h->SetDimLayer(t->c, d[i].h, W(LAYER));
         for (int j = 0; j < i && dir(&d[i], &a); j++)
-            if (!gone[j] && d[j].kind == d[i].kind && dir(&d[j], &b) && fabs(a - b) < EPS) {
-                lined += t->h->SetDimLinePos(t->c, d[i].h, &d[j].tp);
+            if (!gone[j] && d[j].kind == d[i].kind && dir(&d[j], &b) && fabs(a - b) < EPS && one_side(&d[i], &d[j], a)) {
+                if (fabs(across(d[j].tp, a) - across(d[i].tp, a)) > EPS && t->h->SetDimLinePos(t->c, d[i].h, &d[j].tp)) { lined++; d[i].tp = d[j].tp; }
                 break;
             }
     }
     free(gone);
-    out_f(t->o, "%s：%d 个标注，删了 %d 个重复，%d 个的标注线对齐到同方向的第一个上，%d 个放到%s层。", t->name, n, dup, lined, lay, LAYER);
+    out_f(t->o, "%s：%d 个标注，删了 %d 个重复，%d 个的标注线对齐到同方向、同一侧的第一个上，%d 个放到%s层。", t->name, n, dup, lined, lay, LAYER);
     return 1;
 }
 
@@ -574,7 +590,8 @@ static int reset(T* t, int full, Dim* d, int n)
 }
 
 /* 207 T, 208 TT, 209 Φ, 211 the asked tolerance, 220 the asked prefix and suffix; an affix the
-   text already has is not added again. */
+   text already has is not added again: TT takes the place of a trailing T, and a text that
+   carries Φ (or %%c) anywhere gets no second one. */
 static int affix(T* t, int tool, Dim* d, int n)
 {
     char pre[200] = "", suf[200] = "";
@@ -598,8 +615,9 @@ static int affix(T* t, int tool, Dim* d, int n)
         char base[300], text[704];
         snprintf(base, sizeof base, "%s", d[i].t[0] ? U8(d[i].t) : "<>");
         size_t lb = strlen(base), ls = strlen(suf);
-        snprintf(text, sizeof text, "%s%s%s", strncmp(base, pre, strlen(pre)) ? pre : "", base,
-                 lb >= ls && !strcmp(base + lb - ls, suf) ? "" : suf);
+        if (tool == 208 && lb && base[lb - 1] == 'T' && (lb < 2 || base[lb - 2] != 'T')) base[--lb] = 0;
+        int has = tool == 209 ? strstr(base, pre) || strstr(base, "%%c") || strstr(base, "%%C") : !strncmp(base, pre, strlen(pre));
+        snprintf(text, sizeof text, "%s%s%s", has ? "" : pre, base, lb >= ls && !strcmp(base + lb - ls, suf) ? "" : suf);
         if (t->h->SetDimText(t->c, d[i].h, W(text))) { k++; val(t, "%s", shown(text, N(d[i].m * d[i].lf))); }
     }
     out_f(t->o, "%s：%d 个标注改成 %s。", t->name, k, t->vals);
@@ -675,20 +693,25 @@ static int split(T* t, Dim* d, int n)
     return 1;
 }
 
-/* 212: the sum of the values the selected linear dimensions show. */
+/* 212: the sum of the values the selected linear dimensions show; the kinds left out (angular,
+   diameter, radius, arc length) are named. */
 static int sum(T* t, Dim* d, int n)
 {
     double s = 0;
     int k = 0;
+    char left[64] = "";
     t->sep = " + ";
     for (int i = 0; i < n; i++) {
-        if (d[i].kind == 5) continue;
+        const char* kind = d[i].kind == 3 ? "直径" : d[i].kind == 4 ? "半径" : d[i].kind == 5 ? "角度" : d[i].kind == 7 ? "弧长" : NULL;
+        if (kind && !strstr(left, kind)) snprintf(left + strlen(left), sizeof left - strlen(left), "%s%s", *left ? "、" : "", kind);
+        if (kind) continue;
         s += d[i].m * d[i].lf;
         k++;
         val(t, "%s", N(d[i].m * d[i].lf));
     }
-    if (!k) return no(t, "选中的只有角度标注，没有可加的长度。");
-    out_f(t->o, "%s：%d 个标注 %s = %s%s。", t->name, k, t->vals, N(s), k < n ? "（角度标注不计）" : "");
+    if (!k) { out_f(t->o, "%s：选中的只有%s标注，没有可加的长度。", t->name, left); return 0; }
+    out_f(t->o, "%s：%d 个标注 %s = %s", t->name, k, t->vals, N(s));
+    out_f(t->o, *left ? "（%s标注不计）。" : "%s。", left);
     return 1;
 }
 

@@ -242,11 +242,13 @@ namespace Acute.Panel.Tests
             using (var h = new Host())
             {
                 var d = Outline(h, Sample(h));
+                d[1].DimensionText = "2×Φ<>";
                 Run(DimCommands.AcuteDimT, Handle(d[0]));
                 Run(DimCommands.AcuteDimT, Handle(d[0]));
-                Run(DimCommands.AcuteDimPhi, Handle(d[0]));
-                Assert.Equal("Φ<>T", All<Dimension>(h)[0].DimensionText);
-                Assert.Contains("\n标注后加Φ：1 个标注改成 Φ200T。\n", h.Output);
+                Run(DimCommands.AcuteDimPhi, "ALL");
+                Run(DimCommands.AcuteDimTt, Handle(d[0]));
+                Assert.Equal(new[] { "Φ<>TT", "2×Φ<>" }, All<Dimension>(h).Select(x => x.DimensionText));
+                Assert.Contains("\n标注后加Φ：2 个标注改成 Φ200T、2×Φ100。\n", h.Output);
             }
         }
 
@@ -323,11 +325,12 @@ namespace Acute.Panel.Tests
         {
             using (var h = new Host())
             {
-                Sample(h);
+                var s = Sample(h);
                 Chain(h);
                 Run(DimCommands.Ac108, "0,0", "200,0", "0,100", "10,10");
+                Run(DimCommands.Ac104, s[1]);
                 Run(DimCommands.AcuteDimSum, "ALL");
-                Assert.Contains("\n标注求和：3 个标注 50 + 100 + 50 = 200（角度标注不计）。\n", h.Output);
+                Assert.Contains("\n标注求和：3 个标注 50 + 100 + 50 = 200（角度、直径标注不计）。\n", h.Output);
                 Run(DimCommands.AcuteDimDel, "ALL");
                 Assert.Empty(All<Dimension>(h));
                 Assert.Equal(4, All<Entity>(h).Count);
