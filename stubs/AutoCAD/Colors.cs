@@ -25,13 +25,15 @@ namespace Autodesk.AutoCAD.Colors
         /// <summary>256 by layer, 0 by block, 1..255 by index; a true colour gives the nearest index by RGB.</summary>
         public short ColorIndex { get { return IsByLayer ? (short)256 : IsByBlock ? (short)0 : IsByAci ? _index : Nearest(Red, Green, Blue); } }
 
+        static readonly double[][] Named = { null, new double[] { 255, 0, 0 }, new double[] { 255, 255, 0 }, new double[] { 0, 255, 0 },
+            new double[] { 0, 255, 255 }, new double[] { 0, 0, 255 }, new double[] { 255, 0, 255 }, new double[] { 255, 255, 255 },
+            new double[] { 128, 128, 128 }, new double[] { 192, 192, 192 } };
+
         /// <summary>The RGB of index 1..255: 1-9 the named ones and two greys; 10-249 24 hues 15° apart,
         /// ten to a hue (full and half saturation at five brightnesses); 250-255 greys up to white.</summary>
         static double[] Rgb(int i)
         {
-            if (i < 10) return new double[][] { null, new double[] { 255, 0, 0 }, new double[] { 255, 255, 0 }, new double[] { 0, 255, 0 },
-                new double[] { 0, 255, 255 }, new double[] { 0, 0, 255 }, new double[] { 255, 0, 255 }, new double[] { 255, 255, 255 },
-                new double[] { 128, 128, 128 }, new double[] { 192, 192, 192 } }[i];
+            if (i < 10) return Named[i];
             if (i >= 250) { double g = 51 + (i - 250) * 40.8; return new[] { g, g, g }; }
             double h = (i / 10 - 1) * 15, v = 255 * new[] { 1, 0.8, 0.6, 0.5, 0.3 }[i % 10 / 2], lo = i % 2 == 0 ? 0 : v / 2, f = h % 60 / 60;
             double up = lo + (v - lo) * f, down = v - (v - lo) * f;

@@ -709,7 +709,9 @@ static int sum(T* t, Dim* d, int n)
         k++;
         val(t, "%s", N(d[i].m * d[i].lf));
     }
-    if (!k) { out_f(t->o, "%s：选中的只有%s标注，没有可加的长度。", t->name, left); return 0; }
+    char why[128];
+    snprintf(why, sizeof why, "选中的只有%s标注，没有可加的长度。", left);
+    if (!k) return no(t, why);
     out_f(t->o, "%s：%d 个标注 %s = %s", t->name, k, t->vals, N(s));
     out_f(t->o, *left ? "（%s标注不计）。" : "%s。", left);
     return 1;
