@@ -93,6 +93,27 @@ void box_add(AcBox* b, AcBox x)
     if (x.maxy > b->maxy) b->maxy = x.maxy;
 }
 
+int inside_segs(const AcChainSeg* v, int n, AcPt p, double r)
+{
+    int in = 0;
+    for (int i = 0; i < n; i++) {
+        AcChainSeg g = v[i];
+        int k = g.bulge == 0 ? 1 : 16;
+        double th = 4 * atan(g.bulge), dx = g.b.x - g.a.x, dy = g.b.y - g.a.y, c = hypot(dx, dy);
+        double e = g.bulge == 0 ? 0 : c / 2 / tan(th / 2), cx = (g.a.x + g.b.x) / 2 - dy / c * e, cy = (g.a.y + g.b.y) / 2 + dx / c * e;
+        double ra = hypot(g.a.x - cx, g.a.y - cy), a0 = atan2(g.a.y - cy, g.a.x - cx);
+        AcPt a = g.a;
+        for (int j = 1; j <= k; j++) {
+            AcPt b = j == k ? g.b : (AcPt){ cx + ra * cos(a0 + th * j / k), cy + ra * sin(a0 + th * j / k) };
+            double bx = b.x - a.x, by = b.y - a.y, f = bx || by ? fmax(0, fmin(1, ((p.x - a.x) * bx + (p.y - a.y) * by) / (bx * bx + by * by))) : 0;
+            if (hypot(a.x + f * bx - p.x, a.y + f * by - p.y) < r) return 0;
+            if ((a.y > p.y) != (b.y > p.y) && p.x < (b.x - a.x) * (p.y - a.y) / (b.y - a.y) + a.x) in = !in;
+            a = b;
+        }
+    }
+    return in;
+}
+
 int eq16(const char16_t* a, const char16_t* b)
 {
     while (*a && *a == *b) a++, b++;

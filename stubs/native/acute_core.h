@@ -22,6 +22,9 @@ const char* U8(const char16_t* s);
 
 /* Grows b to hold x; a box with valid 0 adds nothing. */
 void box_add(AcBox* b, AcBox x);
+/* Whether the circle of radius r about p (r 0: the point p) lies inside the n segments' closed
+   curves: even-odd against every segment, arcs taken as 16 chords, none nearer to p than r. */
+int inside_segs(const AcChainSeg* v, int n, AcPt p, double r);
 /* 1 when two UTF-16 strings are the same. */
 int eq16(const char16_t* a, const char16_t* b);
 /* A malloc'd copy of a UTF-16 string (NULL reads as ""). */

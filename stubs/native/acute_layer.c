@@ -99,20 +99,6 @@ static double area_of(const AcChainSeg* s, int n)
     return a;
 }
 
-/* Whether the circle of radius r about p (r 0: the point p) lies inside the polygon of the
-   chain's segment ends. */
-static int inside(const AcChainSeg* s, int n, AcPt p, double r)
-{
-    int in = 0;
-    for (int i = 0; i < n; i++) {
-        AcPt a = s[i].a, b = s[i].b;
-        double dx = b.x - a.x, dy = b.y - a.y, f = dx || dy ? fmax(0, fmin(1, ((p.x - a.x) * dx + (p.y - a.y) * dy) / (dx * dx + dy * dy))) : 0;
-        if (hypot(a.x + f * dx - p.x, a.y + f * dy - p.y) < r) return 0;
-        if ((a.y > p.y) != (b.y > p.y) && p.x < a.x + (p.y - a.y) * (b.x - a.x) / (b.y - a.y)) in = !in;
-    }
-    return in;
-}
-
 /* ---- 601 改颜色 ---- */
 static int change_color(const AcHostVtbl* h, void* ctx, Out* o)
 {
@@ -391,7 +377,7 @@ static int holes(const AcHostVtbl* h, void* ctx, Out* o)
                     c.color = -1; c.match = l.hs.v[i]; c.radius = d / 2;
                     c.center = (AcPt){ cx + (ix - (nx - 1) / 2.0) * pitch, cy + (iy - (ny - 1) / 2.0) * pitch };
                     char16_t nh[64];
-                    if (inside(e->segs, e->nSegs, c.center, c.radius)) made += h->CreateEnt(ctx, &c, nh, 64) != 0;
+                    if (inside_segs(e->segs, e->nSegs, c.center, c.radius)) made += h->CreateEnt(ctx, &c, nh, 64) != 0;
                 }
         }
         if (!outlines) out_f(o, "打孔：选中的对象里没有封闭多段线轮廓。");
@@ -419,7 +405,7 @@ static int perforation(const AcHostVtbl* h, void* ctx, Out* o)
         for (int k = 0; in && k < e->nSegs; k++) {
             const AcChainSeg* g = &e->segs[k];
             AcPt mid = { (g->a.x + g->b.x + g->bulge * (g->b.y - g->a.y)) / 2, (g->a.y + g->b.y - g->bulge * (g->b.x - g->a.x)) / 2 };
-            in = inside(p->segs, p->nSegs, g->a, 0) && inside(p->segs, p->nSegs, mid, 0);
+            in = inside_segs(p->segs, p->nSegs, g->a, 0) && inside_segs(p->segs, p->nSegs, mid, 0);
         }
         if (!in) continue;
         cut += fabs(area_of(e->segs, e->nSegs));

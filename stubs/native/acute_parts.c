@@ -203,26 +203,6 @@ static double part_area(const AcHostVtbl* h, void* ctx, const Handles* hs)
     return a;
 }
 
-/* Even-odd test against every segment, arcs taken as 16 chords. */
-static int inside_segs(const Segs* s, double x, double y)
-{
-    int in = 0;
-    for (int i = 0; i < s->n; i++) {
-        AcChainSeg g = s->v[i];
-        int k = g.bulge == 0 ? 1 : 16;
-        double th = 4 * atan(g.bulge), dx = g.b.x - g.a.x, dy = g.b.y - g.a.y, c = hypot(dx, dy);
-        double e = g.bulge == 0 ? 0 : c / 2 / tan(th / 2), cx = (g.a.x + g.b.x) / 2 - dy / c * e, cy = (g.a.y + g.b.y) / 2 + dx / c * e;
-        double r = hypot(g.a.x - cx, g.a.y - cy), a0 = atan2(g.a.y - cy, g.a.x - cx);
-        AcPt p = g.a;
-        for (int j = 1; j <= k; j++) {
-            AcPt q = j == k ? g.b : (AcPt){ cx + r * cos(a0 + th * j / k), cy + r * sin(a0 + th * j / k) };
-            if ((p.y > y) != (q.y > y) && x < (q.x - p.x) * (y - p.y) / (q.y - p.y) + p.x) in = !in;
-            p = q;
-        }
-    }
-    return in;
-}
-
 /* ---- files and folders -------------------------------------------------------------------- */
 
 /* The drawing's folder (UTF-8, no trailing slash); 0 for a drawing never saved. */
@@ -592,8 +572,9 @@ static int fill_region(const AcHostVtbl* h, void* ctx, Out* o)
     for (double y = bb.miny + gap; y + ht + gap <= bb.maxy; y += ht + gap)
         for (double x = bb.minx + gap; x + w + gap <= bb.maxx; x += w + gap) {
             /* Each copy's corners and middle inside the boundary, a gap away from what lies there. */
-            int ok = inside_segs(&s, x, y) && inside_segs(&s, x + w, y) && inside_segs(&s, x, y + ht)
-                  && inside_segs(&s, x + w, y + ht) && inside_segs(&s, x + w / 2, y + ht / 2);
+            AcPt c[5] = { { x, y }, { x + w, y }, { x, y + ht }, { x + w, y + ht }, { x + w / 2, y + ht / 2 } };
+            int ok = 1;
+            for (int k = 0; k < 5 && ok; k++) ok = inside_segs(s.v, s.n, c[k], 0);
             for (int k = 0; k < in.n && ok; k++) {
                 AcBox e = in.v[k].box;
                 if (!e.valid || eq16(in.v[k].handle, bh.v[0]) || e.minx < bb.minx || e.maxx > bb.maxx || e.miny < bb.miny || e.maxy > bb.maxy) continue;

@@ -245,6 +245,10 @@ namespace Acute.Panel.Tests
                 Session.Type("ALL");
                 DimCommands.AcutePunch();
                 Assert.Contains("\n冲孔率：21 个孔共 706.86，板面积 52784.00，冲孔率 1.34%。\n", h.Output);
+                pl.SetBulgeAt(2, 1);   // the L's inner edge a half-round out round Hole2: now on the plate
+                Session.Type("ALL");
+                DimCommands.AcutePunch();
+                Assert.Contains("\n冲孔率：22 个孔共 1021.02，板面积 55825.06，冲孔率 1.83%。\n", h.Output);
             }
         }
 
