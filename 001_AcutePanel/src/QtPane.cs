@@ -69,8 +69,7 @@ namespace Acute.Panel
                 // parent that actually paints.
                 if (c.BackColor.A == 0) continue;
                 if (c.BackColor.ToArgb() == Control.DefaultBackColor.ToArgb()) continue;   // 默认灰是"没人设过", 不算宿主色
-                // 交给工具箱时 R 和 B 对调。
-                return Color.FromArgb(c.BackColor.B, c.BackColor.G, c.BackColor.R);
+                return c.BackColor;
             }
             return Color.Empty;
         }

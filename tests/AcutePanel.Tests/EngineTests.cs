@@ -128,7 +128,7 @@ namespace Acute.Panel.Tests
 
                 ps.Window.BackColor = Color.FromArgb(40, 50, 60);
                 Click(null, out info);
-                Assert.Contains("\"skin\":\"#3c3228\"", info);
+                Assert.Contains("\"skin\":\"#28323c\"", info);
                 Assert.True(Pane.IsDark);
             }, "en");
         }
