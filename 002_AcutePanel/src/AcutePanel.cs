@@ -284,7 +284,7 @@ namespace Acute.Panel
         /// Once non-empty, SampleHostBackColor returns it immediately on every later call, so a
         /// later BackColor change does not alter what ApplyTheme samples.
         /// </summary>
-        private Color _hostAssigned = Color.Empty;    // 首次取到的非默认 BackColor（按 BGR 换序），取到后一直用它
+        private Color _hostAssigned = Color.Empty;    // 首次取到的非默认 BackColor，取到后一直用它
 
         public AcutePane()
         {
@@ -460,12 +460,12 @@ namespace Acute.Panel
         Color SampleHostBackColor()
         {
             // Sampling order is: the cached value, this control's own non-default BackColor
-            // (stored with red and blue swapped and then cached), the parent's pixel, and finally
+            // (cached as it is), the parent's pixel, and finally
             // the parent's painted background.
             if (!_hostAssigned.IsEmpty) return _hostAssigned;
-            // 非默认的 BackColor 记下（按 BGR 换序）；默认灰当作无色
+            // 非默认的 BackColor 记下；默认灰当作无色
             if (this.BackColor.A != 0 && this.BackColor.ToArgb() != Control.DefaultBackColor.ToArgb())
-                _hostAssigned = Color.FromArgb(this.BackColor.B, this.BackColor.G, this.BackColor.R);
+                _hostAssigned = this.BackColor;
             // From here on nothing is cached: the parent is sampled afresh on each call.
             if (!_hostAssigned.IsEmpty) return _hostAssigned;
             // Without a parent, only the control's own BackColor can be sampled.
@@ -545,7 +545,7 @@ namespace Acute.Panel
             _tree.BackColor = _bg;
         }
 
-        // 沿 Parent 链取第一个非默认背景色（按 BGR 换序）；都没有则用默认深蓝灰
+        // 沿 Parent 链取第一个非默认背景色；都没有则用默认深蓝灰
         Color HostBackColor()
         {
             Color c = Color.Empty;
@@ -554,9 +554,9 @@ namespace Acute.Panel
             for (Control p = this; p != null; p = p.Parent)
                 if (p.BackColor.A != 0 && p.BackColor.ToArgb() != Control.DefaultBackColor.ToArgb())
                 { c = p.BackColor; break; }
-            // The found colour is returned with red and blue swapped. When nothing is found, the
-            // fixed (59,68,83) is used; its luma is 67, so it counts as dark.
-            return c.IsEmpty ? Color.FromArgb(59, 68, 83) : Color.FromArgb(c.B, c.G, c.R);
+            // The found colour is returned as it is. When nothing is found, the fixed (59,68,83)
+            // is used; its luma is 67, so it counts as dark.
+            return c.IsEmpty ? Color.FromArgb(59, 68, 83) : c;
         }
 
         void OnDrawNode(object sender, DrawTreeNodeEventArgs e)
@@ -593,7 +593,7 @@ namespace Acute.Panel
             {
                 // The hint text is grey and starts 20 pixels in, level with the group titles.
                 using (var f = new Font(_tree.Font, FontStyle.Regular))
-                    g.DrawString(e.Node.Text, f, new SolidBrush(Color.Gray), x + 14, rect.Y + (rect.Height - f.Height) / 2);
+                    g.DrawString(e.Node.Text, f, Brushes.Gray, x + 14, rect.Y + (rect.Height - f.Height) / 2);
                 return;
             }
             // Groups draw their own arrow, pointing down when expanded and right when collapsed,
@@ -601,7 +601,8 @@ namespace Acute.Panel
             if (group)
             {
                 using (var f = new Font(_tree.Font.FontFamily, 8f))
-                    g.DrawString(e.Node.IsExpanded ? "▾" : "▸", f, new SolidBrush(_groupFg), x, rect.Y + 5);
+                using (var b = new SolidBrush(_groupFg))
+                    g.DrawString(e.Node.IsExpanded ? "▾" : "▸", f, b, x, rect.Y + 5);
                 x += 14;
             }
             else
@@ -620,16 +621,18 @@ namespace Acute.Panel
             // 折叠三角到类名 14、图标到功能名 22；无图功能与类名左齐
             using (var font = group ? new Font(_tree.Font, FontStyle.Bold)
                                     : new Font(_tree.Font, FontStyle.Regular))
+            using (var b = new SolidBrush(group ? _groupFg : _fg))
             {
                 // Text is centred vertically in the 24-pixel row by the font height.
-                g.DrawString(e.Node.Text, font, new SolidBrush(group ? _groupFg : _fg), x, rect.Y + (rect.Height - font.Height) / 2);
+                g.DrawString(e.Node.Text, font, b, x, rect.Y + (rect.Height - font.Height) / 2);
                 if (!group && e.Node.Name == "vip")
                 {
                     // The VIP tag is placed 2 pixels after the measured end of the name, in a
                     // smaller bold font moved down 3 pixels.
                     float x1 = g.MeasureString(e.Node.Text, font).Width;
                     using (var f = new Font(_tree.Font.FontFamily, 7f, System.Drawing.FontStyle.Bold))
-                        g.DrawString("VIP", f, new SolidBrush(Color.FromArgb(214, 158, 46)), x + x1 + 2, rect.Y + (rect.Height - font.Height) / 2 + 3);
+                    using (var vip = new SolidBrush(Color.FromArgb(214, 158, 46)))
+                        g.DrawString("VIP", f, vip, x + x1 + 2, rect.Y + (rect.Height - font.Height) / 2 + 3);
                 }
             }
         }
@@ -660,7 +663,9 @@ namespace Acute.Panel
                     if (!System.IO.File.Exists(path)) continue;
                     try
                     {
-                        var bmp = new Bitmap(path);
+                        // A copy is kept, so the file is released at once.
+                        Bitmap bmp;
+                        using (var src = new Bitmap(path)) bmp = new Bitmap(src);
                         // The fixed colour for the current mode is treated as the bitmap's
                         // background and made transparent before the image goes into the list.
                         bmp.MakeTransparent(_dark ? Color.FromArgb(45, 45, 45) : Color.FromArgb(240, 240, 240));

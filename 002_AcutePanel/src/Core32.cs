@@ -66,13 +66,13 @@ namespace Acute.Panel
             if (_mod == IntPtr.Zero) return "找不到 " + CoreName + "。已找过：\n  " + String.Join("\n  ", tried.ToArray());
 
             // This point is reached only with _mod set, so Get resolves exports from the loaded
-            // core.
+            // core. A core that fails the check is not kept, so the next call checks it again.
             FnAbiVersion abi = Get<FnAbiVersion>("AcuteCad_AbiVersion");
-            if (abi == null) return CoreName + " 里没有 AcuteCad_AbiVersion 导出。\n" + LoadedFrom;
+            if (abi == null) { _mod = IntPtr.Zero; return CoreName + " 里没有 AcuteCad_AbiVersion 导出。\n" + LoadedFrom; }
             int v = abi();
             // Only generation 1 is accepted; any other value is reported together with the path
             // the core was loaded from.
-            if (v != 1) return CoreName + " 的 ABI 代次是 " + v + "，本薄壳要的是 1。\n两者不是同一次发布的，请一起更新。\n" + LoadedFrom;
+            if (v != 1) { _mod = IntPtr.Zero; return CoreName + " 的 ABI 代次是 " + v + "，本薄壳要的是 1。\n两者不是同一次发布的，请一起更新。\n" + LoadedFrom; }
             return null;
         }
 

@@ -81,7 +81,7 @@ namespace Acute.Panel {
                     return;
                 }
 
-                ed.WriteMessage("{0}", "\n" + (msg ?? (ok != 0 ? "完成。" : "失败。")) + "\n");
+                ed.WriteMessage("{0}", "\n" + (string.IsNullOrEmpty(msg) ? (ok != 0 ? "完成。" : "失败。") : msg) + "\n");
             } finally { Marshal.FreeHGlobal(p); }
         }
 

@@ -156,9 +156,9 @@ namespace Acute.Panel
                 {
                     Database db = Host2008.WriteDb();
                     List<ObjectId> ids = new List<ObjectId>();
-                    // allBr stays true only while every kept entity is a plain block reference; a
-                    // multiple-insert reference counts as another kind of object and sends the
-                    // whole set down the explode path.
+                    // allBr stays true only while every kept entity is a plain, unrotated block
+                    // reference; a multiple-insert or rotated reference counts as another kind of
+                    // object and sends the whole set down the explode path.
                     bool allBr = true;
                     foreach (string h in hs)
                     {
@@ -168,13 +168,13 @@ namespace Acute.Panel
                         if (en == null) continue;
                         if (OnLockedLayer(tr, en)) continue;   // 锁定图层上的跳过
                         ids.Add(id);
-                        if (!(en is BlockReference) || (en is MInsertBlock)) allBr = false;
+                        if (!(en is BlockReference) || (en is MInsertBlock) || ((BlockReference)en).Rotation != 0) allBr = false;
                     }
                     // When every handle was skipped, nothing is changed and 0 comes back.
                     if (ids.Count == 0) return 0;
 
                     int qty = 0;
-                    // 全是块参照：直接改各参照的 X/Y 缩放系数。
+                    // 全是块参照：直接改各参照的 X/Y 缩放系数，插入点按基点缩放。
                     if (allBr)
                     {
                         foreach (ObjectId id in ids)
@@ -182,10 +182,12 @@ namespace Acute.Panel
                             BlockReference br = (BlockReference)tr.GetObject(id, OpenMode.ForWrite);
                             Scale3d sc = br.ScaleFactors;
                             // Existing factors are multiplied, not replaced: factors (2, 2, 2)
-                            // with sx 1.5 and sy 0.5 become (3, 1, 2), with Z left alone. A
+                            // with sx 1.5 and sy 0.5 become (3, 1, 2), with Z left alone, and the
+                            // insertion point moves as x' = bx + (x - bx)·sx, y likewise. A
                             // reference that rejects its new factors stays unchanged and is not
                             // counted.
-                            try { br.ScaleFactors = new Scale3d(sc.X * sx, sc.Y * sy, sc.Z); qty++; } catch { }
+                            Point3d at = br.Position;
+                            try { br.ScaleFactors = new Scale3d(sc.X * sx, sc.Y * sy, sc.Z); br.Position = new Point3d(basePt.x + (at.X - basePt.x) * sx, basePt.y + (at.Y - basePt.y) * sy, at.Z); qty++; } catch { }
                         }
                         return qty;
                     }

@@ -79,7 +79,7 @@ namespace Acute.Panel
             string miss = Core32.Ensure();
             // The text from Ensure is wrapped in newlines so it starts on its own command-line
             // row.
-            if (miss != null) { ed.WriteMessage("\n" + miss + "\n"); return; }
+            if (miss != null) { ed.WriteMessage("{0}", "\n" + miss + "\n"); return; }
             // The export is looked up by name on every run; a null result is treated as the export
             // being absent and is reported together with Core32.CoreName and Core32.LoadedFrom, so
             // the user can see which module was loaded and from where.
@@ -88,7 +88,7 @@ namespace Acute.Panel
             {
                 // The text, in Chinese, tells the user that this core module lacks the export and
                 // that the plug-in should be updated.
-                ed.WriteMessage("\n这个核心模块版本还不带尺寸标注（" + Core32.CoreName
+                ed.WriteMessage("{0}", "\n这个核心模块版本还不带尺寸标注（" + Core32.CoreName
                     + " 里没有 AcuteCad_RunDimTool 导出），请更新插件。\n" + Core32.LoadedFrom + "\n");
                 return;
             }

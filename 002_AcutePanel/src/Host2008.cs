@@ -620,13 +620,14 @@ namespace Acute.Panel
         // 折线。
         static int DrawPolyline(IntPtr ctx, IntPtr ptsPtr, IntPtr bulgesPtr, int n, int closed, IntPtr layer, IntPtr handleOut, int cap)
         {
+            Polyline pl = null;
             try
             {
                 // Fewer than two points cannot form a polyline, and a null point array cannot be
                 // read.
                 if (ptsPtr == IntPtr.Zero || n < 2) return 0;
                 int sz = Marshal.SizeOf(typeof(AcPt));
-                Polyline pl = new Polyline(n);
+                pl = new Polyline(n);
                 for (int i = 0; i < n; i++)
                 {
                     // Points are read at a fixed stride of sizeof(AcPt); the offset is computed in
@@ -646,10 +647,11 @@ namespace Acute.Panel
                 }
                 pl.Closed = closed != 0;
                 // From here Append owns pl, disposing it if it fails before the entity is added to
-                // the drawing.
+                // the drawing; Append never throws, so the catch below disposes only a polyline
+                // that did not reach it.
                 return Append(pl, layer, handleOut, cap);
             }
-            catch { return 0; }
+            catch { if (pl != null) { try { pl.Dispose(); } catch { } } return 0; }
         }
 
         // 直线。

@@ -73,5 +73,32 @@ namespace Acute.Panel.Tests
                 Directory.Delete(dir, true);
             }
         }
+
+        [Fact]
+        public void AcuteCadDir_CoreOfAnotherAbi_RefusedAgainOnTheNextCommand()
+        {
+            string dir = Path.Combine(Path.GetTempPath(), "acute-core-" + Guid.NewGuid().ToString("N"));
+            Directory.CreateDirectory(dir);
+            File.WriteAllText(Path.Combine(dir, "abi2.c"), "int AcuteCad_AbiVersion(void) { return 2; }\n");
+            System.Diagnostics.Process.Start("gcc", "-shared -fPIC -o " + Path.Combine(dir, "AcuteCadCore.dll") + " " + Path.Combine(dir, "abi2.c")).WaitForExit();
+            Host.Set(typeof(Core32), "_mod", IntPtr.Zero);
+            Environment.SetEnvironmentVariable("ACUTECAD_DIR", dir);
+            try
+            {
+                using (var h = new Host())
+                {
+                    Core32Commands.Info();
+                    Core32Commands.Info();
+                    Assert.Equal(2, h.Output.Split(new[] { "AcuteCadCore.dll 的 ABI 代次是 2，本薄壳要的是 1。" }, StringSplitOptions.None).Length - 1);
+                    Assert.DoesNotContain("已校验", h.Output);
+                }
+            }
+            finally
+            {
+                Environment.SetEnvironmentVariable("ACUTECAD_DIR", null);
+                Host.Set(typeof(Core32), "_mod", IntPtr.Zero);
+                Directory.Delete(dir, true);
+            }
+        }
     }
 }

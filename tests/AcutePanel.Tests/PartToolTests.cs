@@ -296,6 +296,13 @@ namespace Acute.Panel.Tests
                 Assert.Equal(new Point3d(10, 10, 0), e.MinPoint);
                 Ellipse hole = Ents(h).OfType<Ellipse>().Single();
                 Assert.Equal((110.0, 22.5, 20.0, 0.25), (hole.Center.X, hole.Center.Y, hole.MajorAxis.Length, Math.Round(hole.RadiusRatio, 9)));
+
+                // Block references alone: their insertion points move about the base point too.
+                ObjectId a = PartRef(h, "XY", null, 110, 60), b = PartRef(h, "XY", null, 20, 30);
+                Session.Type(Hs(a, b), "2", "0.5", "10,10");
+                DimCommands.AcuteXyscale();
+                Assert.Equal((new Point3d(210, 35, 0), 2.0, 0.5), (h.Open<BlockReference>(a).Position, h.Open<BlockReference>(a).ScaleFactors.X, h.Open<BlockReference>(a).ScaleFactors.Y));
+                Assert.Equal(new Point3d(30, 20, 0), h.Open<BlockReference>(b).Position);
             }
         }
 

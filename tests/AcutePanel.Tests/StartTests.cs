@@ -43,6 +43,10 @@ namespace Acute.Panel.Tests
                 Assert.Contains("面板 = 老的文字树", h.Output);
                 Assert.Contains("本次加载的 DLL = ", h.Output);
                 Assert.Equal("1", Ini.Get("C:\\Acute\\CAD\\ini\\acute_ui.ini", "Panel", "Placed", ""));
+                palette.BackColor = System.Drawing.Color.FromArgb(250, 160, 0);   // the host's colour reaches the rows as it is
+                tree.Refresh();
+                PanelCommands.DumpColor();
+                Assert.Contains("主题=浅色\n采样到的宿主色 = RGB(250,160,0)\n", h.Output);
 
                 MenuCommands.Menu();
                 Assert.Contains("菜单栏上的【Acute】已经挂着了。", h.Output);
