@@ -9,9 +9,9 @@ for a in "$@"; do [ -e "$a" ] && a=$(realpath "$a"); args+=("$a"); done
 dotnet build "$root/stubs/Host/AcuteHost.csproj" -c Release -o "$root/out" -nologo -v q >&2
 mkdir -p "$root/run"
 cd "$root/run"
-ln -sfn "$root/002_AcutePanel/ui/legacy" 'C:\Acute\CAD\ui\legacy'
+ln -sfn "$root/ui/legacy" 'C:\Acute\CAD\ui\legacy'
 ln -sfn "$root/out" 'C:\Acute\CAD\bin'
-[ -e 'C:\Acute\CAD\ini\acute.ini' ] || ln -s "$root/002_AcutePanel/ini/acute.ini" 'C:\Acute\CAD\ini\acute.ini'
+[ -e 'C:\Acute\CAD\ini\acute.ini' ] || ln -sfn "$root/ini/acute.ini" 'C:\Acute\CAD\ini\acute.ini'
 export LANG=C.UTF-8
 if [ -n "$DISPLAY" ]; then exec mono "$root/out/AcuteHost.exe" "${args[@]}"; fi
 exec xvfb-run -a mono "$root/out/AcuteHost.exe" "${args[@]}"

@@ -26,9 +26,9 @@ namespace Acute.Panel.Tests
             Set(typeof(L), "_first", true);   // L.Index rereads the ini now rather than after 2 s
             // The menu files where the plug-in's fixed install path names them.
             string root = AppDomain.CurrentDomain.BaseDirectory;
-            while (!Directory.Exists(Path.Combine(root, "002_AcutePanel"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
+            while (!Directory.Exists(Path.Combine(root, "ui/legacy"))) root = Path.GetDirectoryName(root.TrimEnd('/'));
             Directory.CreateDirectory("C:\\Acute\\CAD\\ui\\legacy");
-            foreach (string f in Directory.GetFiles(Path.Combine(root, "002_AcutePanel/ui/legacy")))
+            foreach (string f in Directory.GetFiles(Path.Combine(root, "ui/legacy")))
                 File.Copy(f, Path.Combine("C:\\Acute\\CAD\\ui\\legacy", Path.GetFileName(f)), true);
             Session.ClearInput();
             Session.Out = _out;
