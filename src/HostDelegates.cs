@@ -143,7 +143,7 @@ namespace Acute.Panel
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int FnCloseDrawing(IntPtr ctx);
 
-    // Slots whose methods live in Dim32.9.cs: names/layer edit, a box, a variable, a path, a block, attributes.
+    // Slots whose methods live in Dim32.Blocks.cs: names/layer edit, a box, a variable, a path, a block, attributes.
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]
     internal delegate int FnEditLayers(IntPtr ctx, IntPtr namesPtr, int n, IntPtr editPtr);
     [UnmanagedFunctionPointer(CallingConvention.Cdecl)]

@@ -1,6 +1,6 @@
 /*
  * The host function table (AcHostVtbl) and the structs it passes, as the plug-in lays them out in
- * AcutePanelArm64.cs (C# structs, sequential, default packing). Used by the stand-in core
+ * Nest32.cs (C# structs, sequential, default packing). Used by the stand-in core
  * (acute_core.c). Strings are UTF-16 (char16_t), NUL-terminated; buffer capacities count char16_t
  * including the NUL. The managed delegates are Cdecl, the only convention on x64/ARM64.
  * Offsets are given as x64 / x86.
