@@ -16,7 +16,7 @@ using Autodesk.AutoCAD.EditorInput;
 namespace Acute.Panel {
 
     /// <summary>
-    /// AutoCAD 专属命令：调 core32.dll 的导出，并把结果报告到命令行。
+    /// AutoCAD 专属命令：调内核 AcuteCadCore(32).dll 的导出，并把结果报告到命令行。
     /// </summary>
     public static class Core32Commands {
 

@@ -371,8 +371,7 @@ namespace Acute.Panel
         /// </summary>
         internal static BlockTableRecord Space(Transaction tr, OpenMode mode)
         {
-            Database db = WriteDb();
-            return (BlockTableRecord)tr.GetObject(db.CurrentSpaceId, mode);
+            return (BlockTableRecord)tr.GetObject(WriteDb().CurrentSpaceId, mode);
         }
 
         /// <summary>
@@ -405,10 +404,10 @@ namespace Acute.Panel
         {
             try
             {
-                PromptSelectionResult r0 = Ed.SelectImplied();
-                if (r0.Status == PromptStatus.OK && r0.Value != null && r0.Value.Count > 0)
+                PromptSelectionResult implied = Ed.SelectImplied();
+                if (implied.Status == PromptStatus.OK && implied.Value != null && implied.Value.Count > 0)
                 {
-                    ObjectId[] pre = r0.Value.GetObjectIds();
+                    ObjectId[] pre = implied.Value.GetObjectIds();
                     try { Ed.SetImpliedSelection(new ObjectId[0]); } catch { }   // 用过就清掉，免得后面选东西时带进来
                     try { Ed.WriteMessage("{0}", "\n已沿用先选的 " + pre.Length + " 个对象。\n"); } catch { }
                     return pre;
@@ -445,7 +444,7 @@ namespace Acute.Panel
                 if (r.Status != PromptStatus.OK) { PutStr(whyBuf, whyCap, "已取消。"); return 0; }
 
                 // 收集端点链。多段线自带 bulge，直线 bulge=0，圆弧按扫角算 bulge。
-                List<AcChainSeg> ops = new List<AcChainSeg>();
+                List<AcChainSeg> chainSegs = new List<AcChainSeg>();
                 // A read-only transaction on the active drawing; it is separate from the shared
                 // edit transaction, so a pending edit is not involved.
                 using (Transaction tr = Doc.Database.TransactionManager.StartTransaction())
@@ -469,7 +468,7 @@ namespace Acute.Panel
                                 AcChainSeg s; s.a.x = a.X; s.a.y = a.Y; s.b.x = b.X; s.b.y = b.Y;
                                 // Each segment carries the polyline's own bulge for the span from
                                 // vertex i to vertex i + 1.
-                                s.bulge = pl.GetBulgeAt(i); ops.Add(s);
+                                s.bulge = pl.GetBulgeAt(i); chainSegs.Add(s);
                             }
                         }
                         else if (e is Line)
@@ -477,7 +476,7 @@ namespace Acute.Panel
                             Line l = (Line)e;
                             AcChainSeg s; s.a.x = l.StartPoint.X; s.a.y = l.StartPoint.Y;
                             s.b.x = l.EndPoint.X; s.b.y = l.EndPoint.Y; s.bulge = 0;
-                            ops.Add(s);
+                            chainSegs.Add(s);
                         }
                         else if (e is Arc)
                         {
@@ -491,7 +490,7 @@ namespace Acute.Panel
                             AcChainSeg s; s.a.x = ar.StartPoint.X; s.a.y = ar.StartPoint.Y;
                             s.b.x = ar.EndPoint.X; s.b.y = ar.EndPoint.Y;
                             s.bulge = Math.Tan(sweep / 4);
-                            ops.Add(s);
+                            chainSegs.Add(s);
                         }
                     }
                     // Nothing was modified; the commit just ends the read transaction.
@@ -499,16 +498,16 @@ namespace Acute.Panel
                 }
                 // Selected objects that are not polylines, lines or arcs are skipped silently;
                 // this message appears only when none were usable.
-                if (ops.Count == 0) { PutStr(whyBuf, whyCap, "选中的图形里没有直线/圆弧/多段线，取不出折弯轮廓。"); return 0; }
+                if (chainSegs.Count == 0) { PutStr(whyBuf, whyCap, "选中的图形里没有直线/圆弧/多段线，取不出折弯轮廓。"); return 0; }
 
                 // One unmanaged buffer is overwritten for every segment and freed afterwards, so
                 // addSeg must copy the segment before it returns.
-                IntPtr opb = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(AcChainSeg)));
+                IntPtr segBuf = Marshal.AllocHGlobal(Marshal.SizeOf(typeof(AcChainSeg)));
                 try
                 {
-                    foreach (AcChainSeg s in ops) { Marshal.StructureToPtr(s, opb, false); addSeg(sink.self, opb); }
+                    foreach (AcChainSeg s in chainSegs) { Marshal.StructureToPtr(s, segBuf, false); addSeg(sink.self, segBuf); }
                 }
-                finally { Marshal.FreeHGlobal(opb); }
+                finally { Marshal.FreeHGlobal(segBuf); }
                 // Segments are passed in selection order, without sorting; any chaining of end
                 // points is left to the core.
                 return 1;
@@ -552,8 +551,8 @@ namespace Acute.Panel
                 PromptPointResult pr = Ed.GetPoint(ppo);
                 if (pr.Status != PromptStatus.OK) return 0;
                 // Only X and Y of the point returned by GetPoint are kept; Z is dropped.
-                AcPt out2 = new AcPt(); out2.x = pr.Value.X; out2.y = pr.Value.Y;
-                Marshal.StructureToPtr(out2, outPt, false);
+                AcPt pt = new AcPt(); pt.x = pr.Value.X; pt.y = pr.Value.Y;
+                Marshal.StructureToPtr(pt, outPt, false);
                 return 1;
             }
             catch { return 0; }
@@ -700,11 +699,11 @@ namespace Acute.Panel
                 string lay = Str(layer);
                 // 没有统一事务就自己开一个事务、追加、提交。
                 return WithTx(delegate(Transaction tr) {
-                    BlockTableRecord ms = Space(tr, OpenMode.ForWrite);
+                    BlockTableRecord space = Space(tr, OpenMode.ForWrite);
                     // The layer must already exist, normally through EnsureLayer. If setting it
                     // throws, owned is still true, so the catch disposes the entity and returns 0.
                     if (!string.IsNullOrEmpty(lay)) ent.Layer = lay;
-                    ms.AppendEntity(ent);
+                    space.AppendEntity(ent);
                     owned = false;
                     tr.AddNewlyCreatedDBObject(ent, true);
                     // The handle exists once the entity is appended. Under the shared transaction
@@ -729,7 +728,7 @@ namespace Acute.Panel
         }
 
         // 按弦高误差把一段圆弧采样成点（不含终点）。
-        static void ArcTo(List<AcPt> outPts, double cx, double cy, double R, double a0, double sweep, double chordTol)
+        static void ArcTo(List<AcPt> outPts, double cx, double cy, double R, double startAngle, double sweep, double chordTol)
         {
             // The angle per step comes from the sagitta: a chord across angle θ deviates R(1 −
             // cos(θ/2)) from the arc, so θ = 2·acos(1 − tol/R). Example: R = 10, tol = 0.01 gives
@@ -749,7 +748,7 @@ namespace Acute.Panel
             // here; callers add it when they need it.
             for (int i = 0; i < n; i++)
             {
-                double t = a0 + sweep * i / n;
+                double t = startAngle + sweep * i / n;
                 Push(outPts, cx + R * Math.Cos(t), cy + R * Math.Sin(t));
             }
         }
@@ -831,12 +830,12 @@ namespace Acute.Panel
 
             // Any other curve type is sampled by parameter. A curve whose parameter range cannot
             // be read is reported as not sampleable.
-            double a0, b0;
-            try { a0 = c.StartParam; b0 = c.EndParam; } catch { return false; }
+            double startParam, endParam;
+            try { startParam = c.StartParam; endParam = c.EndParam; } catch { return false; }
             double len = 0;
             // The distance at the end parameter is the total length; it stays 0 if that fails,
             // which keeps the default 32 steps.
-            try { len = c.GetDistanceAtParameter(b0); } catch { len = 0; }
+            try { len = c.GetDistanceAtParameter(endParam); } catch { len = 0; }
             // 步数按 chordTol 估算
             int steps = 32;
             if (len > 0 && chordTol > 0)
@@ -853,7 +852,7 @@ namespace Acute.Panel
             int total = (closed != 0) ? steps : (steps + 1);
             for (int i = 0; i < total; i++)
             {
-                double par = a0 + (b0 - a0) * i / steps;
+                double par = startParam + (endParam - startParam) * i / steps;
                 // Points that fail to evaluate are skipped, so the count can come out lower than
                 // planned.
                 try { Point3d p3 = c.GetPointAtParameter(par); Push(outPts, p3.X, p3.Y); } catch { }
@@ -893,28 +892,28 @@ namespace Acute.Panel
                     }
                     Curve c = kid as Curve;
                     if (c == null) continue;
-                    List<AcPt> kids2 = new List<AcPt>();
-                    int cl = 0; bool ok = false;
-                    try { ok = SampleCurve(c, tol, kids2, out cl); }
+                    List<AcPt> pts = new List<AcPt>();
+                    int closed = 0; bool ok = false;
+                    try { ok = SampleCurve(c, tol, pts, out closed); }
                     catch { ok = false; }
                     // Children that are not curves, or that sample to fewer than two points, are
                     // skipped without a box.
-                    if (!ok || kids2.Count < 2) continue;
-                    IntPtr kb = IntPtr.Zero;
+                    if (!ok || pts.Count < 2) continue;
+                    IntPtr pb = IntPtr.Zero;
                     try
                     {
                         // A point buffer for each curve, freed right after addCurve returns, so
                         // the core must copy the points during the call. cbuf is shared and
                         // overwritten for each curve.
-                        kb = Marshal.AllocHGlobal(sz * kids2.Count);
-                        for (int i = 0; i < kids2.Count; i++) Marshal.StructureToPtr(kids2[i], new IntPtr(kb.ToInt64() + i * sz), false);
-                        AcCurveIn ci; ci.handle = hs; ci.layer = ls; ci.pts = kb; ci.nPts = kids2.Count; ci.closed = cl;
+                        pb = Marshal.AllocHGlobal(sz * pts.Count);
+                        for (int i = 0; i < pts.Count; i++) Marshal.StructureToPtr(pts[i], new IntPtr(pb.ToInt64() + i * sz), false);
+                        AcCurveIn ci; ci.handle = hs; ci.layer = ls; ci.pts = pb; ci.nPts = pts.Count; ci.closed = closed;
                         Marshal.StructureToPtr(ci, cbuf, false);
                         addCurve(sink.self, cbuf);
                         any = true;
                     }
                     catch { }
-                    finally { if (kb != IntPtr.Zero) Marshal.FreeHGlobal(kb); }
+                    finally { if (pb != IntPtr.Zero) Marshal.FreeHGlobal(pb); }
                 }
             }
             finally
@@ -942,7 +941,7 @@ namespace Acute.Panel
                 // An empty result also clears the stored selection, so a following GetTexts cannot
                 // reuse an older one.
                 if (ids == null || ids.Length == 0) { ClearLastSel(); return 0; }
-                s_lastSel = ids; s_lastSelDoc = DocKey();     // 给 GetTexts 沿用，免得文字和轮廓各弹一次框
+                s_lastSel = ids; s_lastSelDocKey = DocKey();     // 给 GetTexts 沿用，免得文字和轮廓各弹一次框
 
                 // Always the fixed tolerance from Tolerance (0.01 drawing units); the ctx argument
                 // is not used.
@@ -971,12 +970,12 @@ namespace Acute.Panel
                                 // when the block branch runs continue.
                                 hs = Marshal.StringToHGlobalUni(e.Handle.ToString());
                                 ls = Marshal.StringToHGlobalUni(SafeLayer(e));
-                                BlockReference brE = e as BlockReference;
-                                if (brE != null)
+                                BlockReference br = e as BlockReference;
+                                if (br != null)
                                 {
                                     // A block that produced at least one curve is done, and its
                                     // own box is not sent.
-                                    if (EmitBlockRef(brE, hs, ls, tol, sink, addCurve, cbuf, 0)) continue;
+                                    if (EmitBlockRef(br, hs, ls, tol, sink, addCurve, cbuf, 0)) continue;
                                     // 炸不出曲线：按下面的普通对象处理
                                 }
                                 List<AcPt> pts = new List<AcPt>();
@@ -1045,7 +1044,7 @@ namespace Acute.Panel
         /// Clears the stored selection and its key together, so GetTexts never sees one without the
         /// other.
         /// </summary>
-        static void ClearLastSel() { s_lastSel = null; s_lastSelDoc = null; }
+        static void ClearLastSel() { s_lastSel = null; s_lastSelDocKey = null; }
 
         /// <summary>图层名原样回传；读失败给空串。</summary>
         static string SafeLayer(Entity e)
@@ -1197,7 +1196,7 @@ namespace Acute.Panel
                     try { tag = ar.Tag; } catch { }
                     // AttributeReference derives from DBText, so its value is read through
                     // TextString; a failure leaves an empty value.
-                    try { val = ((DBText)ar).TextString; } catch { }
+                    try { val = ar.TextString; } catch { }
                     if (val == null) val = "";
                     // Example: tag "QTY" with value "4" gives "QTY：4". A tag with an empty value
                     // is still sent; an empty tag and an empty value give "", which EmitText
@@ -1240,10 +1239,10 @@ namespace Acute.Panel
                 AcTextSink sink = (AcTextSink)Marshal.PtrToStructure(sinkPtr, typeof(AcTextSink));
                 if (sink.addText == IntPtr.Zero) return 0;
                 FnAddText addText = (FnAddText)Marshal.GetDelegateForFunctionPointer(sink.addText, typeof(FnAddText));
-                string dk = DocKey();
+                string docKey = DocKey();
                 // A stored selection from another drawing is cleared, and this call returns 0
                 // without prompting, even when allowPrompt is set.
-                if (s_lastSel != null && (dk == null || dk != s_lastSelDoc)) { ClearLastSel(); return 0; }   // 切换了图纸，先前集合已失效
+                if (s_lastSel != null && (docKey == null || docKey != s_lastSelDocKey)) { ClearLastSel(); return 0; }   // 切换了图纸，先前集合已失效
                 ObjectId[] ids = s_lastSel;             // 沿用刚才弹出的选择集，不再弹一次框
                 if (ids == null || ids.Length == 0)
                 {
@@ -1270,10 +1269,10 @@ namespace Acute.Panel
                             {
                                 hs = Marshal.StringToHGlobalUni(e.Handle.ToString());
                                 ls = Marshal.StringToHGlobalUni(SafeLayer(e));
-                                BlockReference br2 = e as BlockReference;
+                                BlockReference br = e as BlockReference;
                                 // Blocks send their attributes and exploded texts; continue still
                                 // runs the finally that frees hs and ls.
-                                if (br2 != null) { EmitBlockTexts(br2, tr, hs, ls, sink, addText, tbuf, 0); continue; }
+                                if (br != null) { EmitBlockTexts(br, tr, hs, ls, sink, addText, tbuf, 0); continue; }
                                 string s;
                                 // A top-level text gets an invalid default box as fallback, so the
                                 // box stays invalid if its extents can't be read.
@@ -1386,8 +1385,8 @@ namespace Acute.Panel
             v.DrawTextOn = Keep(new FnDrawTextOn(DrawTextOn));
             // Dim32.Fill and Nest32.Fill receive the table by ref together with Keep; any
             // delegates they register through Keep are kept alive in the same list.
-            Dim32.Fill(ref v, new KeepFn(Keep));
-            Nest32.Fill(ref v, new KeepFn(Keep));
+            Dim32.Fill(ref v, Keep);
+            Nest32.Fill(ref v, Keep);
             // The table's memory is never freed, so the pointer stays valid for the life of the
             // process.
             s_vtbl = Marshal.AllocHGlobal((int)v.size);
@@ -1413,6 +1412,6 @@ namespace Acute.Panel
         /// The document Name recorded together with s_lastSel; GetTexts reuses the ids only while
         /// the active document's Name matches.
         /// </summary>
-        static string s_lastSelDoc = null;
+        static string s_lastSelDocKey = null;
     }
 }
