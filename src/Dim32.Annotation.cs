@@ -3,7 +3,7 @@
  * Str, and change the drawing one transaction per call. Results go back by copying strings into
  * caller buffers with PutStr, or by calling function pointers taken from caller sink structs, one
  * call per text or layer name. Nearly every entry point catches all exceptions and reports failure
- * as 0, or falls back to a default value. The ctx argument is never read in the code shown. The
+ * as 0, or falls back to a default value. The ctx argument is never read. The
  * curve helpers gather objects from the pre-selection or from a prompt, then break each curve into
  * straight and bulged segments.
  */
@@ -38,7 +38,7 @@ namespace Acute.Panel
             {
                 // Rejects a null array or a count outside 2..256 before any layer or database
                 // change is made.
-                if (ptsPtr == IntPtr.Zero || nPts < 2 || nPts > 256) return 0;
+                if (ptsPtr == IntPtr.Zero || nPts < 2 || nPts > kMaxLeaderPts) return 0;
                 int sz = Marshal.SizeOf(typeof(AcPt));
                 AcPt[] pts = new AcPt[nPts];
                 // Point i is read at byte offset i times the marshaled AcPt size, so the caller's
@@ -54,7 +54,7 @@ namespace Acute.Panel
 
                 using (Transaction tr = Db.TransactionManager.StartTransaction())
                 {
-                    BlockTableRecord br = Space(tr, OpenMode.ForWrite);
+                    BlockTableRecord space = Space(tr, OpenMode.ForWrite);
                     // MText（引线的文字）。
                     mt = new MText();
                     mt.TextHeight = textHeight;
@@ -62,7 +62,7 @@ namespace Acute.Panel
                     // 文字放在折点（最后一点）的上方：MText 的 Location 是它左下角的点，上移 0.15 个文字高度。
                     mt.Location = new Point3d(pts[nPts - 1].x, pts[nPts - 1].y + textHeight * 0.15, 0);
                     mt.Attachment = AttachmentPoint.BottomLeft;
-                    br.AppendEntity(mt);
+                    space.AppendEntity(mt);
                     mtAdded = true;
                     // The flag is set straight after AppendEntity, because from then on the outer
                     // catch must not dispose the text.
@@ -80,7 +80,7 @@ namespace Acute.Panel
                     {
                         ld = new Leader();
                         for (int i = 0; i < nPts; i++) ld.AppendVertex(new Point3d(pts[i].x, pts[i].y, 0.0));
-                        br.AppendEntity(ld);
+                        space.AppendEntity(ld);
                         ldAdded = true;
                         tr.AddNewlyCreatedDBObject(ld, true);
                         if (lay.Length > 0) ld.Layer = lay;
@@ -242,7 +242,7 @@ namespace Acute.Panel
             {
                 string layer = Str(layerPtr);
                 if (layer.Length == 0) return 0;
-                EnsureLayer(layer, 4);
+                EnsureLayer(layer, kDimLayerColor);
                 using (Transaction tr = Db.TransactionManager.StartTransaction())
                 {
                     Dimension dim = OpenDimForWrite(tr, Str(handle));

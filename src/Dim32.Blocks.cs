@@ -29,7 +29,7 @@ namespace Acute.Panel
         private sealed partial class EditJob
         {
             /// <summary>
-            /// Applies q by its mask to the entity with the given handle. Returns 0 when the entity
+            /// Applies edit by its mask to the entity with the given handle. Returns 0 when the entity
             /// is missing, the request is unusable or no bit applied to the entity, 1 when it was
             /// edited in place, and 2 when a geometry edit had to replace it with another kind of
             /// curve; the new handle is then left in replaced.
@@ -43,33 +43,33 @@ namespace Acute.Panel
                 Entity e = tr.GetObject(id, OpenMode.ForWrite, false, false) as Entity;
                 if (e == null) return 0;
                 // Checked before anything changes, so a refused request leaves the entity as it was.
-                if ((m & kEdLayer) != 0)
+                if ((mask & kEdLayer) != 0)
                 {
                     LayerTable lt = (LayerTable)tr.GetObject(Host2008.WriteDb().LayerTableId, OpenMode.ForRead);
                     if (layer.Length == 0 || !lt.Has(layer)) return 0;
                 }
-                if ((m & kEdGeom) != 0 && segs.Length == 0) return 0;
+                if ((mask & kEdGeom) != 0 && segs.Length == 0) return 0;
                 int rc = 1;
                 bool any = false;
-                if ((m & kEdGeom) != 0)
+                if ((mask & kEdGeom) != 0)
                 {
                     Entity ne = Reshape(tr, e);
                     if (ne != e) { rc = 2; e = ne; }
                     any = true;
                 }
                 // 颜色 0..256（0 = 随块，256 = 随层），越界不动
-                if ((m & kEdColor) != 0 && q.color >= 0 && q.color <= 256) { e.ColorIndex = q.color; any = true; }
-                if ((m & kEdLayer) != 0) { e.Layer = layer; any = true; }
+                if ((mask & kEdColor) != 0 && edit.color >= 0 && edit.color <= 256) { e.ColorIndex = edit.color; any = true; }
+                if ((mask & kEdLayer) != 0) { e.Layer = layer; any = true; }
                 DBText t = e as DBText;
                 MText mt = e as MText;
                 Dimension d = e as Dimension;
-                if ((m & kEdHeight) != 0 && q.height > 0)
+                if ((mask & kEdHeight) != 0 && edit.height > 0)
                 {
-                    if (t != null) { t.Height = q.height; any = true; }
-                    else if (mt != null) { mt.TextHeight = q.height; any = true; }
+                    if (t != null) { t.Height = edit.height; any = true; }
+                    else if (mt != null) { mt.TextHeight = edit.height; any = true; }
                 }
-                if ((m & kEdWidth) != 0 && q.widthFactor > 0 && t != null) { t.WidthFactor = q.widthFactor; any = true; }
-                if ((m & kEdText) != 0)
+                if ((mask & kEdWidth) != 0 && edit.widthFactor > 0 && t != null) { t.WidthFactor = edit.widthFactor; any = true; }
+                if ((mask & kEdText) != 0)
                 {
                     if (t != null) { t.TextString = text; any = true; }
                     else if (mt != null) { mt.Contents = text; any = true; }
@@ -78,23 +78,23 @@ namespace Acute.Panel
                 if (d != null)
                 {
                     // 标注文字颜色用 color，尺寸线和尺寸界线颜色用 color2
-                    if ((m & kEdDimTextColor) != 0) { d.Dimclrt = AciColor(q.color); any = true; }
-                    if ((m & kEdDimLineColor) != 0) { d.Dimclrd = AciColor(q.color2); d.Dimclre = AciColor(q.color2); any = true; }
-                    if ((m & (kEdText | kEdDimTextColor | kEdDimLineColor)) != 0) d.RecomputeDimensionBlock(true);
+                    if ((mask & kEdDimTextColor) != 0) { d.Dimclrt = AciColor(edit.color); any = true; }
+                    if ((mask & kEdDimLineColor) != 0) { d.Dimclrd = AciColor(edit.color2); d.Dimclre = AciColor(edit.color2); any = true; }
+                    if ((mask & (kEdText | kEdDimTextColor | kEdDimLineColor)) != 0) d.RecomputeDimensionBlock(true);
                 }
-                if ((m & kEdFlattenZ) != 0 && Flatten(e)) any = true;
+                if ((mask & kEdFlattenZ) != 0 && Flatten(e)) any = true;
                 if (rc == 2) replaced = e.Handle.ToString();
                 return any ? rc : 0;
             }
 
             /// <summary>
-            /// The curve that segs and q.closed describe. A line, arc, circle or polyline that keeps
+            /// The curve that segs and edit.closed describe. A line, arc, circle or polyline that keeps
             /// its kind is changed in place and returned; anything else is replaced by a new curve
             /// with its properties in the same owner, and the original is erased.
             /// </summary>
             Entity Reshape(Transaction tr, Entity e)
             {
-                Curve nc = MakeCurve(segs, q.closed != 0, e is Polyline, null, null);
+                Curve nc = MakeCurve(segs, edit.closed != 0, e is Polyline, null, null);
                 Polyline pl = e as Polyline, np = nc as Polyline;
                 if (pl != null && np != null)
                 {

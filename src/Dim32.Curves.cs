@@ -42,8 +42,8 @@ namespace Acute.Panel {
    double dev = clen>1e-15 ? chord.CrossProduct(pm-p0).Length/clen : pm.DistanceTo(p0);
    // The first three levels always split, giving at least 8 pieces, so an S-shaped span whose
    // midpoint happens to lie on the chord is not taken as straight.
-   bool deep = (depth<3);               // 至少细分几层，防止“直线误判”
-   if(dev>tol || deep){
+   bool mustSplit = (depth<3);               // 至少细分几层，防止“直线误判”
+   if(dev>tol || mustSplit){
      AdaptiveSample(cv,t0,p0,tm,pm,tol,depth+1,outPts);
      AdaptiveSample(cv,tm,pm,t1,p1,tol,depth+1,outPts);
    }else outPts.Add(p1);
@@ -222,7 +222,7 @@ namespace Acute.Panel {
     List<Document> all=new List<Document>();foreach(Document d in acApp.DocumentManager) all.Add(d);
     // Every drawing goes through this handler, which locks the document while editing, adds to the
     // shared counters and report, and regenerates only the active drawing.
-    TxFnDoc onDoc=delegate(Document d){
+    DocFn onDoc=delegate(Document d){
      try{
       StringBuilder sb=new StringBuilder();
       int n=0;
@@ -338,14 +338,14 @@ namespace Acute.Panel {
     // Until AppendEntity succeeds the entity belongs to no database and is disposed here; once
     // appended, the database owns it and it is left alone. A failure on one entity does not stop
     // the rest.
-    bool disposed=true;
+    bool owned=true;
     try{
      if(like!=null) e.SetPropertiesFrom(like);
-     owner.AppendEntity(e); disposed=false; tr.AddNewlyCreatedDBObject(e,true);
+     owner.AppendEntity(e); owned=false; tr.AddNewlyCreatedDBObject(e,true);
      if(hs!=null) hs.Add(e.Handle.ToString());
      if(ids!=null) ids.Add(e.ObjectId);
     }catch{ /* 单个出问题不影响别的 */ }
-    finally{ if(disposed) e.Dispose(); }
+    finally{ if(owned) e.Dispose(); }
    }
   }
   private static void DisposeAll(DBObjectCollection c){
@@ -402,9 +402,9 @@ namespace Acute.Panel {
      if(segs.Count==0) return 0;
      // New pieces take the original's properties and go into the block that owns it; the original
      // is erased only if at least one piece was added.
-     AppendAll(tr,((DBObject)cv).OwnerId,segs,cv,made,null);
+     AppendAll(tr,cv.OwnerId,segs,cv,made,null);
      if(made.Count==0) return 0;
-     ((DBObject)cv).Erase();
+     cv.Erase();
      return 1;
     });
     // Handles are sent only after the transaction work returns a success.

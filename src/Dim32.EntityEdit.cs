@@ -15,8 +15,6 @@ using System.Windows.Forms;
 using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
-using Acx = Autodesk.AutoCAD.Runtime.Exception;
-using Hst = Acute.Panel.Host2008;
 
 namespace Acute.Panel {
     internal static partial class Dim32 {
@@ -57,11 +55,11 @@ namespace Acute.Panel {
                 }
                 // Bits 4 and 8 both mean a single pick; bit 8 also allows picking an entity nested
                 // inside a block.
-                if ((flags & 12) != 0)
+                if ((flags & (kQPickOne | kQNested)) != 0)
                 {
                     FocusHost();
-                    ObjectId first; Point3d fp; string handleChain = "";
-                    if ((flags & 8) != 0)
+                    ObjectId first; Point3d fp; string containerHandle = "";
+                    if ((flags & kQNested) != 0)
                     {
                         var no = new PromptNestedEntityOptions("\n" + prompt + "：");
                         no.AllowNone = true;
@@ -72,7 +70,7 @@ namespace Acute.Panel {
                         // For a nested pick, the handle of the last container in the path is kept,
                         // so the caller can tell which reference the picked entity came through.
                         if (path != null && path.Length > 0)
-                        { Handle hh = path[path.Length - 1].Handle; handleChain = hh.ToString(); }
+                            containerHandle = path[path.Length - 1].Handle.ToString();
                     }
                     else
                     {
@@ -101,8 +99,8 @@ namespace Acute.Panel {
                             string a = "";
                             // Only nested picks report an owning block name. Plain picks pass an
                             // empty string.
-                            if ((flags & 8) != 0) { bool p; a = BlockNameOf(tr, e.OwnerId, out p); }
-                            EmitEnt(sink, addEnt, tr, e, a, handleChain, ctrl);
+                            if ((flags & kQNested) != 0) { bool p; a = BlockNameOf(tr, e.OwnerId, out p); }
+                            EmitEnt(sink, addEnt, tr, e, a, containerHandle, ctrl);
                         }
                         tr.Commit();
                     }
@@ -110,19 +108,19 @@ namespace Acute.Panel {
                 }
                 // 选集：围区 → 全选 → pickfirst → GetSelection
                 ObjectId[] sel = null;
-                if ((flags & 768) != 0)
+                if ((flags & (kQCrossing | kQFence)) != 0)
                 {
                     // Older callers may pass a shorter struct. Points are read only when q.size
                     // reaches past the nPts field; otherwise the empty array makes the call return
                     // 0.
-                    int noPtsOff = Marshal.OffsetOf(typeof(AcEntQuery), "nPts").ToInt32();
-                    int needA = noPtsOff + 4;
+                    int nPtsOff = Marshal.OffsetOf(typeof(AcEntQuery), "nPts").ToInt32();
+                    int needA = nPtsOff + 4;
                     AcPt[] pl = q.size >= (uint)needA ? ReadPts(q.pts, q.nPts) : new AcPt[0];
                     if (pl.Length < 2) return 0;
                     PromptSelectionResult r;
                     // Bit 256 makes a crossing window from the first two points. Otherwise, when
                     // bit 512 is set, all the points form a fence line.
-                    if ((flags & 256) != 0)
+                    if ((flags & kQCrossing) != 0)
                         r = Ed.SelectCrossingWindow(new Point3d(pl[0].x, pl[0].y, 0), new Point3d(pl[1].x, pl[1].y, 0));
                     else
                     {
@@ -135,7 +133,7 @@ namespace Acute.Panel {
                     if (r.Status != PromptStatus.OK || r.Value == null) return 1;
                     sel = r.Value.GetObjectIds();
                 }
-                else if ((flags & 2) != 0)
+                else if ((flags & kQAll) != 0)
                 {
                     // The DXF type filter is pushed into SelectAll only when neither attributes
                     // nor block definitions are wanted, because those need block references that a
@@ -166,7 +164,7 @@ namespace Acute.Panel {
                 {
                     // Interactive selection is only a fallback, and only when bit 1 asks for it.
                     // Without bit 1 and with no earlier result, the call returns 0.
-                    if ((flags & 1) == 0) return 0;
+                    if ((flags & kQPrompt) == 0) return 0;
                     FocusHost();
                     var so = new PromptSelectionOptions();
                     so.MessageForAdding = "\n" + prompt + "：";
@@ -182,9 +180,9 @@ namespace Acute.Panel {
                 bool haveBox = q.size >= (uint)needB && q.box.valid != 0;
                 using (var tr = Db.TransactionManager.StartTransaction())
                 {
-                    // newBds is shared by every EmitBlockDef call in this loop, unlike the
+                    // visitedDefs is shared by every EmitBlockDef call in this loop, unlike the
                     // block-definition branch above, which passes a fresh list.
-                    var newBds = new List<ObjectId>();
+                    var visitedDefs = new List<ObjectId>();
                     ObjectId csId = Db.CurrentSpaceId;
                     foreach (ObjectId oid in sel)
                     {
@@ -229,7 +227,7 @@ namespace Acute.Panel {
                             // walk runs with an empty type filter.
                             if (PassFilter(ent, typeFilter, layers)) EmitEnt(sink, addEnt, tr, ent, "", "", ctrl);
                             if (br != null && (flags & kQBlockDefs) != 0)
-                                EmitBlockDef(sink, addEnt, tr, br.BlockTableRecord, "", ctrl, newBds, 0);
+                                EmitBlockDef(sink, addEnt, tr, br.BlockTableRecord, "", ctrl, visitedDefs, 0);
                         }
                         catch { }
                     }
@@ -330,17 +328,17 @@ namespace Acute.Panel {
             {
             var job = new EditJob();
             if (ePtr == IntPtr.Zero) return 0;
-            job.q = (AcEntEdit)Marshal.PtrToStructure(ePtr, typeof(AcEntEdit));
-            job.handle = Str(job.q.handle);
-            job.layer = Str(job.q.layer);
-            job.text = Str(job.q.text);
-            job.segs = ReadSegs(job.q.segs, job.q.nSegs);
-            job.m = job.q.mask;
+            job.edit = (AcEntEdit)Marshal.PtrToStructure(ePtr, typeof(AcEntEdit));
+            job.handle = Str(job.edit.handle);
+            job.layer = Str(job.edit.layer);
+            job.text = Str(job.edit.text);
+            job.segs = ReadSegs(job.edit.segs, job.edit.nSegs);
+            job.mask = job.edit.mask;
             job.replaced = null;
             {
-                int rc = Hst.WithTx<int>(job.Run);
+                int rc = Host2008.WithTx<int>(job.Run);
                 if (rc == 2) PutStr(newHandle, cap, job.replaced);
-                if (rc != 0 && (job.m & kEdRegen) != 0)
+                if (rc != 0 && (job.mask & kEdRegen) != 0)
                     try { Ed.Regen(); } catch { }
                 return rc;
             }
@@ -366,7 +364,7 @@ namespace Acute.Panel {
                 // covers ltscale.
                 hasLt = n.size >= (uint)(Marshal.OffsetOf(typeof(AcEntNew), "ltscale").ToInt32() + 8);
                 lt = hasLt ? Str(n.linetype) : "";
-                db = Hst.WriteDb();
+                db = Host2008.WriteDb();
                 switch (n.kind)
                 {
                     case 0: case 1:
@@ -401,14 +399,14 @@ namespace Acute.Panel {
                 // Defaults come from the target database before the matched entity's properties
                 // overwrite them.
                 ent.SetDatabaseDefaults(db);
-                string outHandle = Hst.WithTx(delegate(Transaction tr)
+                string outHandle = Host2008.WithTx(delegate(Transaction tr)
                 {
                     ObjectId space = db.CurrentSpaceId;
                     ObjectId mid;
                     // When a match handle resolves, its properties are copied. If BlockNameOf sets
                     // its out flag for the match's owner, the new entity goes into that owner
                     // instead of the current space.
-                    if (match.Length > 0 && Hst.IdOf(match, out mid))
+                    if (match.Length > 0 && Host2008.IdOf(match, out mid))
                     {
                         var me = tr.GetObject(mid, OpenMode.ForRead) as Entity;
                         if (me != null)
@@ -429,8 +427,8 @@ namespace Acute.Panel {
                         if (lt.Length > 0 && EnsureLinetype(tr, db, lt)) ent.Linetype = lt;
                         if (n.ltscale > 0) ent.LinetypeScale = n.ltscale;
                     }
-                    var bt = (BlockTableRecord)tr.GetObject(space, OpenMode.ForWrite);
-                    bt.AppendEntity(ent);
+                    var owner = (BlockTableRecord)tr.GetObject(space, OpenMode.ForWrite);
+                    owner.AppendEntity(ent);
                     // After AppendEntity the database owns the entity, so the catch block must no
                     // longer dispose it.
                     owned = false;
@@ -469,10 +467,10 @@ namespace Acute.Panel {
                 }
                 var kept = new List<string>();
                 {
-                    int rc = Hst.WithTx(delegate(Transaction tr)
+                    int rc = Host2008.WithTx(delegate(Transaction tr)
                     {
                         ObjectId oid;
-                        if (!Hst.IdOf(handle, out oid)) return 0;
+                        if (!Host2008.IdOf(handle, out oid)) return 0;
                         var c = tr.GetObject(oid, OpenMode.ForWrite, false, false) as Curve;
                         if (c == null) return 0;
                         // eps scales with the parameter range. A curve with parameters 0 to 10

@@ -5,7 +5,7 @@
  * when its size field is smaller than the managed layout expects. It turns handle strings into
  * object ids and reports back through caller-supplied text buffers. Every entry point returns 1 on
  * success and 0 on failure, and catches all exceptions so none reach the caller. PickMedia,
- * NextStdScale, Printable and CurrentLayoutId serve only PlotJob.
+ * NextStdScale and Printable serve only PlotJob; CurrentLayoutId serves ListPlotNames too.
  */
 using System;
 using System.Collections.Generic;
@@ -52,15 +52,14 @@ namespace Acute.Panel
                 // Wblock copies just the resolved objects into a new database whose base point is
                 // the requested point with Z forced to 0; the using block disposes that copy once
                 // it is written.
-                Database wbDb = Host2008.WriteDb().Wblock(ids, new Point3d(rq.basePt.x, rq.basePt.y, 0.0));
-                using (wbDb)
+                using (Database wbDb = Host2008.WriteDb().Wblock(ids, new Point3d(rq.basePt.x, rq.basePt.y, 0.0)))
                 {
                     // Exploding happens in the copy only, so references in the current drawing
                     // stay intact, and it runs before writing so the saved file holds the exploded
                     // objects.
-                    if ((rq.flags & 2) != 0) ExplodeAllRefs(wbDb);
+                    if ((rq.flags & kAcFeExplode) != 0) ExplodeAllRefs(wbDb);
                     // DXF and DWG output are both written with the same DwgVersion value.
-                    if ((rq.flags & 1) != 0) wbDb.DxfOut(path, kQBlockDefs, DwgVersion.AC1027);
+                    if ((rq.flags & kAcFeDxf) != 0) wbDb.DxfOut(path, 16, DwgVersion.AC1027);
                     else wbDb.SaveAs(path, DwgVersion.AC1027);
                 }
                 return 1;
@@ -87,7 +86,7 @@ namespace Acute.Panel
                 // The layer is prepared only when one was requested; otherwise the reference keeps
                 // the default layer of a new entity.
                 if (layer.Length > 0) EnsureLayer(layer, 7);
-                Database wb = Host2008.WriteDb();
+                Database db = Host2008.WriteDb();
                 string realName;
                 ObjectId btrId;
                 // The source database is built with no default drawing content and no document,
@@ -98,15 +97,15 @@ namespace Acute.Panel
                     // path is read as DWG, and other processes may still read the file meanwhile.
                     if (path.EndsWith(".dxf", StringComparison.OrdinalIgnoreCase)) src.DxfIn(path, null);
                     else src.ReadDwgFile(path, System.IO.FileShare.Read, true, "");
-                    using (Transaction tr = wb.TransactionManager.StartTransaction())
+                    using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
                         // The name is fixed in its own short transaction, committed before Insert
                         // adds the block definition under it; a requested name already in use is
                         // replaced by whatever UniqueBlockName returns.
-                        realName = UniqueBlockName(tr, wb, CleanSymbolName(Str(rq.name)));
+                        realName = UniqueBlockName(tr, db, CleanSymbolName(Str(rq.name)));
                         tr.Commit();
                     }
-                    btrId = wb.Insert(realName, src, true);
+                    btrId = db.Insert(realName, src, true);
                 }
                 // A null id means no block definition was created, so no reference is placed.
                 if (btrId.IsNull) return 0;
@@ -357,9 +356,6 @@ namespace Acute.Panel
         // scaleMode：0 适合图纸；1 自定义；2 标准比例（≥需要的最近一档）。
         private static int PlotJob(IntPtr ctx, IntPtr jPtr, IntPtr msg, int msgCap)
         {
-            const int kindWindow = 0, kindNamedLayout = 1, kindNewLayout = 2;
-            const int scaleFit = 0, scaleCustom = 1, scaleStandard = 2;
-
             PutStr(msg, msgCap, "");
             PlotSettings modified = null;   // 用完 Dispose
             string origCur = null;          // 切过布局时，出完切回去
@@ -370,8 +366,8 @@ namespace Acute.Panel
                 // Requests shorter than the offset of styleSheet are rejected. Requests that reach
                 // that offset but are shorter than the full structure are accepted, and their
                 // style sheet and lineweight fields are ignored.
-                int StyleSheetOff = Marshal.OffsetOf(typeof(AcPlotJob), "styleSheet").ToInt32();
-                if (rq.size < (uint)StyleSheetOff) { PutStr(msg, msgCap, "参数不对"); return 0; }
+                int styleSheetOff = Marshal.OffsetOf(typeof(AcPlotJob), "styleSheet").ToInt32();
+                if (rq.size < (uint)styleSheetOff) { PutStr(msg, msgCap, "参数不对"); return 0; }
 
                 // 老调用方的结构体没有打印样式表和线宽字段。
                 bool newer = rq.size >= (uint)Marshal.SizeOf(typeof(AcPlotJob));
@@ -395,7 +391,7 @@ namespace Acute.Panel
 
                 using (Transaction tr = db.TransactionManager.StartTransaction())
                 {
-                    if (rq.kind == kindNamedLayout)
+                    if (rq.kind == kAcPjLayout)
                     {
                         try { layoutId = lm.GetLayoutId(layout); }
                         catch { layoutId = ObjectId.Null; }
@@ -408,7 +404,7 @@ namespace Acute.Panel
                     if (layoutId.IsNull)
                     {
                         tr.Commit();
-                        PutStr(msg, msgCap, rq.kind == kindNamedLayout ? ("找不到布局「" + layout + "」") : "找不到当前空间的布局");
+                        PutStr(msg, msgCap, rq.kind == kAcPjLayout ? ("找不到布局「" + layout + "」") : "找不到当前空间的布局");
                         return 0;
                     }
                     Layout lay = (Layout)tr.GetObject(layoutId, OpenMode.ForRead);
@@ -499,14 +495,14 @@ namespace Acute.Panel
                 minx = rq.window.minx; miny = rq.window.miny; maxx = rq.window.maxx; maxy = rq.window.maxy;
                 double shotW = maxx - minx, shotH = maxy - miny;
                 // Named-layout jobs need no frame, so the size check is skipped for them.
-                if (rq.kind != kindNamedLayout)
+                if (rq.kind != kAcPjLayout)
                 {
                     if (!(shotW > 0) || !(shotH > 0)) { PutStr(msg, msgCap, "图框大小不对"); return 0; }
                 }
 
                 // 自动方向：纸的长边跟框的长边一致就横出，否则转 90°。
                 rot = modified.PlotRotation;
-                if (rq.autoRotate != 0 && rq.kind != kindNamedLayout)
+                if (rq.autoRotate != 0 && rq.kind != kAcPjLayout)
                 {
                     double lw, lh;
                     Printable(modified, PlotRotation.Degrees000, out lw, out lh);
@@ -520,24 +516,24 @@ namespace Acute.Panel
                 // The printable size is measured in the final rotation, so paperW pairs with the
                 // frame width.
                 Printable(modified, rot, out paperW, out paperH);
-                if (rq.kind != kindNamedLayout)
+                if (rq.kind != kAcPjLayout)
                 {
                     if (!(paperW > 0) || !(paperH > 0)) { PutStr(msg, msgCap, "纸张大小是 0（打印设备是「无」？先在页面设置里选一台打印设备）"); return 0; }
                 }
                 double scale = 1.0;
-                if (rq.kind != kindNamedLayout)
+                if (rq.kind != kAcPjLayout)
                 {
                     // need is the drawing units per paper millimetre that make the frame fit both
                     // ways: a 5740 × 4200 frame on 287 × 200 gives max(20, 21) = 21.
                     double need = Math.Max(shotW / paperW, shotH / paperH);
                     // Custom mode with a non-positive scale falls through to the fit value.
-                    if (rq.scaleMode == scaleCustom && rq.scale > 0) scale = rq.scale;
-                    else if (rq.scaleMode == scaleStandard) scale = NextStdScale(need);
+                    if (rq.scaleMode == kAcPsFixed && rq.scale > 0) scale = rq.scale;
+                    else if (rq.scaleMode == kAcPsAutoStd) scale = NextStdScale(need);
                     else scale = need;
                 }
 
                 // 新建布局：名字撞了就加 _2、_3……；建好后放一个看向图框的视口。
-                if (rq.kind == kindNewLayout)
+                if (rq.kind == kAcPjMakeLayout)
                 {
                     string baseName = layout.Length > 0 ? layout : "布局";
                     string name = baseName;
@@ -560,42 +556,42 @@ namespace Acute.Panel
                     string curSheet = modified.CurrentStyleSheet;
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        Layout dupe = (Layout)tr.GetObject(nid, OpenMode.ForWrite);
+                        Layout newLayout = (Layout)tr.GetObject(nid, OpenMode.ForWrite);
                         try
                         {
                             // Initialize is looked up by reflection and called only when the
                             // running API has a parameterless form; any failure is ignored.
                             System.Reflection.MethodInfo init = typeof(Layout).GetMethod("Initialize", Type.EmptyTypes);
-                            if (init != null) init.Invoke(dupe, null);
+                            if (init != null) init.Invoke(newLayout, null);
                         }
                         catch { }
-                        pv.RefreshLists(dupe);
+                        pv.RefreshLists(newLayout);
                         if (!string.IsNullOrEmpty(devName))
                         {
-                            try { pv.SetPlotConfigurationName(dupe, devName, string.IsNullOrEmpty(medName) ? null : medName); }
+                            try { pv.SetPlotConfigurationName(newLayout, devName, string.IsNullOrEmpty(medName) ? null : medName); }
                             catch { }
                         }
                         if (!string.IsNullOrEmpty(curSheet))
                         {
-                            try { pv.SetCurrentStyleSheet(dupe, curSheet); }
+                            try { pv.SetCurrentStyleSheet(newLayout, curSheet); }
                             catch { }
                         }
-                        pv.SetPlotPaperUnits(dupe, PlotPaperUnit.Millimeters);
-                        pv.SetPlotType(dupe, PlotType.Layout);
-                        pv.SetUseStandardScale(dupe, true);
-                        pv.SetStdScaleType(dupe, StdScaleType.StdScale1To1);
-                        pv.SetPlotRotation(dupe, rot);
+                        pv.SetPlotPaperUnits(newLayout, PlotPaperUnit.Millimeters);
+                        pv.SetPlotType(newLayout, PlotType.Layout);
+                        pv.SetUseStandardScale(newLayout, true);
+                        pv.SetStdScaleType(newLayout, StdScaleType.StdScale1To1);
+                        pv.SetPlotRotation(newLayout, rot);
 
                         double P, Q;
-                        Printable(dupe, rot, out P, out Q);
+                        Printable(newLayout, rot, out P, out Q);
                         // A zero printable size on the new layout falls back to the size measured
                         // on the modified settings.
                         if (!(P > 0) || !(Q > 0)) { P = paperW; Q = paperH; }
 
-                        BlockTableRecord btr = (BlockTableRecord)tr.GetObject(dupe.BlockTableRecordId, OpenMode.ForWrite);
+                        BlockTableRecord btr = (BlockTableRecord)tr.GetObject(newLayout.BlockTableRecordId, OpenMode.ForWrite);
                         // In fit mode the viewport scale is recomputed against this layout's
                         // printable size; the other modes reuse the scale worked out above.
-                        double s = rq.scaleMode == scaleFit ? Math.Max(shotW / P, shotH / Q) : scale;
+                        double s = rq.scaleMode == kAcPsFit ? Math.Max(shotW / P, shotH / Q) : scale;
                         Viewport vp = new Viewport();
                         // The viewport fills the printable size, measured from the layout origin.
                         vp.CenterPoint = new Point3d(P / 2, Q / 2, 0);
@@ -618,11 +614,11 @@ namespace Acute.Panel
                 }
 
                 // 按图框出图：窗口区域 + 比例。
-                if (rq.kind == kindWindow)
+                if (rq.kind == kAcPjWindow)
                 {
                     pv.SetPlotWindowArea(modified, new Extents2d(new Point2d(minx, miny), new Point2d(maxx, maxy)));
                     pv.SetPlotType(modified, PlotType.Window);
-                    if (rq.scaleMode == scaleFit)
+                    if (rq.scaleMode == kAcPsFit)
                     {
                         pv.SetUseStandardScale(modified, true);
                         pv.SetStdScaleType(modified, StdScaleType.ScaleToFit);
@@ -644,7 +640,7 @@ namespace Acute.Panel
                     PutStr(msg, msgCap, "AutoCAD 正在出别的图");
                     return 0;
                 }
-                if (rq.kind == kindNamedLayout)
+                if (rq.kind == kAcPjLayout)
                 {
                     // 出命名布局要先切到它，出完在 finally 里切回去。
                     string cur = lm.CurrentLayout;

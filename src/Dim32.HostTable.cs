@@ -16,7 +16,6 @@ using Autodesk.AutoCAD.DatabaseServices;
 using Autodesk.AutoCAD.EditorInput;
 using Autodesk.AutoCAD.Geometry;
 using Autodesk.AutoCAD.Runtime;
-using DATE = Autodesk.AutoCAD.DatabaseServices;
 
 namespace Acute.Panel
 {
@@ -38,15 +37,15 @@ namespace Acute.Panel
         /// </summary>
         private static int ListPlotNames(IntPtr ctx, int what, IntPtr sinkPtr)
         {
-            IntPtr sink; FnAddHandle add;
+            IntPtr outSelf; FnAddHandle add;
             try
             {
                 // HandleAdder resolves the sink pointer into a callback plus the sink value that
                 // ReportHandles later passes back with the names.
-                add = HandleAdder(sinkPtr, out sink);
+                add = HandleAdder(sinkPtr, out outSelf);
                 if (add == null) return 0;
                 List<string> names = new List<string>();
-                if (what == 2)
+                if (what == kAcPnDevices)
                 {
                     // Device names come from the process-wide validator rather than the drawing,
                     // so this branch opens no transaction. Empty entries are dropped.
@@ -58,7 +57,7 @@ namespace Acute.Panel
                     Database db = Host2008.WriteDb();
                     using (Transaction tr = db.TransactionManager.StartTransaction())
                     {
-                        if (what == 0)
+                        if (what == kAcPnPageSetups)
                         {
                             // 只留和当前选项卡同一类（模型/布局）的；读不到当前选项卡就两类都给
                             bool wantModel = true;
@@ -73,7 +72,7 @@ namespace Acute.Panel
                                 if (ps != null && ps.ModelType == wantModel) names.Add(de.Key);
                             }
                         }
-                        else if (what == 1)
+                        else if (what == kAcPnLayouts)
                         {
                             DBDictionary ld = (DBDictionary)tr.GetObject(db.LayoutDictionaryId, OpenMode.ForRead);
                             List<KeyValuePair<int, string>> lays = new List<KeyValuePair<int, string>>();
@@ -100,13 +99,13 @@ namespace Acute.Panel
                         tr.Commit();
                     }
                 }
-                ReportHandles(add, sink, names);
+                ReportHandles(add, outSelf, names);
                 return names.Count;
             }
             catch { return 0; }
         }
 
-        private delegate void TxFnDoc(Document d);
+        private delegate void DocFn(Document d);
 
         /// <summary>
         /// Makes the drawing recorded before the first OpenDrawing active again and sets it as the
@@ -280,9 +279,9 @@ namespace Acute.Panel
                     // pieces is used as a growing work list. Exploding a region appends its
                     // children to the end, so nested regions are flattened in the same loop, and
                     // each entry is disposed once it has been handled.
-                    for (int h = 0; h < pieces.Count; h++)
+                    for (int i = 0; i < pieces.Count; i++)
                     {
-                        DBObject d = pieces[h];
+                        DBObject d = pieces[i];
                         Region reg = d as Region;
                         if (reg != null)
                         {
@@ -290,17 +289,17 @@ namespace Acute.Panel
                             // entries, which bounds the loop.
                             if (pieces.Count < 100000)
                             {
-                                DBObjectCollection c2 = new DBObjectCollection();
-                                try { reg.Explode(c2); } catch { }
-                                foreach (DBObject x in c2) pieces.Add(x);
+                                DBObjectCollection children = new DBObjectCollection();
+                                try { reg.Explode(children); } catch { }
+                                foreach (DBObject x in children) pieces.Add(x);
                             }
                         }
                         else
                         {
-                            Curve cvv = d as Curve;
+                            Curve curve = d as Curve;
                             // Curve pieces are turned into segments appended to r. A piece that
                             // fails to convert is dropped, and the others are kept.
-                            if (cvv != null) { try { int nn; CurveToSegs(cvv, r, out nn, 0); } catch { } }
+                            if (curve != null) { try { int closed; CurveToSegs(curve, r, out closed, 0); } catch { } }
                         }
                         d.Dispose();
                     }
@@ -394,7 +393,7 @@ namespace Acute.Panel
 
         private sealed partial class EditJob
         {
-            public string handle; public uint m; public AcEntEdit q;
+            public string handle; public uint mask; public AcEntEdit edit;
             public string layer, text; public AcChainSeg[] segs;
             public string replaced;
         }

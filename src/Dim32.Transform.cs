@@ -66,7 +66,7 @@ namespace Acute.Panel
                 if (!(dist > 0.0)) return 0;
                 if (side == 0 && towardPtr == IntPtr.Zero) return 0;
                 string handle = Str(handlePtr);
-                IntPtr _ra; FnAddHandle _cb = HandleAdder(outPtr, out _ra);
+                IntPtr addSelf; FnAddHandle add = HandleAdder(outPtr, out addSelf);
                 AcPt toward = towardPtr == IntPtr.Zero ? new AcPt() : Pt(towardPtr);
                 List<string> made = new List<string>();
                 int rv = Host2008.WithTx<int>(delegate(Transaction tr)
@@ -140,7 +140,7 @@ namespace Acute.Panel
                     return made.Count > 0 ? 1 : 0;
                 });
                 // Handles are reported only after the transaction has returned success.
-                if (rv != 0) ReportHandles(_cb, _ra, made);
+                if (rv != 0) ReportHandles(add, addSelf, made);
                 return rv;
             }
             catch
@@ -201,7 +201,7 @@ namespace Acute.Panel
                     // TextStyleId cannot be read.
                     object stObj = GetPropObj(a, "TextStyleId");
                     if (stObj != null) SetPropObj(t, "TextStyleId", stObj);
-                    else { object stInt = GetPropObj(a, "TextStyle"); if (stInt != null) SetPropObj(t, "TextStyle", stInt); }
+                    else { object style = GetPropObj(a, "TextStyle"); if (style != null) SetPropObj(t, "TextStyle", style); }
                     t.Height = a.Height;
                     t.WidthFactor = a.WidthFactor;
                     t.Oblique = a.Oblique; t.Rotation = a.Rotation;
@@ -236,24 +236,24 @@ namespace Acute.Panel
                     if (e == null || e is MInsertBlock) return 0;
                     BlockReference br = e as BlockReference;
                     BlockTableRecord bd = null;
-                    bool tog = false;
+                    bool madeExplodable = false;
                     if (br != null)
                     {
                         bd = tr.GetObject(br.BlockTableRecord, OpenMode.ForWrite) as BlockTableRecord;
                         object ex = bd == null ? null : GetPropObj(bd, "Explodable");
-                        // tog records that Explodable was switched on, so the finally block turns
-                        // it back off even when Explode throws.
-                        if (ex is bool && !(bool)ex) tog = SetPropObj(bd, "Explodable", true);
+                        // madeExplodable records that Explodable was switched on, so the finally block
+                        // turns it back off even when Explode throws.
+                        if (ex is bool && !(bool)ex) madeExplodable = SetPropObj(bd, "Explodable", true);
                     }
                     DBObjectCollection c = new DBObjectCollection();
-                    try { e.Explode(c); } finally { if (tog) SetPropObj(bd, "Explodable", false); }
+                    try { e.Explode(c); } finally { if (madeExplodable) SetPropObj(bd, "Explodable", false); }
                     List<Entity> outs = new List<Entity>();
-                    foreach (DBObject o2 in c)
+                    foreach (DBObject o in c)
                     {
-                        Entity oe = o2 as Entity;
+                        Entity oe = o as Entity;
                         // Exploded objects that are not entities are disposed rather than
                         // appended.
-                        if (oe == null) { o2.Dispose(); continue; }
+                        if (oe == null) { o.Dispose(); continue; }
                         // attribute definitions are dropped; AttribsAsText emits the attribute values
                         if (br != null && (flags & 1) != 0 && oe is AttributeDefinition) { oe.Dispose(); continue; }
                         outs.Add(oe);
@@ -307,10 +307,10 @@ namespace Acute.Panel
             {
                 ObjectId id;
                 if (!Host2008.IdOf(Str(handlePtr), out id)) return -1;
-                IntPtr _ra; FnAddHandle _cb = HandleAdder(outPtr, out _ra);
+                IntPtr addSelf; FnAddHandle add = HandleAdder(outPtr, out addSelf);
                 List<string> made = new List<string>();
                 int rv = ExplodeOne(id, flags, 0, made);
-                if (rv >= 0) ReportHandles(_cb, _ra, made);
+                if (rv >= 0) ReportHandles(add, addSelf, made);
                 return rv;
             }
             catch
@@ -454,13 +454,13 @@ namespace Acute.Panel
                             if (e == null) continue;
                             bool any = false;
                             Point3dCollection sp = new Point3dCollection();
-                            bool stretchless;
-                            // stretchless is true when the entity reported at least one stretch
+                            bool hasStretchPts;
+                            // hasStretchPts is true when the entity reported at least one stretch
                             // point. Zero points or a throwing query send the entity to the
                             // extents test.
-                            try { e.GetStretchPoints(sp); stretchless = sp.Count > 0; }
-                            catch { stretchless = false; } // falls back to GeometricExtents
-                            if (stretchless)
+                            try { e.GetStretchPoints(sp); hasStretchPts = sp.Count > 0; }
+                            catch { hasStretchPts = false; } // falls back to GeometricExtents
+                            if (hasStretchPts)
                             {
                                 IntegerCollection idx = new IntegerCollection();
                                 for (int i = 0; i < sp.Count; i++)

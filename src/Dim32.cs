@@ -24,7 +24,7 @@ namespace Acute.Panel
 {
     internal static partial class Dim32
     {
-        // ===== family index enums =====
+        // ===== kinds of dimension CreateDim makes =====
         private const int kAcMakeHoriz = 1, kAcMakeVert = 2, kAcMakeRotated = 3, kAcMakeAligned = 4,
                           kAcMakeDiameter = 5, kAcMakeRadius = 6, kAcMakeArcLen = 7, kAcMakeOrdX = 8,
                           kAcMakeOrdY = 9, kAcMakeAngular = 10;
@@ -35,8 +35,8 @@ namespace Acute.Panel
         private const int kAcDimUnknown = 0, kAcDimRotated = 1, kAcDimAligned = 2, kAcDimDiametric = 3,
                           kAcDimRadial = 4, kAcDimAngular = 5, kAcDimOrdinate = 6, kAcDimArcLen = 7;
         /// <summary>
-        /// Used only when EnsureLayer actually creates a layer for CreateDim; a layer that already
-        /// exists keeps its own color.
+        /// Used only when EnsureLayer actually creates a layer for CreateDim or SetDimLayer; a layer
+        /// that already exists keeps its own color.
         /// </summary>
         private const int kDimLayerColor = 4; // default ACI for newly created dim layers
         private const int kMaxLeaderPts = 256;
@@ -124,7 +124,7 @@ namespace Acute.Panel
             return (BlockTableRecord)tr.GetObject(Db.CurrentSpaceId, mode);
         }
 
-        // ===== LAYER_TABLE_MATCH =====
+        // ===== layers =====
         internal static void ResetLayerCache() { s_layerDone.Clear(); }
 
         private static bool BadLayerName(string name)
@@ -215,7 +215,7 @@ namespace Acute.Panel
             return !id.IsNull && id.IsValid;
         }
 
-        // ===== GRAB_SELECTION =====
+        // ===== selection =====
         /// <summary>
         /// Take the pre-selection first (implied) and clear it, then fall back
         /// to an interactive prompt when allowed.
