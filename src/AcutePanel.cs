@@ -33,7 +33,7 @@ namespace Acute.Panel
         /// Text goes through L.T while Zh keeps the constructor argument unchanged, so search can
         /// match both forms; Vip only changes how the node is drawn.
         /// </summary>
-        public Item(string t, string c, string i, bool vip = false) { Text = L.T(t); Zh = t; Cmd = c; Icon = i; Vip = vip; }
+        public Item(string zh, string cmd, string icon, bool vip = false) { Text = L.T(zh); Zh = zh; Cmd = cmd; Icon = icon; Vip = vip; }
     }
 
     /// <summary>
@@ -50,7 +50,7 @@ namespace Acute.Panel
         /// </summary>
         public bool Open = true;
         public List<Item> Items = new List<Item>();
-        public Group(string t, bool open = true) { Title = L.T(t); Zh = t; Open = open; }
+        public Group(string zh, bool open = true) { Title = L.T(zh); Zh = zh; Open = open; }
     }
 
     internal static class Content
@@ -514,13 +514,13 @@ namespace Acute.Panel
             return Color.Empty;
         }
 
-        private static Color Lighten(Color c, int d)
+        private static Color Lighten(Color c, int delta)
         {
             // Clamps each channel to 0..255, so Lighten((250,250,250),18) gives (255,255,255); a
-            // negative d darkens.
-            int R(int v) { return v < 0 ? 0 : (v > 255 ? 255 : v); }
+            // negative delta darkens.
+            int Clamp(int v) { return v < 0 ? 0 : (v > 255 ? 255 : v); }
             // Alpha is not carried over, so the result is always opaque.
-            return Color.FromArgb(R(c.R + d), R(c.G + d), R(c.B + d));
+            return Color.FromArgb(Clamp(c.R + delta), Clamp(c.G + delta), Clamp(c.B + delta));
         }
 
         /// <summary>
@@ -529,9 +529,8 @@ namespace Acute.Panel
         /// </summary>
         void SyncHostColor()
         {
-            var ctl = BackColor;
-            if (ctl.A == 0) return;                                          // 透明色不算真地色
-            var c = ctl;
+            var c = BackColor;
+            if (c.A == 0) return;                                            // 透明色不算真地色
             _bg = c;
             LastSampled = c;
             // 先按亮度判明暗，再定字色 / 组色 / 高亮色
@@ -629,10 +628,10 @@ namespace Acute.Panel
                 {
                     // The VIP tag is placed 2 pixels after the measured end of the name, in a
                     // smaller bold font moved down 3 pixels.
-                    float x1 = g.MeasureString(e.Node.Text, font).Width;
+                    float nameWidth = g.MeasureString(e.Node.Text, font).Width;
                     using (var f = new Font(_tree.Font.FontFamily, 7f, System.Drawing.FontStyle.Bold))
                     using (var vip = new SolidBrush(Color.FromArgb(214, 158, 46)))
-                        g.DrawString("VIP", f, vip, x + x1 + 2, rect.Y + (rect.Height - font.Height) / 2 + 3);
+                        g.DrawString("VIP", f, vip, x + nameWidth + 2, rect.Y + (rect.Height - font.Height) / 2 + 3);
                 }
             }
         }

@@ -61,7 +61,7 @@ namespace Acute.Panel
 
     internal static class AcuteMenu
     {
-        const string Group = "AcuteMenu";
+        const string GroupName = "AcuteMenu";
 
         /// <summary>
         /// Indexed by L.Index, so the order must stay zh, en, ja, ko to match its values 0 to 3.
@@ -155,7 +155,7 @@ namespace Acute.Panel
             for (int i = 0; i < n; i++)
             {
                 object g = Call(groups, "Item", i);           // ICadMenuGroups.Item 方法
-                if (!String.Equals(Convert.ToString(Prop(g, "Name")), Group, StringComparison.OrdinalIgnoreCase)) continue;
+                if (!String.Equals(Convert.ToString(Prop(g, "Name")), GroupName, StringComparison.OrdinalIgnoreCase)) continue;
                 // If the loaded group uses the same file, nothing is reloaded; only menus that
                 // dropped off the bar are put back.
                 if (Norm(Convert.ToString(Prop(g, "MenuFileName"))) == Norm(file)) { EnsureOnMenuBar(app, g); return 0; }

@@ -157,7 +157,7 @@ namespace Acute.Panel
                 Matrix3d full = FullTransform(o);
                 // All copies go into a single Host2008 transaction, and its lambda's return value
                 // becomes the method result.
-                return Host2008.WithTx<int>(new Host2008.TxFn<int>((Transaction tr) =>
+                return Host2008.WithTx<int>((Transaction tr) =>
                 {
                     BlockTableRecord space = Host2008.Space(tr, OpenMode.ForWrite);
                     int placed = 0;
@@ -246,7 +246,7 @@ namespace Acute.Panel
                         }
                     }
                     return placed;
-                }));
+                });
             }
             catch
             {
@@ -608,7 +608,7 @@ namespace Acute.Panel
             string err = Core32.Ensure();
             if (err != null)
             {
-                ed.WriteMessage("{0}", new object[] { "\n" + err + "\n" });
+                ed.WriteMessage("{0}", "\n" + err + "\n");
                 return;
             }
             string title = grouped ? "修图后锐角智排" : "锐角智排";
@@ -618,7 +618,7 @@ namespace Acute.Panel
             FnRunSuperNest run = Core32.Get<FnRunSuperNest>(export);
             if (run == null)
             {
-                ed.WriteMessage("{0}", new object[] { "\n这个核心模块版本不带" + title + "（" + Core32.CoreName + " 里没有 " + export + " 导出），请更新插件。\n" + Core32.LoadedFrom + "\n" });
+                ed.WriteMessage("{0}", "\n这个核心模块版本不带" + title + "（" + Core32.CoreName + " 里没有 " + export + " 导出），请更新插件。\n" + Core32.LoadedFrom + "\n");
                 return;
             }
             Nest32.ResetPumpStats();
@@ -660,7 +660,7 @@ namespace Acute.Panel
                 // the counts.
                 if (editTrouble != null)
                 {
-                    ed.WriteMessage("{0}", new object[] { "\n× " + editTrouble + "\n" });
+                    ed.WriteMessage("{0}", "\n× " + editTrouble + "\n");
                 }
                 else
                 {
@@ -668,13 +668,13 @@ namespace Acute.Panel
                     {
                         // Messages are passed as a {0} argument so that braces in the text are not
                         // read as format placeholders. A failed run marks its message with ×.
-                        ed.WriteMessage("{0}", new object[] { "\n" + (ok == 0 ? "× " : "") + msg + "\n" });
+                        ed.WriteMessage("{0}", "\n" + (ok == 0 ? "× " : "") + msg + "\n");
                     }
                     // Counts are printed only when the core reports success and placed at least
                     // one part.
                     if (ok != 0 && placed > 0)
                     {
-                        ed.WriteMessage("{0}", new object[] { "（排入 " + placed.ToString() + " 件 / " + Marshal.ReadInt32(result, OFF_KINDS).ToString() + " 种 / 用板 " + Marshal.ReadInt32(result, OFF_SHEETS).ToString() + " 张）\n" });
+                        ed.WriteMessage("{0}", "（排入 " + placed.ToString() + " 件 / " + Marshal.ReadInt32(result, OFF_KINDS).ToString() + " 种 / 用板 " + Marshal.ReadInt32(result, OFF_SHEETS).ToString() + " 张）\n");
                     }
                 }
                 // Pump trouble is printed in every case, after the result or the edit-trouble
@@ -682,7 +682,7 @@ namespace Acute.Panel
                 string pumpTrouble = Nest32.PumpTrouble();
                 if (pumpTrouble != null)
                 {
-                    ed.WriteMessage("{0}", new object[] { "\n" + pumpTrouble + "\n" });
+                    ed.WriteMessage("{0}", "\n" + pumpTrouble + "\n");
                 }
             }
             finally
@@ -797,29 +797,29 @@ namespace Acute.Panel
                 FnDiagnostics diag = Core32.Get<FnDiagnostics>("AcuteCad_Diagnostics");
                 if (diag == null)
                 {
-                    ed.WriteMessage("{0}", new object[] { "（这个核心模块没有 AcuteCad_Diagnostics 导出）\n" });
+                    ed.WriteMessage("{0}", "（这个核心模块没有 AcuteCad_Diagnostics 导出）\n");
                 }
                 else
                 {
                     // The diagnostics text is not size-checked here; the core is trusted to stay
                     // within DIAG_CAP characters.
-                    Marshal.WriteInt16(buf, 0, (short)0);
+                    Marshal.WriteInt16(buf, 0, 0);
                     diag(buf, DIAG_CAP);
-                    ed.WriteMessage("{0}", new object[] { "\n---- Core 诊断 ----\n" + Marshal.PtrToStringUni(buf) + "\n" });
+                    ed.WriteMessage("{0}", "\n---- Core 诊断 ----\n" + Marshal.PtrToStringUni(buf) + "\n");
                 }
                 FnSelfTestHost selfTest = Core32.Get<FnSelfTestHost>("AcuteCad_SelfTestHost");
                 if (selfTest == null)
                 {
-                    ed.WriteMessage("{0}", new object[] { "（这个核心模块没有 AcuteCad_SelfTestHost 导出）\n" });
+                    ed.WriteMessage("{0}", "（这个核心模块没有 AcuteCad_SelfTestHost 导出）\n");
                     return;
                 }
                 // The buffer is cleared again so the self-test output does not start with the
                 // diagnostics text left over.
-                Marshal.WriteInt16(buf, 0, (short)0);
+                Marshal.WriteInt16(buf, 0, 0);
                 // The self-test receives the same table that RunNest passes and returns a problem
                 // count. Zero is reported as all passed, anything else as that many problems.
                 int problems = selfTest(Host2008.Vtbl(), IntPtr.Zero, buf, DIAG_CAP);
-                ed.WriteMessage("{0}", new object[] { "\n---- 宿主函数表自检 ----\n" + Marshal.PtrToStringUni(buf) + "\n自检结论: " + (problems == 0 ? "全部通过" : problems.ToString() + " 项有问题") + "\n" });
+                ed.WriteMessage("{0}", "\n---- 宿主函数表自检 ----\n" + Marshal.PtrToStringUni(buf) + "\n自检结论: " + (problems == 0 ? "全部通过" : problems.ToString() + " 项有问题") + "\n");
             }
             finally
             {

@@ -134,9 +134,9 @@ namespace Acute.Panel
             // With spaces disallowed, the space bar ends the input, so values must be written
             // without spaces, as in 255,0,0.
             po.AllowSpaces = false;
-            var r0 = ed.GetString(po);
-            if (r0.Status != PromptStatus.OK) return;
-            string spec = (r0.StringResult ?? "").Trim();
+            var reply = ed.GetString(po);
+            if (reply.Status != PromptStatus.OK) return;
+            string spec = (reply.StringResult ?? "").Trim();
 
             Color col;
             // The word pick is matched in any letter case and opens the AutoCAD colour dialog, and

@@ -58,7 +58,7 @@ namespace Acute.Panel
             get { return IntPtr.Size == 8 ? "AcuteCADEngine.dll" : "AcuteCADEngine32.dll"; }
         }
 
-        // Try to bring in the Qt toolbox. True means AttachPane will work.
+        // Try to bring in the Qt toolbox. True means Attach will work.
         internal static bool Ensure()
         {
             if (_tried) return _attach != null;
@@ -187,7 +187,7 @@ namespace Acute.Panel
         /// control characters below 0x20 become spaces, so a"b is written as a\"b; null or empty
         /// gives an empty string.
         /// </summary>
-        static string J(string s)
+        static string JsonEscape(string s)
         {
             if (string.IsNullOrEmpty(s)) return "";
             var b = new StringBuilder(s.Length + 8);
@@ -203,14 +203,14 @@ namespace Acute.Panel
         static string IconDir(bool dark)
         {
             // The first existing base folder wins, and its dark subfolder is used only when
-            // requested and present. Backslashes become forward slashes so J need not double them;
-            // with no folder the result is empty and Spec omits icons.
-            foreach (string base_ in new[] { @"C:\Acute\CAD\ui\tbicons",
-                                            @"E:\AcuteVS\Acute-RC\hosts\cad\ui\tbicons" })
+            // requested and present. Backslashes become forward slashes so JsonEscape need not
+            // double them; with no folder the result is empty and Spec omits icons.
+            foreach (string baseDir in new[] { @"C:\Acute\CAD\ui\tbicons",
+                                              @"E:\AcuteVS\Acute-RC\hosts\cad\ui\tbicons" })
             {
-                if (!System.IO.Directory.Exists(base_)) continue;
-                string d = System.IO.Path.Combine(base_, "dark");
-                return ((dark && System.IO.Directory.Exists(d)) ? d : base_).Replace('\\', '/');
+                if (!System.IO.Directory.Exists(baseDir)) continue;
+                string darkDir = System.IO.Path.Combine(baseDir, "dark");
+                return ((dark && System.IO.Directory.Exists(darkDir)) ? darkDir : baseDir).Replace('\\', '/');
             }
             return "";
         }
@@ -225,7 +225,7 @@ namespace Acute.Panel
             string iconDir = IconDir(dk);
 
             var sb = new StringBuilder(16 * 1024);
-            sb.Append("{\"lang\":\"zh\",\"title\":\"").Append(J(L.T("Acute 锐角CAD插件"))).Append('"');
+            sb.Append("{\"lang\":\"zh\",\"title\":\"").Append(JsonEscape(L.T("Acute 锐角CAD插件"))).Append('"');
             if (!skin.IsEmpty)
                 sb.Append(",\"skin\":\"#").Append(((skin.R << 16) | (skin.G << 8) | skin.B).ToString("x6")).Append('"');
             sb.Append(",\"compact\":1,\"store\":\"CadToolbox\"");
@@ -245,7 +245,7 @@ namespace Acute.Panel
                 if (g.Items.Count == 0) continue;
                 if (!firstG) sb.Append(',');
                 firstG = false;
-                sb.Append("{\"title\":\"").Append(J(g.Title)).Append("\",\"short\":\"").Append(J(ShortOf(g.Zh))).Append('"');
+                sb.Append("{\"title\":\"").Append(JsonEscape(g.Title)).Append("\",\"short\":\"").Append(JsonEscape(ShortOf(g.Zh))).Append('"');
                 // One particular Zh key marks its group as pinned.
                 if (g.Zh == "系统") sb.Append(",\"pinned\":1");
                 sb.Append(",\"items\":[");
@@ -256,11 +256,11 @@ namespace Acute.Panel
                     first = false;
                     // The tip carries the Zh text only when it differs from the label; otherwise
                     // it is an empty string.
-                    sb.Append("{\"cmd\":\"").Append(J(it.Cmd)).Append("\",\"label\":\"").Append(J(it.Text))
-                      .Append("\",\"tip\":\"").Append(J(it.Text == it.Zh ? "" : it.Zh))
+                    sb.Append("{\"cmd\":\"").Append(JsonEscape(it.Cmd)).Append("\",\"label\":\"").Append(JsonEscape(it.Text))
+                      .Append("\",\"tip\":\"").Append(JsonEscape(it.Text == it.Zh ? "" : it.Zh))
                       .Append("\",\"tier\":\"").Append(it.Vip ? "vip" : "normal").Append('"');
                     if (iconDir.Length > 0)
-                        sb.Append(",\"icon\":\"").Append(J(iconDir + "/" + it.Cmd + ".png")).Append('"');
+                        sb.Append(",\"icon\":\"").Append(JsonEscape(iconDir + "/" + it.Cmd + ".png")).Append('"');
                     sb.Append(",\"iconOnly\":1}");
                 }
                 sb.Append("]}");
