@@ -29,10 +29,10 @@ namespace Acute.Panel
         private sealed partial class EditJob
         {
             /// <summary>
-            /// Applies edit by its mask to the entity with the given handle. Returns 0 when the entity
-            /// is missing, the request is unusable or no bit applied to the entity, 1 when it was
-            /// edited in place, and 2 when a geometry edit had to replace it with another kind of
-            /// curve; the new handle is then left in replaced.
+            /// Applies edit by its mask to the entity with the given handle. Returns 0 when the
+            /// entity is missing, the request is unusable or no bit applied to the entity, 1 when it
+            /// was edited in place, and 2 when a geometry edit had to replace it with another kind
+            /// of curve; the new handle is then left in replaced.
             /// </summary>
             public int Run(Transaction tr)
             {
@@ -88,9 +88,9 @@ namespace Acute.Panel
             }
 
             /// <summary>
-            /// The curve that segs and edit.closed describe. A line, arc, circle or polyline that keeps
-            /// its kind is changed in place and returned; anything else is replaced by a new curve
-            /// with its properties in the same owner, and the original is erased.
+            /// The curve that segs and edit.closed describe. A line, arc, circle or polyline that
+            /// keeps its kind is changed in place and returned; anything else is replaced by a new
+            /// curve with its properties in the same owner, and the original is erased.
             /// </summary>
             Entity Reshape(Transaction tr, Entity e)
             {

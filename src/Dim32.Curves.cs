@@ -42,7 +42,7 @@ namespace Acute.Panel {
    double dev = clen>1e-15 ? chord.CrossProduct(pm-p0).Length/clen : pm.DistanceTo(p0);
    // The first three levels always split, giving at least 8 pieces, so an S-shaped span whose
    // midpoint happens to lie on the chord is not taken as straight.
-   bool mustSplit = (depth<3);               // 至少细分几层，防止“直线误判”
+   bool mustSplit = (depth<3);          // 至少细分几层，防止“直线误判”
    if(dev>tol || mustSplit){
      AdaptiveSample(cv,t0,p0,tm,pm,tol,depth+1,outPts);
      AdaptiveSample(cv,tm,pm,t1,p1,tol,depth+1,outPts);

@@ -241,8 +241,8 @@ namespace Acute.Panel
                     {
                         bd = tr.GetObject(br.BlockTableRecord, OpenMode.ForWrite) as BlockTableRecord;
                         object ex = bd == null ? null : GetPropObj(bd, "Explodable");
-                        // madeExplodable records that Explodable was switched on, so the finally block
-                        // turns it back off even when Explode throws.
+                        // madeExplodable records that Explodable was switched on, so the finally
+                        // block turns it back off even when Explode throws.
                         if (ex is bool && !(bool)ex) madeExplodable = SetPropObj(bd, "Explodable", true);
                     }
                     DBObjectCollection c = new DBObjectCollection();

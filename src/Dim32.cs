@@ -35,8 +35,8 @@ namespace Acute.Panel
         private const int kAcDimUnknown = 0, kAcDimRotated = 1, kAcDimAligned = 2, kAcDimDiametric = 3,
                           kAcDimRadial = 4, kAcDimAngular = 5, kAcDimOrdinate = 6, kAcDimArcLen = 7;
         /// <summary>
-        /// Used only when EnsureLayer actually creates a layer for CreateDim or SetDimLayer; a layer
-        /// that already exists keeps its own color.
+        /// Used only when EnsureLayer actually creates a layer for CreateDim or SetDimLayer; a
+        /// layer that already exists keeps its own color.
         /// </summary>
         private const int kDimLayerColor = 4; // default ACI for newly created dim layers
         private const int kMaxLeaderPts = 256;
